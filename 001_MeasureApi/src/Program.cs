@@ -186,6 +186,9 @@ public partial class Program
         app.MapLocalFileEndpoints();
         app.MapGoogleSheetsEndpoints();
         app.MapApiConnectionEndpoints();
+        ((IEndpointRouteBuilder)app).MapApiConnectionEndpoints();
+        app.MapConfigEndpoints();
+        app.MapGroup("/api/cubeprocessor").MapCubeProcessEndpoints().MapSendDataEndpoints();
 
         var namedPipeService = app.Services.GetRequiredService<INamedPipeService>();
         // Runs the pipe server in the background without awaiting it, so app.Run can start.

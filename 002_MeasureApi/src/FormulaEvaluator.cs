@@ -121,7 +121,7 @@ public class FormulaEvaluator
 
                 // The handler captures this expr, which is cached per thread, so it reads the
                 // values filled in for the row now being evaluated.
-                expr.EvaluateParameter += (string name, ParameterArgs args) =>
+                expr.EvaluateParameter += (string name, ParameterEventArgs args) =>
                 {
                     // Parameters are stored under normalized names in the full-context branch. A
                     // name that is not found, for example one that is only in variableNames in a
@@ -219,7 +219,7 @@ public class FormulaEvaluator
     /// Names with no entry in the dispatch table are left unset here, so NCalc deals with them
     /// itself. The lookup already ignores case, so ToUpperInvariant is not needed for the match.
     /// </summary>
-    private void CustomFunctionsHandler(string name, FunctionArgs args)
+    private void CustomFunctionsHandler(string name, FunctionEventArgs args)
     {
         if (_functionDispatch.TryGetValue(name.ToUpperInvariant(), out var handler))
         {
@@ -247,23 +247,23 @@ public class FormulaEvaluator
         }
     }
 
-    private static readonly Dictionary<string, Action<FunctionArgs>> _functionDispatch = new(StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, Action<FunctionEventArgs>> _functionDispatch = new(StringComparer.OrdinalIgnoreCase)
     {
                 // Lógica Condicional
                     {"IF", (args) => {
                         // If fewer than 3 arguments are given, Result is left unset.
-                        if (args.Parameters.Length >= 3) {
-                            bool condition = Convert.ToBoolean(args.Parameters[0].Evaluate());
-                            args.Result = condition ? args.Parameters[1].Evaluate() : args.Parameters[2].Evaluate();
+                        if (args.Parameters.Count >= 3) {
+                            bool condition = Convert.ToBoolean(args.Parameters.Evaluate(0));
+                            args.Result = condition ? args.Parameters.Evaluate(1) : args.Parameters.Evaluate(2);
                         }
                     }},
                     {"IFS", (args) => {
                         // Arguments are read as condition/value pairs. With an odd count the last
                         // argument is never evaluated. If no condition is true, the result is null
                         // without a runtime error.
-                        for (int i = 0; i < args.Parameters.Length - 1; i += 2) {
-                            if (Convert.ToBoolean(args.Parameters[i].Evaluate())) {
-                                args.Result = args.Parameters[i + 1].Evaluate();
+                        for (int i = 0; i < args.Parameters.Count - 1; i += 2) {
+                            if (Convert.ToBoolean(args.Parameters.Evaluate(i))) {
+                                args.Result = args.Parameters.Evaluate(i + 1);
                                 return;
                             }
                         }
@@ -271,28 +271,28 @@ public class FormulaEvaluator
                     }},
                     {"IFERROR", (args) => {
                         try { 
-                            var res = args.Parameters[0].Evaluate();
+                            var res = args.Parameters.Evaluate(0);
                             if (res == null || (res is double d && (double.IsNaN(d) || double.IsInfinity(d)))) {
-                                args.Result = args.Parameters[1].Evaluate();
+                                args.Result = args.Parameters.Evaluate(1);
                             } else {
                                 args.Result = res;
                             }
                         }
-                        catch { args.Result = args.Parameters[1].Evaluate(); }
+                        catch { args.Result = args.Parameters.Evaluate(1); }
                     }},
                     {"IFEMPTY", (args) => {
-                        var res = args.Parameters[0].Evaluate();
-                        if (res == null || res.ToString() == string.Empty) args.Result = args.Parameters[1].Evaluate();
+                        var res = args.Parameters.Evaluate(0);
+                        if (res == null || res.ToString() == string.Empty) args.Result = args.Parameters.Evaluate(1);
                         else args.Result = res;
                     }},
                     {"SWITCH", (args) => {
-                        var valToMatch = args.Parameters[0].Evaluate();
+                        var valToMatch = args.Parameters.Evaluate(0);
                         bool matched = false;
-                        for (int i = 1; i < args.Parameters.Length - 1; i += 2) {
+                        for (int i = 1; i < args.Parameters.Count - 1; i += 2) {
                             // object.Equals compares both the type and the value, so a double 1
                             // does not match an int 1 or the string "1".
-                            if (object.Equals(valToMatch, args.Parameters[i].Evaluate())) {
-                                args.Result = args.Parameters[i + 1].Evaluate();
+                            if (object.Equals(valToMatch, args.Parameters.Evaluate(i))) {
+                                args.Result = args.Parameters.Evaluate(i + 1);
                                 matched = true;
                                 break;
                             }
@@ -302,10 +302,10 @@ public class FormulaEvaluator
                             // With the selector plus N pairs the count is odd. An even count means
                             // the last argument is the default. Example: SWITCH(x,1,'a',2,'b','z')
                             // has 6 arguments, so 'z' is the default.
-                            if (args.Parameters.Length % 2 == 0) 
+                            if (args.Parameters.Count % 2 == 0) 
                             {
                                 // There is a default value
-                                args.Result = args.Parameters.Last().Evaluate();
+                                args.Result = args.Parameters.Evaluate(args.Parameters.Count - 1);
                             }
                             else 
                             {
@@ -316,52 +316,52 @@ public class FormulaEvaluator
                     }},
                     
                     // Lógica Booleana
-                    {"AND", (args) => args.Result = args.Parameters.All(p => Convert.ToBoolean(p.Evaluate()))},
-                    {"OR", (args) => args.Result = args.Parameters.Any(p => Convert.ToBoolean(p.Evaluate()))},
-                    {"NOT", (args) => args.Result = !Convert.ToBoolean(args.Parameters[0].Evaluate())},
+                    {"AND", (args) => args.Result = Enumerable.Range(0, args.Parameters.Count).All(i => Convert.ToBoolean(args.Parameters.Evaluate(i)))},
+                    {"OR", (args) => args.Result = Enumerable.Range(0, args.Parameters.Count).Any(i => Convert.ToBoolean(args.Parameters.Evaluate(i)))},
+                    {"NOT", (args) => args.Result = !Convert.ToBoolean(args.Parameters.Evaluate(0))},
 
                     // Texto
-                    {"CONCAT", (args) => args.Result = string.Join("", args.Parameters.Select(p => p.Evaluate()?.ToString() ?? ""))},
-                    {"UPPER", (args) => args.Result = args.Parameters[0].Evaluate()?.ToString()?.ToUpper() ?? ""},
-                    {"LOWER", (args) => args.Result = args.Parameters[0].Evaluate()?.ToString()?.ToLower() ?? ""},
-                    {"TRIM", (args) => args.Result = args.Parameters[0].Evaluate()?.ToString()?.Trim() ?? ""},
-                    {"LEN", (args) => args.Result = args.Parameters[0].Evaluate()?.ToString()?.Length ?? 0},
+                    {"CONCAT", (args) => args.Result = string.Join("", Enumerable.Range(0, args.Parameters.Count).Select(i => args.Parameters.Evaluate(i)?.ToString() ?? ""))},
+                    {"UPPER", (args) => args.Result = args.Parameters.Evaluate(0)?.ToString()?.ToUpper() ?? ""},
+                    {"LOWER", (args) => args.Result = args.Parameters.Evaluate(0)?.ToString()?.ToLower() ?? ""},
+                    {"TRIM", (args) => args.Result = args.Parameters.Evaluate(0)?.ToString()?.Trim() ?? ""},
+                    {"LEN", (args) => args.Result = args.Parameters.Evaluate(0)?.ToString()?.Length ?? 0},
                     {"LEFT", (args) => {
-                        var t = args.Parameters[0].Evaluate()?.ToString() ?? "";
-                        var n = Convert.ToInt32(args.Parameters[1].Evaluate());
+                        var t = args.Parameters.Evaluate(0)?.ToString() ?? "";
+                        var n = Convert.ToInt32(args.Parameters.Evaluate(1));
                         // If n is negative, Substring throws, and the handler turns that into a
                         // runtime error.
                         args.Result = t.Length >= n ? t.Substring(0, n) : t;
                     }},
                     {"RIGHT", (args) => {
-                        var t = args.Parameters[0].Evaluate()?.ToString() ?? "";
-                        var n = Convert.ToInt32(args.Parameters[1].Evaluate());
+                        var t = args.Parameters.Evaluate(0)?.ToString() ?? "";
+                        var n = Convert.ToInt32(args.Parameters.Evaluate(1));
                         args.Result = t.Length >= n ? t.Substring(t.Length - n) : t;
                     }},
                     {"MID", (args) => {
-                        var t = args.Parameters[0].Evaluate()?.ToString() ?? "";
+                        var t = args.Parameters.Evaluate(0)?.ToString() ?? "";
                         // start is 1-based in the formula. Example: MID('abcdef',2,3) gives start
                         // 1 and returns "bcd".
-                        var start = Convert.ToInt32(args.Parameters[1].Evaluate()) - 1;
-                        var len = Convert.ToInt32(args.Parameters[2].Evaluate());
+                        var start = Convert.ToInt32(args.Parameters.Evaluate(1)) - 1;
+                        var len = Convert.ToInt32(args.Parameters.Evaluate(2));
                         if (start < 0 || start >= t.Length) args.Result = "";
                         else args.Result = t.Substring(start, Math.Min(len, t.Length - start));
                     }},
                     {"REPLACE", (args) => {
-                        var text = args.Parameters[0].Evaluate()?.ToString() ?? "";
-                        var oldVal = args.Parameters[1].Evaluate()?.ToString() ?? "";
-                        var newVal = args.Parameters[2].Evaluate()?.ToString() ?? "";
+                        var text = args.Parameters.Evaluate(0)?.ToString() ?? "";
+                        var oldVal = args.Parameters.Evaluate(1)?.ToString() ?? "";
+                        var newVal = args.Parameters.Evaluate(2)?.ToString() ?? "";
                         args.Result = text.Replace(oldVal, newVal);
                     }},
                     {"SUBFIELD", (args) => {
-                        var str = args.Parameters[0].Evaluate()?.ToString() ?? "";
-                        var delim = args.Parameters[1].Evaluate()?.ToString() ?? "";
+                        var str = args.Parameters.Evaluate(0)?.ToString() ?? "";
+                        var delim = args.Parameters.Evaluate(1)?.ToString() ?? "";
                         // With no delimiter, the result is the whole string when an index was
                         // given, or a one-element array when it was not.
-                        if (string.IsNullOrEmpty(delim)) { args.Result = args.Parameters.Length > 2 ? str : new string[] { str }; return; }
+                        if (string.IsNullOrEmpty(delim)) { args.Result = args.Parameters.Count > 2 ? str : new string[] { str }; return; }
                         var parts = str.Split(new[] { delim }, StringSplitOptions.None);
-                        if (args.Parameters.Length > 2) {
-                            var idx = Convert.ToInt32(args.Parameters[2].Evaluate());
+                        if (args.Parameters.Count > 2) {
+                            var idx = Convert.ToInt32(args.Parameters.Evaluate(2));
                             // The index is 1-based. An index out of range gives an empty string,
                             // not an error.
                             if (idx < 1 || idx > parts.Length) args.Result = "";
@@ -372,12 +372,12 @@ public class FormulaEvaluator
                         }
                     }},
                     {"CONTAINS", (args) => {
-                        var text = args.Parameters.Length > 0 ? args.Parameters[0].Evaluate()?.ToString() ?? "" : "";
-                        var searchTerm = args.Parameters.Length > 1 ? args.Parameters[1].Evaluate()?.ToString() ?? "" : "";
+                        var text = args.Parameters.Count > 0 ? args.Parameters.Evaluate(0)?.ToString() ?? "" : "";
+                        var searchTerm = args.Parameters.Count > 1 ? args.Parameters.Evaluate(1)?.ToString() ?? "" : "";
                         args.Result = text.IndexOf(searchTerm, StringComparison.OrdinalIgnoreCase) >= 0;
                     }},
                     {"VALUE", (args) => {
-                        var val = args.Parameters[0].Evaluate();
+                        var val = args.Parameters.Evaluate(0);
                         if (val is double || val is int || val is long || val is decimal || val is float) {
                             args.Result = Convert.ToDouble(val);
                             return;
@@ -398,33 +398,33 @@ public class FormulaEvaluator
 
                     // Matemática
                     {"ROUND", (args) => {
-                        var val = Convert.ToDouble(args.Parameters[0].Evaluate());
-                        var digits = args.Parameters.Length > 1 ? Convert.ToInt32(args.Parameters[1].Evaluate()) : 0;
+                        var val = Convert.ToDouble(args.Parameters.Evaluate(0));
+                        var digits = args.Parameters.Count > 1 ? Convert.ToInt32(args.Parameters.Evaluate(1)) : 0;
                         args.Result = Math.Round(val, digits);
                     }},
-                    {"CEIL", (args) => args.Result = Math.Ceiling(Convert.ToDouble(args.Parameters[0].Evaluate()))},
-                    {"FLOOR", (args) => args.Result = Math.Floor(Convert.ToDouble(args.Parameters[0].Evaluate()))},
-                    {"ABS", (args) => args.Result = Math.Abs(Convert.ToDouble(args.Parameters[0].Evaluate()))},
-                    {"INT", (args) => args.Result = Math.Truncate(Convert.ToDouble(args.Parameters[0].Evaluate()))},
+                    {"CEIL", (args) => args.Result = Math.Ceiling(Convert.ToDouble(args.Parameters.Evaluate(0)))},
+                    {"FLOOR", (args) => args.Result = Math.Floor(Convert.ToDouble(args.Parameters.Evaluate(0)))},
+                    {"ABS", (args) => args.Result = Math.Abs(Convert.ToDouble(args.Parameters.Evaluate(0)))},
+                    {"INT", (args) => args.Result = Math.Truncate(Convert.ToDouble(args.Parameters.Evaluate(0)))},
                     {"RANDBETWEEN", (args) => {
-                        var min = Convert.ToInt32(args.Parameters[0].Evaluate());
-                        var max = Convert.ToInt32(args.Parameters[1].Evaluate());
+                        var min = Convert.ToInt32(args.Parameters.Evaluate(0));
+                        var max = Convert.ToInt32(args.Parameters.Evaluate(1));
                         // Next's upper bound is exclusive, so +1 makes max inclusive. If max is
                         // int.MaxValue, this overflows.
                         args.Result = new Random().Next(min, max + 1);
                     }},
-                    {"MAX", (args) => args.Result = args.Parameters.Select(p => Convert.ToDouble(p.Evaluate())).Max()},
-                    {"MIN", (args) => args.Result = args.Parameters.Select(p => Convert.ToDouble(p.Evaluate())).Min()},
+                    {"MAX", (args) => args.Result = Enumerable.Range(0, args.Parameters.Count).Select(i => Convert.ToDouble(args.Parameters.Evaluate(i))).Max()},
+                    {"MIN", (args) => args.Result = Enumerable.Range(0, args.Parameters.Count).Select(i => Convert.ToDouble(args.Parameters.Evaluate(i))).Min()},
                     {"AVG", (args) => {
-                        var vals = args.Parameters.Select(p => Convert.ToDouble(p.Evaluate())).ToList();
+                        var vals = Enumerable.Range(0, args.Parameters.Count).Select(i => Convert.ToDouble(args.Parameters.Evaluate(i))).ToList();
                         args.Result = vals.Count > 0 ? vals.Average() : 0;
                     }},
 
                     // Datas
                     {"DATE", (args) => {
-                        var y = Convert.ToInt32(args.Parameters[0].Evaluate());
-                        var m = Convert.ToInt32(args.Parameters[1].Evaluate());
-                        var d = Convert.ToInt32(args.Parameters[2].Evaluate());
+                        var y = Convert.ToInt32(args.Parameters.Evaluate(0));
+                        var m = Convert.ToInt32(args.Parameters.Evaluate(1));
+                        var d = Convert.ToInt32(args.Parameters.Evaluate(2));
                         try {
                             args.Result = new DateTime(y, m, d);
                         } catch {
@@ -433,14 +433,14 @@ public class FormulaEvaluator
                         }
                     }},
                     {"PARSE_DATE", (args) => {
-                        var dateStr = args.Parameters[0].Evaluate()?.ToString() ?? "";
+                        var dateStr = args.Parameters.Evaluate(0)?.ToString() ?? "";
                         if (string.IsNullOrWhiteSpace(dateStr)) {
                             SetRuntimeError("Texto de data vazio.");
                             args.Result = null;
                             return;
                         }
 
-                        var format = args.Parameters.Length > 1 ? args.Parameters[1].Evaluate()?.ToString() : null;
+                        var format = args.Parameters.Count > 1 ? args.Parameters.Evaluate(1)?.ToString() : null;
 
                         if (!string.IsNullOrWhiteSpace(format) && DateTime.TryParseExact(dateStr, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out var explicitDate)) {
                             args.Result = explicitDate;
@@ -457,39 +457,39 @@ public class FormulaEvaluator
                     {"TODAY", (args) => args.Result = DateTime.Today},
                     {"NOW", (args) => args.Result = DateTime.Now},
                     {"ADD_DAYS", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date, out var error)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date, out var error)) {
                             SetRuntimeError(error ?? "Invalid date input");
                             args.Result = null;
                             return;
                         }
-                        var days = Convert.ToInt32(args.Parameters[1].Evaluate());
+                        var days = Convert.ToInt32(args.Parameters.Evaluate(1));
                         args.Result = date.AddDays(days);
                     }},
                     {"ADD_MONTHS", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date, out var error)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date, out var error)) {
                             SetRuntimeError(error ?? "Invalid date input");
                             args.Result = null;
                             return;
                         }
-                        var months = Convert.ToInt32(args.Parameters[1].Evaluate());
+                        var months = Convert.ToInt32(args.Parameters.Evaluate(1));
                         args.Result = date.AddMonths(months);
                     }},
                     {"ADD_YEARS", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date, out var error)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date, out var error)) {
                             SetRuntimeError(error ?? "Invalid date input");
                             args.Result = null;
                             return;
                         }
-                        var years = Convert.ToInt32(args.Parameters[1].Evaluate());
+                        var years = Convert.ToInt32(args.Parameters.Evaluate(1));
                         args.Result = date.AddYears(years);
                     }},
                     {"DAYS_BETWEEN", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date1, out var error1)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date1, out var error1)) {
                             SetRuntimeError(error1 ?? "Invalid date input");
                             args.Result = null;
                             return;
                         }
-                        if (!TryGetDateTimeFromArg(args.Parameters[1].Evaluate(), out var date2, out var error2)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(1), out var date2, out var error2)) {
                             SetRuntimeError(error2 ?? "Invalid date input");
                             args.Result = null;
                             return;
@@ -499,12 +499,12 @@ public class FormulaEvaluator
                         args.Result = (date2 - date1).TotalDays;
                     }},
                     {"MONTHS_BETWEEN", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date1, out var error1)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date1, out var error1)) {
                             SetRuntimeError(error1 ?? "Invalid date input");
                             args.Result = null;
                             return;
                         }
-                        if (!TryGetDateTimeFromArg(args.Parameters[1].Evaluate(), out var date2, out var error2)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(1), out var date2, out var error2)) {
                             SetRuntimeError(error2 ?? "Invalid date input");
                             args.Result = null;
                             return;
@@ -514,12 +514,12 @@ public class FormulaEvaluator
                         args.Result = ((date2.Year - date1.Year) * 12) + (date2.Month - date1.Month);
                     }},
                     {"YEARS_BETWEEN", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date1, out var error1)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date1, out var error1)) {
                             SetRuntimeError(error1 ?? "Invalid date input");
                             args.Result = null;
                             return;
                         }
-                        if (!TryGetDateTimeFromArg(args.Parameters[1].Evaluate(), out var date2, out var error2)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(1), out var date2, out var error2)) {
                             SetRuntimeError(error2 ?? "Invalid date input");
                             args.Result = null;
                             return;
@@ -529,7 +529,7 @@ public class FormulaEvaluator
                         args.Result = date2.Year - date1.Year;
                     }},
                     {"YEAR", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date, out var error)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date, out var error)) {
                             SetRuntimeError(error ?? "Invalid date input");
                             args.Result = null;
                             return;
@@ -537,7 +537,7 @@ public class FormulaEvaluator
                         args.Result = date.Year;
                     }},
                     {"MONTH", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date, out var error)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date, out var error)) {
                             SetRuntimeError(error ?? "Invalid date input");
                             args.Result = null;
                             return;
@@ -545,7 +545,7 @@ public class FormulaEvaluator
                         args.Result = date.Month;
                     }},
                     {"DAY", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date, out var error)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date, out var error)) {
                             SetRuntimeError(error ?? "Invalid date input");
                             args.Result = null;
                             return;
@@ -553,7 +553,7 @@ public class FormulaEvaluator
                         args.Result = date.Day;
                     }},
                     {"WEEKDAY", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date, out var error)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date, out var error)) {
                             SetRuntimeError(error ?? "Invalid date input");
                             args.Result = null;
                             return;
@@ -564,7 +564,7 @@ public class FormulaEvaluator
                         args.Result = dow == 0 ? 7 : dow; // 1=Mon ... 7=Sun
                     }},
                     {"WEEKNUMBER", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date, out var error)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date, out var error)) {
                             SetRuntimeError(error ?? "Invalid date input");
                             args.Result = null;
                             return;
@@ -574,7 +574,7 @@ public class FormulaEvaluator
                         args.Result = CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(date, CalendarWeekRule.FirstDay, DayOfWeek.Monday);
                     }},
                     {"HOUR", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date, out var error)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date, out var error)) {
                             SetRuntimeError(error ?? "Invalid date input");
                             args.Result = null;
                             return;
@@ -582,7 +582,7 @@ public class FormulaEvaluator
                         args.Result = date.Hour;
                     }},
                     {"MINUTE", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date, out var error)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date, out var error)) {
                             SetRuntimeError(error ?? "Invalid date input");
                             args.Result = null;
                             return;
@@ -590,18 +590,18 @@ public class FormulaEvaluator
                         args.Result = date.Minute;
                     }},
                     {"DATE_ONLY", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date, out var error)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date, out var error)) {
                             SetRuntimeError(error ?? "Invalid date input");
                             args.Result = null;
                             return;
                         }
-                        var format = args.Parameters.Length > 1 ? args.Parameters[1].Evaluate()?.ToString() ?? "dd/MM/yyyy" : "dd/MM/yyyy";
+                        var format = args.Parameters.Count > 1 ? args.Parameters.Evaluate(1)?.ToString() ?? "dd/MM/yyyy" : "dd/MM/yyyy";
                         // Formatting uses the current culture, so the date separator and any month
                         // names can differ between machines.
                         args.Result = date.ToString(format);
                     }},
                     {"HOUR_ONLY", (args) => {
-                        if (!TryGetDateTimeFromArg(args.Parameters[0].Evaluate(), out var date, out var error)) {
+                        if (!TryGetDateTimeFromArg(args.Parameters.Evaluate(0), out var date, out var error)) {
                             SetRuntimeError(error ?? "Invalid date input");
                             args.Result = null;
                             return;

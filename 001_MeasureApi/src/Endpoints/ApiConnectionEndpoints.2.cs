@@ -4,7 +4,7 @@ using MeasureApi.Services.Api;
 
 namespace MeasureApi.Endpoints;
 
-public static class ApiConnectionEndpoints
+public static partial class ApiConnectionEndpoints
 {
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromMinutes(15);
 

@@ -6,7 +6,7 @@ using Microsoft.Extensions.Options;
 
 namespace MeasureApi.Endpoints;
 
-public static class ApiConnectionEndpoints
+public static partial class ApiConnectionEndpoints
 {
     public static IEndpointRouteBuilder MapApiConnectionEndpoints(this IEndpointRouteBuilder app)
     {
@@ -22,19 +22,7 @@ public static class ApiConnectionEndpoints
             ILogger<Program> logger,
             CancellationToken ct) =>
         {
-            var result = await apiService.SendRequestAsync(request, fieldExtractor, preRequestAuthService, temporaryExecutionProfileResolver, ct);
-            // Only a result carrying Timing is returned to the caller. Without it, the response
-            // cannot be correlated, so only the route profile is logged and a bare 500 is
-            // returned.
-            if (result.Timing is not null)
-            {
-                return Results.Ok(result);
-            }
-
-            logger.LogError(
-                "ApiConnectionSendRequest returned a response without timing correlation. RouteProfile={RouteProfile}",
-                result.RouteProfile);
-            return Results.StatusCode(StatusCodes.Status500InternalServerError);
+            return await SendRequest(request, apiService, fieldExtractor, preRequestAuthService, temporaryExecutionProfileResolver, logger, ct);
         });
 
         // Extraction runs synchronously on the response payload sent in the request body, so no
@@ -43,8 +31,7 @@ public static class ApiConnectionEndpoints
             ApiResponseFieldExtractionRequest request,
             IApiResponseFieldExtractor fieldExtractor) =>
         {
-            var result = fieldExtractor.Extract(request);
-            return Results.Ok(result);
+            return ExtractFields(request, fieldExtractor);
         });
 
         app.MapPost("/api/database/pre-request-auth/test", async (
@@ -53,8 +40,7 @@ public static class ApiConnectionEndpoints
             ITemporaryExecutionProfileResolver temporaryExecutionProfileResolver,
             CancellationToken ct) =>
         {
-            var result = await preRequestAuthService.TestAsync(request, temporaryExecutionProfileResolver, ct);
-            return Results.Ok(result);
+            return await TestPreRequest(request, preRequestAuthService, temporaryExecutionProfileResolver, ct);
         });
 
         app.MapPost("/api/database/auth/test", async (
@@ -63,18 +49,15 @@ public static class ApiConnectionEndpoints
             ITemporaryExecutionProfileResolver temporaryExecutionProfileResolver,
             CancellationToken ct) =>
         {
-            var result = await authenticationTestService.TestAsync(request, temporaryExecutionProfileResolver, ct);
-            return Results.Ok(result);
+            return await TestAuthentication(request, authenticationTestService, temporaryExecutionProfileResolver, ct);
         });
 
-        // Works out which profile applies from the route profile and the optional user override,
-        // without sending any request.
+        // Works out which profile applies (the decrypted profile), without sending any request.
         app.MapPost("/api/database/auth/resolve-profile", (
             ApiConnectionResolveProfileRequest request,
             ITemporaryExecutionProfileResolver temporaryExecutionProfileResolver) =>
         {
-            var result = temporaryExecutionProfileResolver.Resolve(request.RouteProfile, request.UserProfileOverride);
-            return Results.Ok(result);
+            return ResolveProfile(request, temporaryExecutionProfileResolver);
         });
 
         return app;

@@ -28,19 +28,6 @@ public static class ConfigEndpoints
             });
         });
 
-        // Database connection test endpoint
-        app.MapPost("/api/database/test-connection", async (
-            DatabaseTestConnectionRequest request,
-            IDatabaseService databaseService,
-            ILogger<Program> logger) =>
-        {
-            var result = await databaseService.TestConnectionAsync(request);
-            // The log line runs only after the test returns, so a call that throws leaves no
-            // completion entry.
-            logger.LogDebug("Database connection test completed for {Database}", request.Database);
-            return Results.Ok(result);
-        });
-
         // Database operations endpoints
 
         app.MapPost("/api/database/execute-paginated", async (
@@ -51,8 +38,8 @@ public static class ConfigEndpoints
         {
             // Only the paginated query forwards the request's cancellation token. The other
             // database calls run to completion even if the client disconnects.
-            var result = await databaseService.ExecutePaginatedQueryAsync(request, ct);
-            logger.LogDebug("Database paginated query executed on {Database}", request.Database);
+            var result = await databaseService.ExecutePaginatedQueryAsync(request.Settings!, request.Query!, request.QueryReplacements, request.PageNumber, request.PageSize, ct);
+            logger.LogDebug("Database paginated query executed on {Database}", request.Settings?.GetDatabaseName());
             return Results.Ok(result);
         });
 
@@ -61,8 +48,8 @@ public static class ConfigEndpoints
             IDatabaseService databaseService,
             ILogger<Program> logger) =>
         {
-            var result = await databaseService.GetDatabaseStructureAsync(request);
-            logger.LogDebug("Database structure fetched for {Database}", request.Database);
+            var result = await databaseService.GetDatabaseStructureAsync(request.Settings!);
+            logger.LogDebug("Database structure fetched for {Database}", request.Settings?.GetDatabaseName());
             return Results.Ok(result);
         });
 
@@ -71,9 +58,9 @@ public static class ConfigEndpoints
             IDatabaseService databaseService,
             ILogger<Program> logger) =>
         {
-            var result = await databaseService.GetTableColumnsAsync(request);
+            var result = await databaseService.GetTableColumnsAsync(request.Settings!, request.SchemaName!, request.TableName!);
             logger.LogDebug("Table columns fetched for {Database}.{Schema}.{Table}",
-                request.Database, request.Schema, request.Table);
+                request.DatabaseName, request.SchemaName, request.TableName);
             return Results.Ok(result);
         });
 
@@ -83,7 +70,15 @@ public static class ConfigEndpoints
             IGoogleSheetsService googleSheetsService,
             ILogger<Program> logger) =>
         {
-            var result = await googleSheetsService.GetSheetPageAsync(request);
+            var result = await googleSheetsService.GetSheetPageAsync(
+                request.SpreadsheetId,
+                request.SheetName,
+                request.StartCell,
+                new GoogleSheetsTokens { AccessToken = request.AccessToken, TokenType = "Bearer" },
+                request.PageNumber,
+                request.PageSize,
+                request.ForceRefresh,
+                request.DbPath);
             logger.LogInformation("Google Sheets page fetched for spreadsheetId={SpreadsheetId}, sheetName={SheetName}",
                 request.SpreadsheetId, request.SheetName);
             return Results.Ok(result);
@@ -98,9 +93,11 @@ public static class ConfigEndpoints
         {
             // The client-supplied path goes through the resolver before any file access. Both the
             // raw and resolved paths are logged so a wrong mapping can be traced.
-            var path = localFilePathResolver.ResolveLocalFilePath(request.FilePath);
+            var path = await localFilePathResolver.ResolveAsync(
+                new LocalFileConnectionSettings { FilePath = request.FilePath, ServerUploadId = request.ServerUploadId, BlobName = request.BlobName },
+                request.AuthToken);
             logger.LogInformation("Local file list-sheets: resolved path={ResolvedPath} for filePath={FilePath}", path, request.FilePath);
-            var result = localFileService.ListSheets(path, request.DataSourceType);
+            var result = await localFileService.ListSheetsAsync(path, request.FileType);
             logger.LogInformation("Local file sheets retrieved: {Count} sheets", result.Sheets.Count);
             return Results.Ok(result);
         });
@@ -113,13 +110,13 @@ public static class ConfigEndpoints
         {
             // The same resolver is used as for list-sheets, so a path that lists sheets resolves
             // to the same file here.
-            var path = localFilePathResolver.ResolveLocalFilePath(request.FilePath);
-            logger.LogInformation("Local file get-sheet-page: resolved path={ResolvedPath} for filePath={FilePath}, sheetName={SheetName}", path, request.FilePath, request.SheetName);
-            // The header extraction flag and header mode are passed through unchanged, so the
-            // shape of Columns and Rows depends on them.
-            var result = localFileService.GetSheetPage(path, request.DataSourceType, request.SheetName, request.ExtractHeaderRows, request.HeaderRowsMode);
-            // Rows and Columns are enumerated with Count() only to produce this log line.
-            logger.LogInformation("Local file sheet-page retrieved: {RowCount} rows, {ColumnCount} columns", result.Rows.Count(), result.Columns.Count());
+            var path = await localFilePathResolver.ResolveAsync(
+                new LocalFileConnectionSettings { FilePath = request.FilePath, ServerUploadId = request.ServerUploadId, BlobName = request.BlobName },
+                request.AuthToken);
+            logger.LogInformation("Local file get-sheet-page: resolved path={ResolvedPath} for filePath={FilePath}, sheetIndex={SheetIndex}", path, request.FilePath, request.SheetIndex);
+            var result = await localFileService.GetSheetPageAsync(path, request.FileType, request.SheetIndex, request.PageNumber, request.PageSize);
+            // Rows and Headers are enumerated with Count() only to produce this log line.
+            logger.LogInformation("Local file sheet-page retrieved: {RowCount} rows, {ColumnCount} columns", result.Rows.Count(), result.Headers.Count());
             return Results.Ok(result);
         });
 

@@ -12,23 +12,6 @@ public static class CubeProcessEndpoints
     /// </summary>
     public static RouteGroupBuilder MapCubeProcessEndpoints(this RouteGroupBuilder group)
     {
-        group.MapPost("/process", async (
-            CubeProcessRequest request,
-            HttpContext httpContext,
-            IConfiguration configuration,
-            ICubeProcessorService cubeProcessorService,
-            ILogger<Program> logger) =>
-        {
-            // Extract user context from HttpContext
-            var userContext = new SecurityContextResolver(configuration).ResolveFromHttpContext(httpContext);
-            // Pass user context through CubeProcessRequest for per-user data directory isolation
-            request.UserContext = userContext;
-            logger.LogDebug("Processing cube for user: {User}", userContext.Username);
-
-            var response = await cubeProcessorService.ProcessCubeAsync(request);
-            return Results.Ok(response);
-        });
-
         // One user context is resolved once and shared by every request in the list.
         group.MapPost("/process-all", async (
             List<CubeProcessRequest> requests,

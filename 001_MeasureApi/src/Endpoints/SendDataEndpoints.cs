@@ -22,7 +22,7 @@ public static class SendDataEndpoints
             ISendDataService sendDataService,
             ILogger<Program> logger) =>
         {
-            var result = await sendDataService.SendDataAsync(request);
+            var result = await sendDataService.SendCubesDataAsync(request);
             return Results.Ok(result);
         });
 
@@ -32,7 +32,7 @@ public static class SendDataEndpoints
             ILastPublishedCubeDataService service,
             ILogger<Program> logger) =>
         {
-            var result = await service.GetLastPublishedDataAsync(request);
+            var result = await service.LoadAsync(request);
             return Results.Ok(result);
         });
 
@@ -53,7 +53,7 @@ public static class SendDataEndpoints
             IDistinctFilterValuesService service,
             ILogger<Program> logger) =>
         {
-            var result = await service.GetAvailableFilterValuesAsync(request);
+            var result = await service.GetDistinctFilterValuesAsync(request);
             return Results.Ok(result);
         });
 

@@ -273,11 +273,12 @@ namespace MeasureApi.Services
 
             return dbType switch
             {
-                DatabaseType.SqlServer => BuildSqlServerDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
+                DatabaseType.SQLServer => BuildSqlServerDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
                 DatabaseType.PostgreSQL => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
-                DatabaseType.Oracle => BuildOracleDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
+                DatabaseType.MySQL => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField, groupField, '`'),
+                DatabaseType.OracleDB => BuildOracleDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
                 DatabaseType.Firebird => BuildFirebirdDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
-                DatabaseType.SapHana => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
+                DatabaseType.SAPHANA => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
                 _ => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField, groupField)
             };
         }
@@ -295,10 +296,10 @@ namespace MeasureApi.Services
             return query;
         }
 
-        private string BuildStandardDistinctQuery(string ctes, string mainQuery, string valueField, string labelField, string? groupField = null)
+        private string BuildStandardDistinctQuery(string ctes, string mainQuery, string valueField, string labelField, string? groupField = null, char quote = '"')
         {
-            var groupFieldSelect = groupField != null ? $", \"{groupField}\" AS \"group\"" : string.Empty;
-            var query = $@"SELECT DISTINCT ""{valueField}"" AS value, ""{labelField}"" AS label{groupFieldSelect} FROM ({mainQuery}) AS _sub_query_for_distinct LIMIT {MaxResults}";
+            var groupFieldSelect = groupField != null ? $", {quote}{groupField}{quote} AS {quote}group{quote}" : string.Empty;
+            var query = $@"SELECT DISTINCT {quote}{valueField}{quote} AS value, {quote}{labelField}{quote} AS label{groupFieldSelect} FROM ({mainQuery}) AS _sub_query_for_distinct LIMIT {MaxResults}";
             
             if (!string.IsNullOrEmpty(ctes))
             {
@@ -541,8 +542,8 @@ namespace MeasureApi.Services
             var result = await _databaseService.ExecuteQueryAsync(
                 dbSettings,
                 finalQuery,
-                defaultValues: null,
-                limit: 200 // Safety limit for memory processing
+                queryReplacements: null,
+                limitDataCount: 200 // Safety limit for memory processing
             );
 
             if (!result.Success)
@@ -649,11 +650,11 @@ namespace MeasureApi.Services
 
             return dbType switch
             {
-                DatabaseType.SqlServer => ApplySqlServerLimit(query),
+                DatabaseType.SQLServer => ApplySqlServerLimit(query),
                 DatabaseType.PostgreSQL => ApplyStandardLimit(query),
-                DatabaseType.Oracle => ApplyOracleLimit(query),
+                DatabaseType.OracleDB => ApplyOracleLimit(query),
                 DatabaseType.Firebird => ApplyFirebirdLimit(query),
-                DatabaseType.SapHana => ApplySapHanaLimit(query),
+                DatabaseType.SAPHANA => ApplySapHanaLimit(query),
                 _ => ApplyStandardLimit(query)
             };
         }
@@ -741,7 +742,7 @@ namespace MeasureApi.Services
 
         private string GenerateDistinctValuesCacheKey(GetDistinctFilterValuesRequest request, string valueField, string labelField, string? groupField = null)
         {
-            return CacheKeyGenerator.GenerateKey(
+            return CacheKeyGenerator.GenerateKey(new object?[] {
                 "distinct-filter-values",
                 "Database", // Fixed identifier
                 request.Profile?.DbConnectionSettings?.DatabaseType?.ToString(),
@@ -755,7 +756,7 @@ namespace MeasureApi.Services
                 request.Profile?.Id,
                 request.Cube?.Id,
                 request.DataFilters
-            );
+            });
         }
 
         private List<DistinctFilterValue> ConvertDataFetchResultToDistinctValues(DataFetchResult cachedResult, bool hasGroup = false)
@@ -852,7 +853,7 @@ namespace MeasureApi.Services
                         return false;
                     }
 
-                    string safeField = dbType == DatabaseType.SqlServer ? $"[{normalizedField}]" : $"\"{normalizedField}\"";
+                    string safeField = dbType == DatabaseType.SQLServer ? $"[{normalizedField}]" : dbType == DatabaseType.MySQL ? $"`{normalizedField}`" : $"\"{normalizedField}\"";
 
                     if (TryResolveDateFilter(item, out var resolution))
                     {
@@ -861,18 +862,14 @@ namespace MeasureApi.Services
 
                         var dateCondition = ((ComparisonType)item.ComparisonType.Value) switch
                         {
-                            ComparisonType.Equals => resolution.Kind == DateFilterResolutionKind.Relative
-                                ? $"({safeField} >= '{safeStart}' AND {safeField} < '{safeEndExclusive}')"
-                                : $"({safeField} >= '{safeStart}' AND {safeField} < '{safeEndExclusive}')",
-                            ComparisonType.NotEquals => resolution.Kind == DateFilterResolutionKind.Relative
-                                ? $"({safeField} < '{safeStart}' OR {safeField} >= '{safeEndExclusive}')"
-                                : $"({safeField} < '{safeStart}' OR {safeField} >= '{safeEndExclusive}')",
-                            ComparisonType.GreaterThan => $"{safeField} >= '{safeEndExclusive}'",
-                            ComparisonType.GreaterOrEqualThan => $"{safeField} >= '{safeStart}'",
-                            ComparisonType.LessThan => $"{safeField} < '{safeStart}'",
-                            ComparisonType.LessOrEqualThan => $"{safeField} < '{safeEndExclusive}'",
-                            ComparisonType.Inside => $"({safeField} >= '{safeStart}' AND {safeField} < '{safeEndExclusive}')",
-                            ComparisonType.Outside => $"({safeField} < '{safeStart}' OR {safeField} >= '{safeEndExclusive}')",
+                            ComparisonType.Equal => $"({safeField} >= '{safeStart}' AND {safeField} < '{safeEndExclusive}')",
+                            ComparisonType.Different => $"({safeField} < '{safeStart}' OR {safeField} >= '{safeEndExclusive}')",
+                            ComparisonType.Bigger => $"{safeField} >= '{safeEndExclusive}'",
+                            ComparisonType.BiggerOrEqual => $"{safeField} >= '{safeStart}'",
+                            ComparisonType.Smaller => $"{safeField} < '{safeStart}'",
+                            ComparisonType.SmallerOrEqual => $"{safeField} < '{safeEndExclusive}'",
+                            ComparisonType.Between => $"({safeField} >= '{safeStart}' AND {safeField} < '{safeEndExclusive}')",
+                            ComparisonType.NotBetween => $"({safeField} < '{safeStart}' OR {safeField} >= '{safeEndExclusive}')",
                             _ => null
                         };
 
@@ -886,8 +883,8 @@ namespace MeasureApi.Services
                     }
 
                     if (item.DateFilterValue != null ||
-                        item.ComparisonType == (int)ComparisonType.Inside ||
-                        item.ComparisonType == (int)ComparisonType.Outside ||
+                        item.ComparisonType == (int)ComparisonType.Between ||
+                        item.ComparisonType == (int)ComparisonType.NotBetween ||
                         item.ValueFixedString == null)
                     {
                         // Filter could not be represented safely in SQL
@@ -899,12 +896,12 @@ namespace MeasureApi.Services
 
                     var itemCondition = ((ComparisonType)item.ComparisonType.Value) switch
                     {
-                        ComparisonType.Equals => $"{safeField} = '{sanitizedValue}'",
-                        ComparisonType.GreaterThan => $"{safeField} > '{sanitizedValue}'",
-                        ComparisonType.GreaterOrEqualThan => $"{safeField} >= '{sanitizedValue}'",
-                        ComparisonType.LessThan => $"{safeField} < '{sanitizedValue}'",
-                        ComparisonType.LessOrEqualThan => $"{safeField} <= '{sanitizedValue}'",
-                        ComparisonType.NotEquals => $"{safeField} <> '{sanitizedValue}'",
+                        ComparisonType.Equal => $"{safeField} = '{sanitizedValue}'",
+                        ComparisonType.Bigger => $"{safeField} > '{sanitizedValue}'",
+                        ComparisonType.BiggerOrEqual => $"{safeField} >= '{sanitizedValue}'",
+                        ComparisonType.Smaller => $"{safeField} < '{sanitizedValue}'",
+                        ComparisonType.SmallerOrEqual => $"{safeField} <= '{sanitizedValue}'",
+                        ComparisonType.Different => $"{safeField} <> '{sanitizedValue}'",
                         ComparisonType.Contains => $"{safeField} LIKE '%{sanitizedValue}%'",
                         ComparisonType.NotContains => $"{safeField} NOT LIKE '%{sanitizedValue}%'",
                         ComparisonType.StartsWith => $"{safeField} LIKE '{sanitizedValue}%'",
@@ -972,12 +969,12 @@ namespace MeasureApi.Services
 
                     return ((ComparisonType)item.ComparisonType.Value) switch
                     {
-                        ComparisonType.Equals => string.Equals(rowValueStr, filterValueStr, StringComparison.OrdinalIgnoreCase),
-                        ComparisonType.GreaterThan => double.TryParse(rowValueStr, out var v1) && double.TryParse(filterValueStr, out var f1) && v1 > f1,
-                        ComparisonType.GreaterOrEqualThan => double.TryParse(rowValueStr, out var v2) && double.TryParse(filterValueStr, out var f2) && v2 >= f2,
-                        ComparisonType.LessThan => double.TryParse(rowValueStr, out var v3) && double.TryParse(filterValueStr, out var f3) && v3 < f3,
-                        ComparisonType.LessOrEqualThan => double.TryParse(rowValueStr, out var v4) && double.TryParse(filterValueStr, out var f4) && v4 <= f4,
-                        ComparisonType.NotEquals => !string.Equals(rowValueStr, filterValueStr, StringComparison.OrdinalIgnoreCase),
+                        ComparisonType.Equal => string.Equals(rowValueStr, filterValueStr, StringComparison.OrdinalIgnoreCase),
+                        ComparisonType.Bigger => double.TryParse(rowValueStr, out var v1) && double.TryParse(filterValueStr, out var f1) && v1 > f1,
+                        ComparisonType.BiggerOrEqual => double.TryParse(rowValueStr, out var v2) && double.TryParse(filterValueStr, out var f2) && v2 >= f2,
+                        ComparisonType.Smaller => double.TryParse(rowValueStr, out var v3) && double.TryParse(filterValueStr, out var f3) && v3 < f3,
+                        ComparisonType.SmallerOrEqual => double.TryParse(rowValueStr, out var v4) && double.TryParse(filterValueStr, out var f4) && v4 <= f4,
+                        ComparisonType.Different => !string.Equals(rowValueStr, filterValueStr, StringComparison.OrdinalIgnoreCase),
                         ComparisonType.Contains => rowValueStr.Contains(filterValueStr, StringComparison.OrdinalIgnoreCase),
                         ComparisonType.NotContains => !rowValueStr.Contains(filterValueStr, StringComparison.OrdinalIgnoreCase),
                         ComparisonType.StartsWith => rowValueStr.StartsWith(filterValueStr, StringComparison.OrdinalIgnoreCase),

@@ -1,4 +1,3 @@
-using MeasureApi.Services.Implementations;
 using Newtonsoft.Json;
 using JsonPropertyAttribute = Newtonsoft.Json.JsonPropertyAttribute;
 using JsonConverterAttribute = Newtonsoft.Json.JsonConverterAttribute;

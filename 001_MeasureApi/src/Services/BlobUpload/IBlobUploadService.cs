@@ -8,7 +8,7 @@ public interface IBlobUploadService
     /// <summary>
     /// Obtém SAS URL para upload de blob
     /// </summary>
-    Task<(string SasUrl, string BlobName, string ExpiresAt)> GetBlobSasUrlAsync(
+    Task<(string blobUrl, string? blobKey, string? error)> GetBlobSasUrlAsync(
         int companyId,
         int cubeId,
         int projectId,

@@ -75,7 +75,7 @@ public class LastPublishedCubeDataService : ILastPublishedCubeDataService
             var response = await _pipeline.ProcessAsync(
                 processRequest,
                 dataFetchResult,
-                authorizedCubesData: null);
+                relatedCubesData: null);
 
             if (maxRows.HasValue && snapshot.Rows.Count >= maxRows.Value)
             {

@@ -665,7 +665,7 @@ public class ApiService : IApiService
         var finalUrl = baseUrl.TrimEnd('/');
         if (!string.IsNullOrEmpty(urlPath))
         {
-            finalUrl = finalUrl + "/" + urlPath.TrimStart('/');
+            finalUrl = string.IsNullOrEmpty(finalUrl) ? urlPath : finalUrl + "/" + urlPath.TrimStart('/');
         }
 
         // Add query parameters

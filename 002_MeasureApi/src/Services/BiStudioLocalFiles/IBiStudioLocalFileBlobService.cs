@@ -32,7 +32,7 @@ public interface IBiStudioLocalFileBlobService
         long fileSize,
         string contentType,
         string authToken,
-        string previousBlobName,
+        string? previousBlobName,
         CancellationToken ct);
 
     /// <summary>

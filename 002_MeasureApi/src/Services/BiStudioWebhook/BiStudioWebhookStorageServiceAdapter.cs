@@ -114,7 +114,10 @@ public class BiStudioWebhookStorageServiceAdapter : IBiStudioWebhookStorageServi
         using var ms = new MemoryStream();
         await blobClient.DownloadToAsync(ms);
         ms.Position = 0;
-        using var sr = new StreamReader(ms);
+        // 0x1F 0x8B are the gzip header bytes; they are checked here, while the blob is still
+        // bytes, and a gzipped blob is decompressed before it is read as text.
+        var isGzip = ms.Length >= 2 && ms.GetBuffer()[0] == 0x1F && ms.GetBuffer()[1] == 0x8B;
+        using var sr = new StreamReader(isGzip ? new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Decompress) : ms);
         return await sr.ReadToEndAsync();
     }
 

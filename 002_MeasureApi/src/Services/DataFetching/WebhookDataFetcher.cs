@@ -71,9 +71,8 @@ namespace MeasureApi.Services.DataFetching
                 // Download to memory and decompress if gzip
                 var bytes = System.Text.Encoding.UTF8.GetBytes(payload);
                 string text;
-                // 0x1F 0x8B are the gzip header bytes. The bytes come from UTF-8 encoding the
-                // downloaded string, so this branch runs only if those two bytes survive that
-                // round trip unchanged.
+                // 0x1F 0x8B are the gzip header bytes. The storage adapter already decompresses
+                // gzipped blobs, so this branch only sees payloads that were never text.
                 if (bytes.Length >= 2 && bytes[0] == 0x1F && bytes[1] == 0x8B)
                 {
                     // gzip magic

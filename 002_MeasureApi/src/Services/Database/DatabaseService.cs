@@ -942,6 +942,9 @@ public class DatabaseService : IDatabaseService
             Host = settings.Host,
             Port = settings.Port,
             DatabaseName = settings.GetDatabaseName(),
+            settings.ConnectionString,
+            settings.Name,
+            settings.Username,
             Query = query.Trim(),
             Replacements = queryReplacements != null ? queryReplacements.OrderBy(kvp => kvp.Key).ToDictionary(kvp => kvp.Key, kvp => kvp.Value) : null
         };

@@ -765,7 +765,7 @@ namespace MeasureApi.Services.LocalFile
                     }
 
                     var sheetNames = MiniExcelLibs.MiniExcel.GetSheetNames(filePath);
-                    var sheets = sheetNames.Select((name, index) => new SheetInfo
+                    var sheets = sheetNames.Select((name, index) => new MeasureApi.Models.SheetInfo
                     {
                         SheetId = index.ToString(),
                         Name = name

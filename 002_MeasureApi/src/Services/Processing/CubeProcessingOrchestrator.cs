@@ -289,7 +289,7 @@ public class CubeProcessingOrchestrator : ICubeProcessingOrchestrator
                 var processedResult = _fieldProcessor.ProcessRows(
                     rawRows,
                     cube.GeneralBusinessIntegratorCubeFields ?? new List<CubeFieldDto>(),
-                    connectionType: connectionType);
+                    cubeType: connectionType);
 
                 result[cubeId] = processedResult.Rows;
                 

@@ -1171,7 +1171,7 @@ namespace MeasureApi.Services.Processing
 
             if (!compiled.HasAnyGroup)
             {
-                var unchanged = new List<Dictionary<string, object>>();
+                var unchanged = data;
                 CacheFilteredResult(filterCache, filterSignature, unchanged, warnings);
                 return (unchanged, warnings);
             }

@@ -176,7 +176,7 @@ public class FirebirdDatabaseEngine : BaseDatabaseEngine
         return false;
     }
 
-    protected override (string dbType, string jsType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         try
         {

@@ -404,7 +404,7 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
         return Regex.Replace(withoutLimit, @"^\s*SELECT\s+", $"SELECT TOP {limitValue}{startAt} ", RegexOptions.IgnoreCase);
     }
 
-    protected override (string databaseTypeName, string jsType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         try
         {

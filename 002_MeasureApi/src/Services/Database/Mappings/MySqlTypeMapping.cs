@@ -37,7 +37,8 @@ namespace MeasureApi.Services.Database.Mappings
             { "binary", "Buffer" },
             { "varbinary", "Buffer" },
             { "bit", "boolean" },
-            { "boolean", "boolean" }
+            { "boolean", "boolean" },
+            { "bool", "boolean" }
         };
 
         /// <summary>

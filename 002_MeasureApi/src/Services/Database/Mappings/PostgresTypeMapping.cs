@@ -11,6 +11,11 @@ namespace MeasureApi.Services.Database.Mappings
             { "int2", "number" },
             { "int4", "number" },
             { "int8", "number" },
+            { "smallint", "number" },
+            { "integer", "number" },
+            { "bigint", "number" },
+            { "real", "number" },
+            { "double precision", "number" },
             { "float4", "number" },
             { "float8", "number" },
             { "numeric", "number" },
@@ -19,6 +24,8 @@ namespace MeasureApi.Services.Database.Mappings
             { "char", "string" },
             { "bpchar", "string" },
             { "varchar", "string" },
+            { "character", "string" },
+            { "character varying", "string" },
             { "text", "string" },
             { "name", "string" },
             { "date", "Date" },
@@ -65,8 +72,9 @@ namespace MeasureApi.Services.Database.Mappings
         };
 
         /// <summary>
-        /// Exact lowercase lookup with no trimming or stripping of modifiers, so "varchar(20)" is
-        /// unknown and returns "string". Null and blank names also return "string".
+        /// Lowercase lookup of the internal or display name with its modifiers stripped, so
+        /// "character varying(20)" maps as "character varying". Null, blank and unknown names
+        /// return "string".
         /// </summary>
         public static string MapToJsType(string? pgTypeName)
         {
@@ -75,7 +83,7 @@ namespace MeasureApi.Services.Database.Mappings
                 return "string";
             }
 
-            var normalized = pgTypeName.ToLowerInvariant();
+            var normalized = System.Text.RegularExpressions.Regex.Replace(pgTypeName.ToLowerInvariant(), @"\(.*?\)", "").Trim();
             if (!TypeMapping.TryGetValue(normalized, out var jsType))
             {
                 return "string";
