@@ -129,7 +129,7 @@ namespace MeasureApi.Services.LocalFile
                         for (int prePass = 0; prePass < chunk.Length; prePass++)
                         {
                             var prePassRow = chunk[prePass];
-                            var keys = prePassRow.Keys.Where(k => !string.IsNullOrEmpty(k)).ToList();
+                            var keys = prePassRow.Where(c => !string.IsNullOrEmpty(c.Key) && !string.IsNullOrWhiteSpace(c.Value?.ToString())).Select(c => c.Key).ToList();
                             if (keys.Count == 0)
                                 continue;
 
@@ -320,7 +320,7 @@ namespace MeasureApi.Services.LocalFile
 
                     foreach (IDictionary<string, object> row in queryResult.Cast<IDictionary<string, object>>())
                     {
-                        var cells = row.Keys.Where(k => !string.IsNullOrEmpty(k)).ToList();
+                        var cells = row.Where(c => !string.IsNullOrEmpty(c.Key) && !string.IsNullOrWhiteSpace(c.Value?.ToString())).Select(c => c.Key).ToList();
                         if (cells.Count == 0) continue;
 
                         rows.Add(row);
@@ -610,7 +610,7 @@ namespace MeasureApi.Services.LocalFile
                     {
                         if (headers == null)
                         {
-                            var keys = row.Keys.Where(k => !string.IsNullOrEmpty(k)).ToList();
+                            var keys = row.Where(c => !string.IsNullOrEmpty(c.Key) && !string.IsNullOrWhiteSpace(c.Value?.ToString())).Select(c => c.Key).ToList();
                             if (keys.Count == 0)
                                 continue;
 
