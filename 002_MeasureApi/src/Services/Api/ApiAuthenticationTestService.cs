@@ -46,6 +46,9 @@ public class ApiAuthenticationTestService : IApiAuthenticationTestService
 
         _logger.LogInformation("Testing {Type} authentication for profile {ProfileId}", auth.Type, profile.Id);
 
+        // Same variables the real run gives the pre-request and the credentials (ApiConnectionEndpoints /send, ApiDataFetcher).
+        auth.RuntimeVariables = profile.ApiConnectionSettings?.RuntimeVariables ?? auth.RuntimeVariables;
+
         if (auth.Type == AuthenticationType.PreRequest)
             return await TestPreRequestAsync(profile, auth, cancellationToken);
 
@@ -74,9 +77,6 @@ public class ApiAuthenticationTestService : IApiAuthenticationTestService
         AuthenticationConfigDto auth,
         CancellationToken cancellationToken)
     {
-        // Same variables the real run gives the pre-request (ApiConnectionEndpoints /send, ApiDataFetcher).
-        auth.RuntimeVariables = profile.ApiConnectionSettings?.RuntimeVariables ?? auth.RuntimeVariables;
-
         var response = await _preRequestAuthService.TestPreRequestAsync(auth, profile.TemporaryExecutionKey, cancellationToken);
         var token = response.Success ? PreRequestAuthService.ExtractToken(response, auth.TokenExtraction) : null;
         var success = !string.IsNullOrEmpty(token);

@@ -753,11 +753,11 @@ public class ApiService : IApiService
         var authNow = DateTimeOffset.Now; // Fallback since this method doesn't accept it as a direct argument
 
         // Resolve authentication value placeholders using the same interpolator.
-        var username = _variableInterpolator.Resolve(authentication.Username!, authNow, null);
-        var password = _variableInterpolator.Resolve(authentication.Password!, authNow, null);
-        var token = _variableInterpolator.Resolve(authentication.Token!, authNow, null);
-        var apiKey = _variableInterpolator.Resolve(authentication.ApiKey!, authNow, null);
-        var accessToken = _variableInterpolator.Resolve(authentication.AuthenticatedResponse?.AccessToken!, authNow, null);
+        var username = _variableInterpolator.Resolve(authentication.Username!, authNow, authentication.RuntimeVariables);
+        var password = _variableInterpolator.Resolve(authentication.Password!, authNow, authentication.RuntimeVariables);
+        var token = _variableInterpolator.Resolve(authentication.Token!, authNow, authentication.RuntimeVariables);
+        var apiKey = _variableInterpolator.Resolve(authentication.ApiKey!, authNow, authentication.RuntimeVariables);
+        var accessToken = _variableInterpolator.Resolve(authentication.AuthenticatedResponse?.AccessToken!, authNow, authentication.RuntimeVariables);
 
         switch (authentication.Type)
         {
@@ -840,7 +840,7 @@ public class ApiService : IApiService
                     // Apply API Key in body if specified
                     // Note: API key placeholders in the value also get resolved by ResolveDictionary for headers,
                     // but here we read the raw value from authentication config and then interpolate it.
-                    var resolvedApiKeyInBody = _variableInterpolator.Resolve(authentication?.ApiKey, null);
+                    var resolvedApiKeyInBody = _variableInterpolator.Resolve(authentication?.ApiKey, null, authentication?.RuntimeVariables);
                     if (authentication?.Type == AuthenticationType.ApiKey &&
                         authentication.Placement == ApiKeyPlacement.Body &&
                         !string.IsNullOrEmpty(resolvedApiKeyInBody) &&
@@ -867,7 +867,7 @@ public class ApiService : IApiService
                 ["variables"] = new Dictionary<string, object?>()
             };
 
-            var resolvedApiKeyInWrapped = _variableInterpolator.Resolve(authentication?.ApiKey, null);
+            var resolvedApiKeyInWrapped = _variableInterpolator.Resolve(authentication?.ApiKey, null, authentication?.RuntimeVariables);
             if (authentication?.Type == AuthenticationType.ApiKey &&
                 authentication.Placement == ApiKeyPlacement.Body &&
                 !string.IsNullOrEmpty(resolvedApiKeyInWrapped) &&
