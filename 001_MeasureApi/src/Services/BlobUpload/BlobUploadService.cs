@@ -42,7 +42,7 @@ public class BlobUploadService : IBlobUploadService
             };
 
             var request = new HttpRequestMessage(HttpMethod.Post,
-                $"{baseUrl}/api/services/app/generalBusinessIntegrator/GenerateAzureForCubeBlobKey")
+                $"{baseUrl?.TrimEnd('/')}/api/services/app/generalBusinessIntegrator/GenerateAzureForCubeBlobKey")
             {
                 Content = new StringContent(
                     Newtonsoft.Json.JsonConvert.SerializeObject(requestBody),
@@ -149,7 +149,7 @@ public class BlobUploadService : IBlobUploadService
             var requestBody = new { projectId = projectId };
 
             var request = new HttpRequestMessage(HttpMethod.Post,
-                $"{baseUrl}/api/services/app/generalBusinessIntegrator/ScheduleConnectorJobProcess")
+                $"{baseUrl?.TrimEnd('/')}/api/services/app/generalBusinessIntegrator/ScheduleConnectorJobProcess")
             {
                 Content = new StringContent(
                     Newtonsoft.Json.JsonConvert.SerializeObject(requestBody),

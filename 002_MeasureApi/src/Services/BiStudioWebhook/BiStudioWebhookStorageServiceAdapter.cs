@@ -69,7 +69,7 @@ public class BiStudioWebhookStorageServiceAdapter : IBiStudioWebhookStorageServi
         var body = new { token, cubeId };
         var json = JsonConvert.SerializeObject(body);
 
-        var request = new HttpRequestMessage(HttpMethod.Post, $"{baseUrl}/api/services/app/generalBusinessIntegrator/GetWebhookContainerSasUri")
+        var request = new HttpRequestMessage(HttpMethod.Post, $"{baseUrl.TrimEnd('/')}/api/services/app/generalBusinessIntegrator/GetWebhookContainerSasUri")
         {
             Content = new StringContent(json, Encoding.UTF8, "application/json")
         };
