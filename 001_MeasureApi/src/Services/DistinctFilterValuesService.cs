@@ -135,7 +135,8 @@ namespace MeasureApi.Services
             {
                 if (TryBuildWhereClause(request.DataFilters, request.Profile.DbConnectionSettings?.DatabaseType, out var whereClause))
                 {
-                    baseQuery = $"SELECT * FROM ({baseQuery}) _filtered_for_distinct WHERE {whereClause}";
+                    // No leading "_": Firebird rejects such an alias.
+                    baseQuery = $"SELECT * FROM ({baseQuery}) filtered_for_distinct WHERE {whereClause}";
                 }
                 else
                 {
@@ -275,10 +276,12 @@ namespace MeasureApi.Services
             {
                 DatabaseType.SQLServer => BuildSqlServerDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
                 DatabaseType.PostgreSQL => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
-                DatabaseType.MySQL => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField, groupField, '`'),
+                DatabaseType.MySQL => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField, groupField, "`"),
                 DatabaseType.OracleDB => BuildOracleDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
                 DatabaseType.Firebird => BuildFirebirdDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
                 DatabaseType.SAPHANA => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField, groupField),
+                // The server behind ODBC is unknown: "x" is a string literal on MySQL, so names stay unquoted.
+                DatabaseType.Odbc => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField, groupField, ""),
                 _ => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField, groupField)
             };
         }
@@ -296,7 +299,7 @@ namespace MeasureApi.Services
             return query;
         }
 
-        private string BuildStandardDistinctQuery(string ctes, string mainQuery, string valueField, string labelField, string? groupField = null, char quote = '"')
+        private string BuildStandardDistinctQuery(string ctes, string mainQuery, string valueField, string labelField, string? groupField = null, string quote = "\"")
         {
             var groupFieldSelect = groupField != null ? $", {quote}{groupField}{quote} AS {quote}group{quote}" : string.Empty;
             var query = $@"SELECT DISTINCT {quote}{valueField}{quote} AS value, {quote}{labelField}{quote} AS label{groupFieldSelect} FROM ({mainQuery}) AS _sub_query_for_distinct LIMIT {MaxResults}";
@@ -326,7 +329,8 @@ namespace MeasureApi.Services
         {
             // Firebird doesn't allow ORDER BY in subqueries
             var groupFieldSelect = groupField != null ? $", {groupField} AS \"group\"" : string.Empty;
-            var query = $@"SELECT DISTINCT FIRST {MaxResults} {valueField} AS value, {labelField} AS label{groupFieldSelect} FROM ({mainQuery}) AS _sub_query_for_distinct";
+            // FIRST comes before DISTINCT; VALUE is reserved and an alias may not start with "_".
+            var query = $@"SELECT FIRST {MaxResults} DISTINCT {valueField} AS ""value"", {labelField} AS ""label""{groupFieldSelect} FROM ({mainQuery}) AS sub_query_for_distinct";
             
             if (!string.IsNullOrEmpty(ctes))
             {
@@ -853,7 +857,7 @@ namespace MeasureApi.Services
                         return false;
                     }
 
-                    string safeField = dbType == DatabaseType.SQLServer ? $"[{normalizedField}]" : dbType == DatabaseType.MySQL ? $"`{normalizedField}`" : $"\"{normalizedField}\"";
+                    string safeField = dbType == DatabaseType.SQLServer ? $"[{normalizedField}]" : dbType == DatabaseType.MySQL ? $"`{normalizedField}`" : dbType == DatabaseType.Odbc ? normalizedField : $"\"{normalizedField}\"";
 
                     if (TryResolveDateFilter(item, out var resolution))
                     {

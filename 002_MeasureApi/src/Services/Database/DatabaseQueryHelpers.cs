@@ -176,6 +176,9 @@ public static class DatabaseQueryHelpers
 
     public static bool HasUnionAllAtDepthZero(string sql) => Find(TopLevelTokens(sql), "UNION", "ALL") >= 0;
 
+    /// <summary>A top-level UNION of any kind (ALL, DISTINCT or plain).</summary>
+    public static bool HasUnionAtDepthZero(string sql) => Find(TopLevelTokens(sql), "UNION", "ALL", "DISTINCT", "SELECT", "(") >= 0;
+
     /// <summary>SELECT [DISTINCT|ALL] TOP n on the main query.</summary>
     public static bool HasTopAtDepthZero(string sql)
     {

@@ -208,9 +208,8 @@ public class DatabaseService : IDatabaseService
             // Tentar obter totalRowCount do cache
             if (_cacheService != null)
             {
-                // The key is derived only from database type, host, port, database name and the
-                // trimmed query. Two connections to the same server and database with different
-                // users therefore share one cached count.
+                // The key is derived from database type, host, port, database name, connection
+                // string, DSN name, user and the trimmed query.
                 countCacheKey = GenerateCountCacheKey(settings, query, queryReplacements);
                 // The TTL is passed on the read as well as the write. Its exact effect on reads
                 // depends on ICacheService, but 300000 ms means a count may be up to five minutes

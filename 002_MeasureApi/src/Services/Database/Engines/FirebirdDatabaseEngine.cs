@@ -64,7 +64,8 @@ public class FirebirdDatabaseEngine : BaseDatabaseEngine
         query = DatabaseQueryHelpers.StripFirstSkipAtDepthZero(query);
 
         // Firebird nao aceita UNION ALL dentro de subquery derivada; mover CTEs para o topo.
-        if (DatabaseQueryHelpers.HasUnionAllAtDepthZero(query))
+        // FIRST/SKIP after the first SELECT would page only the first branch of any UNION.
+        if (DatabaseQueryHelpers.HasUnionAtDepthZero(query))
         {
             // CTEs are split off so the WITH clause can sit before the outer SELECT instead of
             // inside the derived table.

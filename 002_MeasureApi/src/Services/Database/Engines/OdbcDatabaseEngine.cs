@@ -76,14 +76,15 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
         var offset = (pageNumber - 1) * pageSize;
         query = query.Trim().TrimEnd(';');
 
-        if (Regex.IsMatch(query, @"\bOFFSET\s+\d+", RegexOptions.IgnoreCase))
+        // Only the top level counts: a LIMIT or ORDER BY inside a subquery stays the user's.
+        if (DatabaseQueryHelpers.HasOffsetAtDepthZero(query))
         {
             return query;
         }
 
-        query = Regex.Replace(query, @"\s*\bLIMIT\s+\d+\s*(OFFSET\s+\d+)?\s*", " ", RegexOptions.IgnoreCase).Trim();
+        query = DatabaseQueryHelpers.StripLimitAtDepthZero(query);
 
-        if (!Regex.IsMatch(query, @"\bORDER\s+BY\b", RegexOptions.IgnoreCase))
+        if (!DatabaseQueryHelpers.HasOrderByAtDepthZero(query))
         {
             query += " ORDER BY 1";
         }
