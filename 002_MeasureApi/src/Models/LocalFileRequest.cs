@@ -57,9 +57,9 @@ public class LocalFileGetSheetPageRequest
     public int SheetIndex { get; set; }
 
     /// <summary>
-    /// Page 1 is the first page. With the default PageSize of 50, page 3 covers rows 101 to 150.
+    /// Page 0 is the first page. With the default PageSize of 50, page 2 covers rows 101 to 150.
     /// </summary>
-    public int PageNumber { get; set; } // 1-based
+    public int PageNumber { get; set; } // 0-based
 
     /// <summary>
     /// Applies only when the request leaves PageSize out.
