@@ -312,8 +312,8 @@ public class DatabaseTests : IClassFixture<MeasureApiFactory>
     [InlineData("SELECT first FROM t", "FIRST/SKIP", false)]
     [InlineData("SELECT FIRST 5 SKIP 10 a FROM t", "FIRST+SKIP", true)]
     [InlineData("SELECT SKIP 10 a FROM t", "FIRST+SKIP", false)]
-    [InlineData("SELECT a FROM t UNION ALL SELECT a FROM u", "UNION ALL", true)]
-    [InlineData("SELECT a FROM (SELECT a FROM t UNION ALL SELECT a FROM u) s", "UNION ALL", false)]
+    [InlineData("SELECT a FROM t UNION ALL SELECT a FROM u", "UNION", true)]
+    [InlineData("SELECT a FROM (SELECT a FROM t UNION ALL SELECT a FROM u) s", "UNION", false)]
     [InlineData("SELECT a FROM t UNION SELECT a FROM u", "UNION", true)]
     [InlineData("SELECT 'x UNION SELECT' FROM t", "UNION", false)]
     [InlineData("SELECT a FROM t FETCH FIRST 5 ROWS ONLY", "FETCH", true)]
@@ -327,7 +327,6 @@ public class DatabaseTests : IClassFixture<MeasureApiFactory>
             "TOP" => DatabaseQueryHelpers.HasTopAtDepthZero(sql),
             "FIRST/SKIP" => DatabaseQueryHelpers.HasFirstSkipAtDepthZero(sql),
             "FIRST+SKIP" => DatabaseQueryHelpers.HasFirstSkipPairClause(sql),
-            "UNION ALL" => DatabaseQueryHelpers.HasUnionAllAtDepthZero(sql),
             "UNION" => DatabaseQueryHelpers.HasUnionAtDepthZero(sql),
             _ => DatabaseQueryHelpers.HasFetchFirstAtDepthZero(sql)
         };

@@ -116,19 +116,19 @@ public class ApiAuthenticationTestService : IApiAuthenticationTestService
         }
 
         var useBasic = string.Equals(auth.TokenEndpointClientAuthMethod, "client_secret_basic", StringComparison.OrdinalIgnoreCase);
-        var form = new List<KeyValuePair<string, string>>
+        var form = new Dictionary<string, string>
         {
-            new("grant_type", "authorization_code"),
-            new("code", code)
+            ["grant_type"] = "authorization_code",
+            ["code"] = code
         };
-        if (!string.IsNullOrEmpty(auth.RedirectUri)) form.Add(new("redirect_uri", auth.RedirectUri));
-        if (!string.IsNullOrEmpty(auth.ClientId)) form.Add(new("client_id", auth.ClientId));
-        if (!useBasic && !string.IsNullOrEmpty(auth.ClientSecret)) form.Add(new("client_secret", auth.ClientSecret));
+        if (!string.IsNullOrEmpty(auth.RedirectUri)) form["redirect_uri"] = auth.RedirectUri;
+        if (!string.IsNullOrEmpty(auth.ClientId)) form["client_id"] = auth.ClientId;
+        if (!useBasic && !string.IsNullOrEmpty(auth.ClientSecret)) form["client_secret"] = auth.ClientSecret;
         foreach (var param in auth.AdditionalTokenEndpointParams ?? [])
         {
-            if (!string.IsNullOrEmpty(param.Key)) form.Add(new(param.Key, param.Value));
+            if (!string.IsNullOrEmpty(param.Key)) form[param.Key] = param.Value ?? "";
         }
-        var body = string.Join("&", form.Select(p => $"{Uri.EscapeDataString(p.Key)}={Uri.EscapeDataString(p.Value ?? "")}"));
+        var body = ApiService.BuildFormBody(form);
 
         var headers = new Dictionary<string, string>();
         foreach (var header in auth.AdditionalTokenEndpointHeaders ?? [])

@@ -1219,7 +1219,7 @@ public class ApiService : IApiService
         return result;
     }
 
-    private static string BuildFormBody(Dictionary<string, string> parms)
+    internal static string BuildFormBody(Dictionary<string, string> parms)
     {
         return string.Join("&",
             parms.Select(p =>

@@ -174,10 +174,8 @@ public static class DatabaseQueryHelpers
     /// <summary>FETCH FIRST / FETCH NEXT (Oracle, SQL Server, standard SQL).</summary>
     public static bool HasFetchFirstAtDepthZero(string sql) => Find(TopLevelTokens(sql), "FETCH", "FIRST", "NEXT") >= 0;
 
-    public static bool HasUnionAllAtDepthZero(string sql) => Find(TopLevelTokens(sql), "UNION", "ALL") >= 0;
-
     /// <summary>A top-level UNION of any kind (ALL, DISTINCT or plain).</summary>
-    public static bool HasUnionAtDepthZero(string sql) => Find(TopLevelTokens(sql), "UNION", "ALL", "DISTINCT", "SELECT", "(") >= 0;
+    public static bool HasUnionAtDepthZero(string sql) => TopLevelTokens(sql).Exists(x => x.Text == "UNION");
 
     /// <summary>SELECT [DISTINCT|ALL] TOP n on the main query.</summary>
     public static bool HasTopAtDepthZero(string sql)
