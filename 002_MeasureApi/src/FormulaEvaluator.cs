@@ -289,9 +289,11 @@ public class FormulaEvaluator
                         var valToMatch = args.Parameters.Evaluate(0);
                         bool matched = false;
                         for (int i = 1; i < args.Parameters.Count - 1; i += 2) {
-                            // object.Equals compares both the type and the value, so a double 1
-                            // does not match an int 1 or the string "1".
-                            if (object.Equals(valToMatch, args.Parameters.Evaluate(i))) {
+                            // Numbers compare by value, so a field's double 1 matches the literal int 1;
+                            // other values compare with object.Equals, so 1 does not match the string "1".
+                            var option = args.Parameters.Evaluate(i);
+                            if (object.Equals(valToMatch, option) || (valToMatch is double or int or long or decimal or float
+                                && option is double or int or long or decimal or float && Convert.ToDouble(valToMatch) == Convert.ToDouble(option))) {
                                 args.Result = args.Parameters.Evaluate(i + 1);
                                 matched = true;
                                 break;
@@ -384,9 +386,9 @@ public class FormulaEvaluator
                         }
 
                         var str = val?.ToString() ?? "";
-                        // Every comma becomes a dot before parsing, so "1,5" gives 1.5, but
-                        // "1.000,5" becomes "1.000.5" and fails.
-                        str = str.Replace(",", ".");
+                        // The last of ',' and '.' is the decimal mark and the other is a thousands
+                        // separator, so "1,5" gives 1.5 and "1.234,56" gives 1234.56.
+                        str = str.LastIndexOf(',') > str.LastIndexOf('.') ? str.Replace(".", "").Replace(",", ".") : str.Replace(",", "");
                         // Parse string to double using invariant culture
                         if (double.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d)) {
                             args.Result = d;

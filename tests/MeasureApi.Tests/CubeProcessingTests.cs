@@ -239,6 +239,18 @@ public class CubeProcessingTests : IClassFixture<MeasureApiFactory>
     }
 
     [Theory]
+    [InlineData("SWITCH([quantidade], 2, 'two', 5, 'five', 'other')", "two,five,other")] // numbers compare as numbers
+    [InlineData("[preco] * {quantidade}", "21,20,30")]                                   // {x} is a reference too
+    [InlineData("VALUE('1.234,56') + VALUE('1,5')", "1236.06,1236.06,1236.06")]          // the last mark is the decimal one
+    public async Task Formula_fields_on_a_cube(string formula, string expected)
+    {
+        var r = await Process(Req(fields: Fields.Replace("\"fieldValueType\":5,\"formula\":\"[preco] * [quantidade]\"", $"\"formula\":\"{formula}\"")));
+
+        Assert.Null(r["formulaErrors"]);
+        Assert.Equal(expected, string.Join(",", r["cubeRawData"]!.AsArray().Select(x => x!["total"]!.ToString())));
+    }
+
+    [Theory]
     [InlineData("(1 + ", "Fórmula inválida: Error parsing the expression.")]
     [InlineData("SWITCH([categoria], 'Leste', 1)", "No match found in SWITCH and no default value was provided.")]
     [InlineData("DATE(2023, 2, 29)", "Invalid date: 2023/2/29")]
@@ -321,6 +333,15 @@ public class CubeProcessingTests : IClassFixture<MeasureApiFactory>
         var month = result.Data.Single(m => m.Period == EReportPeriod.Mensal).Categories!;
         Assert.Equal(expectedA, month["A"]["2024-01-01"]);
         Assert.Equal(zeroCategoryKept, month.ContainsKey("Z"));
+    }
+
+    [Fact]
+    public async Task CountDistinct_of_a_date_field_counts_the_dates()
+    {
+        var r = await Process(Req(measures: """[{"id":101,"name":"Dias","dataFieldName":"data","valueFieldName":"data","aggregationType":101}]"""));
+
+        Assert.Equal("""{"-":{"2024-01-01":2,"2024-02-01":1}}""", Categories(r, 101, 0));
+        Assert.Equal("""{"-":{"2024-01-01":3}}""", Categories(r, 101, 5));
     }
 
     // ---------------------------------------------------------------- filters, joins, row cap

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MeasureApi.Services.Database;
@@ -95,6 +96,7 @@ public class DatabaseTests : IClassFixture<MeasureApiFactory>
     [InlineData("odbc-my", "SELECT id FROM (SELECT id FROM vendas ORDER BY id LIMIT 8) s", 3, new[] { "7", "8" }, 8)]
     [InlineData("fb", "SELECT ID FROM VENDAS WHERE ID > 8 UNION SELECT ID FROM CATEGORIAS", 2, new[] { "9", "10", "11" }, 7)]
     [InlineData("fb", "WITH C AS (SELECT ID FROM VENDAS WHERE ID > 6) SELECT ID FROM C UNION ALL SELECT ID FROM CATEGORIAS", 1, new[] { "1", "2", "3" }, 9)]
+    [InlineData("fb", "SELECT ID, VALOR FROM VENDAS WHERE ID > 6 UNION SELECT ID, 0 FROM CATEGORIAS ORDER BY 2 DESC", 1, new[] { "12", "11", "10" }, 9)]
     [InlineData("my", "WITH c AS (SELECT id FROM vendas ORDER BY id LIMIT 8) SELECT id FROM c ORDER BY id DESC LIMIT 100", 2, new[] { "5", "4", "3" }, 8)]
     public async Task Paging_wraps_only_the_top_level_of_the_query(string engine, string query, int page, string[] ids, int total)
     {
@@ -193,6 +195,14 @@ public class DatabaseTests : IClassFixture<MeasureApiFactory>
     }
 
     [Fact]
+    public void Odbc_nullable_unknown_counts_as_nullable() // no driver here reports SQL_NULLABLE_UNKNOWN (2)
+    {
+        var parse = typeof(DatabaseService).GetMethod("ParseOdbcNullable", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        Assert.True((bool)parse.Invoke(null, [(short)2])!);
+    }
+
+    [Fact]
     public async Task Config_endpoints_run_the_same_database_jobs()
     {
         var page = await Post("/api/database/execute-paginated", new()
@@ -250,6 +260,23 @@ public class DatabaseTests : IClassFixture<MeasureApiFactory>
         Assert.Equal("P1", result.GetProperty("cubeRawData")[0].GetProperty("produto").GetString());
         var month = result.GetProperty("cubeMeasureData").EnumerateArray().First(m => m.GetProperty("period").GetInt32() == 0);
         Assert.Equal(9, month.GetProperty("categories").GetProperty("-").GetProperty("2024-01-01").GetDouble());
+    }
+
+    [Fact]
+    public async Task Database_cube_suffixes_every_copy_of_a_duplicate_column()
+    {
+        var result = await Post("/api/cubeprocessor/process", new()
+        {
+            ["cube"] = new JsonObject
+            {
+                ["id"] = 11, ["type"] = 0, ["query"] = "SELECT 1 AS a_1, 2 AS a, 3 AS a",
+                ["generalBusinessIntegratorCubeFields"] = new JsonArray(new[] { "a", "a_1", "a_1_1", "a_2" }.Select(n => (JsonNode)new JsonObject { ["name"] = n, ["isSelected"] = true }).ToArray())
+            },
+            ["profile"] = Profile("pg")
+        });
+
+        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+        Assert.Equal("""{"a":null,"a_1":1,"a_1_1":2,"a_2":3}""", result.GetProperty("cubeRawData")[0].ToString());
     }
 
     [Theory]

@@ -887,9 +887,9 @@ public class DatabaseService : IDatabaseService
             return true;
         if (s is "NO" or "N" or "FALSE" or "0")
             return false;
-        // Other numbers are nullable only when they equal 1 (ODBC SQL_NULLABLE). For example 0
-        // gives false and 2 gives false. Non-numeric text such as "UNKNOWN" gives true.
-        return !int.TryParse(s, out var i) || i == 1;
+        // Other numbers are nullable unless they equal 0 (ODBC SQL_NO_NULLS), so 2
+        // (SQL_NULLABLE_UNKNOWN) gives true. Non-numeric text such as "UNKNOWN" gives true.
+        return !int.TryParse(s, out var i) || i != 0;
     }
 
     private static void AddTableVisualizationRows(System.Data.DataTable tables, Dictionary<string, List<TableEntryInfo>> schemaDict)

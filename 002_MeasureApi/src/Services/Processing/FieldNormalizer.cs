@@ -37,16 +37,19 @@ public static class FieldNormalizer
         }
 
         // Tratar headers duplicados apenas uma vez
+        var originalHeaders = normalizedHeaders.ToArray();
         for (int i = 0; i < normalizedHeaders.Length; i++)
         {
-            string header = normalizedHeaders[i];
-            // Counts each header against the whole array, so every copy of a duplicate gets its
-            // index suffix, the first one included. Renamed entries are compared later with the
-            // new names, so "a", "a" becomes "a_0", "a_1". This pass is quadratic in the number of
-            // headers.
-            if (normalizedHeaders.Count(h => h == header) > 1)
+            string header = originalHeaders[i];
+            // Counts each header against the original names, so every copy of a duplicate gets its
+            // index suffix, the first one included: "a", "a" becomes "a_0", "a_1". A suffixed name
+            // already in use is suffixed again: "a_1", "a", "a" becomes "a_1", "a_1_1", "a_2".
+            // This pass is quadratic in the number of headers.
+            if (originalHeaders.Count(h => h == header) > 1)
             {
-                normalizedHeaders[i] = $"{header}_{i}";
+                var name = $"{header}_{i}";
+                while (normalizedHeaders.Contains(name)) name += $"_{i}";
+                normalizedHeaders[i] = name;
             }
         }
 

@@ -11,7 +11,7 @@ namespace MeasureApi.Services.Processing;
 /// </summary>
 public class FieldProcessor : IFieldProcessor
 {
-    private static readonly Regex VarPattern1 = new Regex(@"\$\{([^}]+)\}", RegexOptions.Compiled);
+    private static readonly Regex VarPattern1 = new Regex(@"\$?\{([^}]+)\}", RegexOptions.Compiled);
     private static readonly Regex VarPattern2 = new Regex(@"\[([^\]]+)\]", RegexOptions.Compiled);
     private readonly ILogger<FieldProcessor> _logger;
     private readonly FormulaEvaluator _formulaEvaluator;
@@ -229,7 +229,7 @@ public class FieldProcessor : IFieldProcessor
     private List<string> ExtractVariablesFromFormula(string formula) {
             var set = new HashSet<string>();
             var m1 = VarPattern1.Matches(formula);
-            // Both "${x}" and "[x]" references are normalized the same way as field names, so they
+            // "${x}", "{x}" and "[x]" references are normalized the same way as field names, so they
             // match resultRow keys. The set removes repeats.
             foreach(Match m in m1) set.Add(FieldNormalizer.NormalizeFieldName(m.Groups[1].Value.Trim()));
             var m2 = VarPattern2.Matches(formula);

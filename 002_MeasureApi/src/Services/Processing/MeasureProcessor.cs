@@ -2440,7 +2440,7 @@ namespace MeasureApi.Services.Processing
             // stored hh:mm metrics, chart filters and measure aggregations all use the same numeric scale.
             if (value is TimeSpan timeSpan) return timeSpan.TotalHours;
             // A DateTime value contributes only its time of day in hours. For example, 14:30 gives
-            // 14.5, and the date part is ignored.
+            // 14.5, and the date part is ignored (the distinct hash keys a DateTime by its ticks).
             if (value is DateTime dateTime) return dateTime.TimeOfDay.TotalHours;
 
             if (value is JsonElement jsonElement)
@@ -2559,6 +2559,7 @@ namespace MeasureApi.Services.Processing
         /// and null maps to double.MinValue. Any other value maps to its string hash folded to
         /// non-negative and shifted by 1,000,000,000, which keeps it away from small numeric
         /// values. For example, a hash of -5 becomes 1000000005 and a hash of 7 becomes 1000000007.
+        /// A DateTime maps to its ticks, so its date counts and not only its time of day.
         /// </summary>
         private double GetValueHashForCountDistinct(object? value)
         {
@@ -2566,6 +2567,7 @@ namespace MeasureApi.Services.Processing
             {
                 return double.MinValue;
             }
+            if (value is DateTime date) return date.Ticks;
 
             var numValue = ConvertToDouble(value);
             if (numValue.HasValue)

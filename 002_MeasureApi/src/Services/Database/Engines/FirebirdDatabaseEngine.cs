@@ -70,12 +70,14 @@ public class FirebirdDatabaseEngine : BaseDatabaseEngine
             // CTEs are split off so the WITH clause can sit before the outer SELECT instead of
             // inside the derived table.
             var (withClause, queryWithoutCTE) = DatabaseQueryHelpers.SplitCTEAndMainQuery(query);
-            // The inner ORDER BY is removed and the wrapper sorts by the first column instead, so
-            // pages stay in a stable order.
-            queryWithoutCTE = DatabaseQueryHelpers.StripOrderBy(queryWithoutCTE);
+            // The query's own ORDER BY moves from inside to the wrapper; without one the wrapper
+            // sorts by the first column, so pages stay in a stable order.
+            var withoutOrderBy = DatabaseQueryHelpers.StripOrderBy(queryWithoutCTE);
+            var orderBy = withoutOrderBy.Length < queryWithoutCTE.Length ? queryWithoutCTE[withoutOrderBy.Length..].Trim() : "ORDER BY 1";
+            queryWithoutCTE = withoutOrderBy;
 
             // Firebird nao suporta LIMIT/OFFSET nativo; usa SELECT FIRST N SKIP M na query externa.
-            var paginatedQuery = $"SELECT FIRST {pageSize} SKIP {offset} * FROM ({queryWithoutCTE}) AS paginated_wrapper ORDER BY 1";
+            var paginatedQuery = $"SELECT FIRST {pageSize} SKIP {offset} * FROM ({queryWithoutCTE}) AS paginated_wrapper {orderBy}";
 
             return !string.IsNullOrEmpty(withClause)
                 ? $"{withClause} {paginatedQuery}"
