@@ -10,7 +10,8 @@ namespace MeasureApi.Tests;
 
 /// <summary>
 /// Local files (CSV/XLSX), Google Sheets through the replacement library and the Sheets stand-in
-/// that tests/services/sheets.sh starts (spreadsheet SPREAD1, tab Vendas), and the configuration list.
+/// that tests/services/sheets.sh starts (spreadsheet SPREAD1, tabs Vendas and O'Brien), and the
+/// configuration list.
 /// </summary>
 public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDisposable
 {
@@ -81,8 +82,10 @@ public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDispos
 
     [Theory]
     [InlineData("csv")]
+    [InlineData("csv;")]
     [InlineData("xlsx")]
     [InlineData("sheets")]
+    [InlineData("O'Brien")]
     public async Task Cube_from_a_file_or_a_sheet_gives_rows_and_a_measure(string source)
     {
         object? sheet = null, profile, options = null;
@@ -90,6 +93,9 @@ public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDispos
         {
             case "csv":
                 profile = new { id = "p", connectionType = 3, localFileConnectionSettings = new { filePath = File("vendas.csv", "data,produto,valor\n2024-01-05,A,10.5\n2024-02-06,B,20\n2024-03-06,C,5\n") } };
+                break;
+            case "csv;": // decimal commas
+                profile = new { id = "p", connectionType = 3, localFileConnectionSettings = new { filePath = File("vendas.csv", "data;produto;valor\n2024-01-05;A;10,5\n2024-02-06;B;20\n2024-03-06;C;5\n") } };
                 break;
             case "xlsx":
                 // The table starts at C3 under a title, on the second sheet.
@@ -100,7 +106,7 @@ public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDispos
                 profile = new { id = "p", connectionType = 3, localFileConnectionSettings = new { filePath = path, fileType = "xlsx" } };
                 break;
             default:
-                sheet = new { sheetId = "SPREAD1", tabName = "Vendas" };
+                sheet = new { sheetId = "SPREAD1", tabName = source == "sheets" ? "Vendas" : source };
                 profile = new { id = "p", connectionType = 2 };
                 options = new { googleSheetsTokens = new { access_token = SheetsToken, token_type = "Bearer" } };
                 break;
@@ -110,7 +116,7 @@ public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDispos
             cube = new
             {
                 id = 7,
-                type = source == "sheets" ? 2 : 3,
+                type = source is "sheets" or "O'Brien" ? 2 : 3,
                 generalBusinessIntegratorCubeSheet = sheet,
                 generalBusinessIntegratorCubeFields = new[]
                 {
@@ -193,6 +199,16 @@ public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDispos
         var page = await Files().GetSheetPageAsync(path, fileType, 0, pageNumber, 2);
 
         Assert.Equal(ids, string.Join(",", page.Rows.Select(r => r[0])));
+    }
+
+    [Fact]
+    public async Task Xlsx_pages_skip_blank_rows_as_they_fill()
+    {
+        var path = Xlsx("b.xlsx", ("S", new[] { Row("id"), Row("A"), Row("B"), Row(), Row("C"), Row("D"), Row("E"), Row("F") }));
+
+        var page = await Post("/api/localfile/get-sheet-page", new { filePath = path, fileType = "xlsx", sheetIndex = 0, pageNumber = 2, pageSize = 2 });
+
+        Assert.Equal("""[["E"],["F"]]""", page["rows"]!.ToJsonString());
     }
 
     [Fact]

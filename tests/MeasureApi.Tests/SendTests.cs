@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json.Nodes;
+using MeasureApi.Tests.ApiConnection;
 using MeasureApi.Tests.Send;
 using Microsoft.AspNetCore.Hosting;
 
@@ -139,6 +140,43 @@ public class SendTests : IClassFixture<MeasureApiFactory>
         Assert.True((bool)result["success"]!, result.ToJsonString());
         Assert.Equal(3, Ndjson(await Cloud.UploadedAsync(Company, project, cube)).Count);
         Assert.Contains(await Cloud.CallsAsync(), c => c.Operation == "GetBiStudioLocalFileReadSas" && (string?)c.Body?["blobName"] == blobName);
+    }
+
+    [Theory]
+    [InlineData("webhook")]
+    [InlineData("localfile")]
+    [InlineData("api")]
+    public async Task Send_joins_a_related_cube_fetched_with_the_request_auth_and_its_pre_request(string source)
+    {
+        var (project, cube, related) = (Cloud.NewId(), Cloud.NewId(), Cloud.NewId());
+        using var api = new LocalApi();
+        await Cloud.SeedAsync("bi-studio-webhooks", $"wh{related}/{related}/a.json", Cloud.Utf8("[{\"id\":1,\"name\":\"a\"},{\"id\":2,\"name\":\"b\"}]"));
+        await Cloud.SeedAsync("bi-studio-local-files", $"up/{related}.csv", Cloud.Utf8("id,name\n1,a\n2,b\n"));
+        object profile = source switch
+        {
+            "webhook" => new { id = "p2", connectionType = 4, webhookToken = $"wh{related}" },
+            "localfile" => new { id = "p3", connectionType = 3, localFileConnectionSettings = new { fileType = "Csv", blobName = $"up/{related}.csv" } },
+            _ => new { id = $"p{related}", connectionType = 1, apiConnectionSettings = new { globalApiSettings = new { baseUrl = api.BaseUrl,
+                authentication = new { type = "PreRequest", preRequestUrl = api.BaseUrl + "/login", tokenExtraction = new { path = "data.token" },
+                    tokenPlacement = new { target = "Header", prefix = "Bearer" } } } } }
+        };
+        var relatedCube = new { id = related, name = "Nomes", generalBusinessIntegratorEndpoint = new { urlPath = "items", dataExtractionPath = "items" },
+            generalBusinessIntegratorCubeFields = new[] { new { id = 1, name = "id", isSelected = true }, new { id = 2, name = "name", isSelected = true } } };
+
+        var result = await SendAsync(Client, new
+        {
+            projectId = project,
+            integrationOptions = new { companyId = Company },
+            cube = new { id = cube, name = "Vendas", generalBusinessIntegratorCubeFields = new object[] {
+                new { name = "id", isSelected = true, outgoingRelationships = new[] { new { targetCubeId = related, targetFieldId = 1 } } },
+                new { name = "valor", isSelected = true }, new { name = "name", isSelected = true } } },
+            profile = CsvProfile(Csv("id,valor\n1,10.5\n2,3\n")),
+            cubesWithRelationship = new Dictionary<string, object> { ["Nomes"] = new { cube = relatedCube, profile } }
+        });
+
+        Assert.True((bool)result["success"]!, result.ToJsonString());
+        Assert.Equal(["a", "b"], Ndjson(await Cloud.UploadedAsync(Company, project, cube)).Select(r => (string?)r["name"]));
+        Assert.Equal(source == "api" ? ["Bearer tok-123"] : [], api.CallsTo("/items").Select(c => c.Headers.GetValueOrDefault("Authorization")));
     }
 
     [Fact]

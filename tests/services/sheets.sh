@@ -21,6 +21,8 @@ data,produto,valor
 2024-02-06,B,20
 2024-03-06,C,5
 EOF
+# Tab O'Brien: the same rows, under a name with a quote.
+cp "$SHEETS_DIR/sheets/SPREAD1/Vendas.csv" "$SHEETS_DIR/sheets/SPREAD1/O'Brien.csv"
 
 # Built in Release into its own folder, so the solution's Debug build does not touch the running copy.
 dotnet build stubs/MeasureApi.StandIn -c Release -o "$SHEETS_DIR/bin" -nologo -v q >/dev/null

@@ -272,7 +272,7 @@ public class SendDataService : ISendDataService
             // rows are uploaded as fetched.
             if (requiredRelatedCubeIds.Length > 0)
             {
-                var (relatedCubesData, relatedDataError) = await FetchRelatedCubesDataAsync(cubeToSend, apiConfig, requiredRelatedCubeIds);
+                var (relatedCubesData, relatedDataError) = await FetchRelatedCubesDataAsync(cubeToSend, apiConfig, requiredRelatedCubeIds, authToken, baseUrl);
 
                 if (relatedDataError != null)
                 {
@@ -420,7 +420,9 @@ public class SendDataService : ISendDataService
     private async Task<(Dictionary<int, List<Dictionary<string, object?>>>, string? Error)> FetchRelatedCubesDataAsync(
         CubeToSendDto cubeToSend,
         ApiConfig? apiConfig,
-        IReadOnlyCollection<int> requiredRelatedCubeIds)
+        IReadOnlyCollection<int> requiredRelatedCubeIds,
+        string? authToken,
+        string? baseUrl)
     {
         var result = new Dictionary<int, List<Dictionary<string, object?>>>();
 
@@ -447,9 +449,8 @@ public class SendDataService : ISendDataService
 
             try
             {
-                // The related cube inherits the parent's integration options and runtime variables
-                // but not its pre-request, auth or base URL values, so only the Google Sheets
-                // tokens come from the relationship itself.
+                // The related cube inherits the parent's integration options and runtime variables;
+                // only the Google Sheets tokens come from the relationship itself.
                 var relatedCubeToSend = new CubeToSendDto
                 {
                     Cube = relatedCube,
@@ -460,8 +461,16 @@ public class SendDataService : ISendDataService
                     GoogleSheetsTokens = relationship.GoogleSheetsCredential?.Credential
                 };
 
-                // The call is made without a pre-request token, auth token or base URL.
-                var (success, data, error) = await FetchCubeDataAsync(relatedCubeToSend, apiConfig);
+                // It is fetched with the request's auth token and base URL, as the main cube. A
+                // PreRequest profile logs in as in phase 1 (the service caches its token).
+                var authCfg = relatedProfile.ApiConnectionSettings?.GlobalApiSettings?.Authentication;
+                string? preRequestToken = null;
+                if (authCfg?.Type == AuthenticationType.PreRequest)
+                {
+                    authCfg.RuntimeVariables = cubeToSend.RuntimeVariables;
+                    preRequestToken = (await _preRequestAuthService.ExecutePreRequestAsync(relatedProfile.Id ?? "default", authCfg)).Token;
+                }
+                var (success, data, error) = await FetchCubeDataAsync(relatedCubeToSend, apiConfig, preRequestToken, authToken, baseUrl);
 
                 if (!success || data == null)
                 {

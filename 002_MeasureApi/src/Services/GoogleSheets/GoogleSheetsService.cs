@@ -109,7 +109,7 @@ namespace MeasureApi.Services.GoogleSheets
                 var dataStartRow = headerRowIndex + 2; // headerRowIndex é 0-based, então +2 para pegar a próxima linha (1-based)
                 
                 // Buscar apenas o cabeçalho primeiro para saber quantas colunas lidar
-                var headerRange = $"'{sheetName}'!{headerRowIndex + 1}:{headerRowIndex + 1}";
+                var headerRange = $"'{sheetName.Replace("'", "''")}'!{headerRowIndex + 1}:{headerRowIndex + 1}";
                 var headerRequest = service.Spreadsheets.Values.Get(spreadsheetId, headerRange);
 
                 var headerResponse = await CallSheetsApiWithRetryAsync(
@@ -139,7 +139,7 @@ namespace MeasureApi.Services.GoogleSheets
                 var pageEndCol = ToColumnName(columnCount);
 
                 // Contar as linhas de dados abaixo do cabeçalho
-                var dataCountRange = $"'{sheetName}'!A{dataStartRow}:{pageEndCol}";
+                var dataCountRange = $"'{sheetName.Replace("'", "''")}'!A{dataStartRow}:{pageEndCol}";
                 var dataCountRequest = service.Spreadsheets.Values.Get(spreadsheetId, dataCountRange);
                 // The count request uses unformatted values. Trailing empty rows are not returned
                 // by the API, so the count stops at the last row holding data.
@@ -177,7 +177,7 @@ namespace MeasureApi.Services.GoogleSheets
                 {
                     // Ler um bloco de linhas a partir da linha atual
                     var endRow = Math.Min(currentRow + PAGE_SIZE - 1, lastRow);
-                    var dataRange = $"'{sheetName}'!A{currentRow}:{pageEndCol}{endRow}";
+                    var dataRange = $"'{sheetName.Replace("'", "''")}'!A{currentRow}:{pageEndCol}{endRow}";
 
                     var dataRequest = service.Spreadsheets.Values.Get(spreadsheetId, dataRange);
                     dataRequest.ValueRenderOption = SpreadsheetsResource.ValuesResource.GetRequest.ValueRenderOptionEnum.UNFORMATTEDVALUE;
@@ -779,7 +779,7 @@ namespace MeasureApi.Services.GoogleSheets
 
                 for (int index = 0; index < sampleRowsCount; index++)
                 {
-                    ranges.Add($"'{sheetName}'!{headerRowIndex + 2 + index}:{headerRowIndex + 2 + index}");
+                    ranges.Add($"'{sheetName.Replace("'", "''")}'!{headerRowIndex + 2 + index}:{headerRowIndex + 2 + index}");
                 }
 
                 var formatRequest = service.Spreadsheets.Get(spreadsheetId);

@@ -197,7 +197,9 @@ public class CsvFileService
     /// </summary>
     private object? ConvertValue(string value, FieldValueType? fieldType)
     {
-        return FieldValueConverter.ConvertValue(value, fieldType);
+        // Numeric fields take the number as InferAndConvertValue reads it, so "1,5" is 1.5 here too.
+        return FieldValueConverter.ConvertValue(fieldType is FieldValueType.Number or FieldValueType.Currency or FieldValueType.Decimal
+            && InferAndConvertValue(value) is double number ? number : value, fieldType);
     }
 
     /// <summary>
@@ -210,13 +212,12 @@ public class CsvFileService
             return null;
         }
 
-        // Numbers are tried first with the invariant culture, so "1,5" never becomes 1.5 and, with
-        // NumberStyles.Any, may be read as 15. Date-like strings that parse as numbers never reach
-        // date parsing.
-        if (double.TryParse(value,
-            NumberStyles.Any,
-            CultureInfo.InvariantCulture,
-            out var doubleValue))
+        // Plain invariant numbers ("1.5") are tried first, then pt-BR ("1,5" is 1.5, "1.234,5" is
+        // 1234.5), then invariant with thousands ("1,234.5"). Date-like strings that parse as
+        // numbers never reach date parsing.
+        if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var doubleValue)
+            || double.TryParse(value, NumberStyles.Any, new CultureInfo("pt-BR"), out doubleValue)
+            || double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out doubleValue))
         {
             return doubleValue;
         }

@@ -660,11 +660,12 @@ namespace MeasureApi.Services.LocalFile
                             continue;
                         }
 
-                        // Skipped rows are counted even when they are empty, so page boundaries
-                        // follow sheet rows rather than rows with data.
+                        // Only rows with data under a header are counted as skipped, as only they
+                        // fill a slot on the page.
                         if (currentlyProcessed < skipUntil)
                         {
-                            currentlyProcessed++;
+                            if (headerCells.Any(c => row.TryGetValue(c, out var r) && !string.IsNullOrWhiteSpace(r?.ToString())))
+                                currentlyProcessed++;
                             continue;
                         }
 
