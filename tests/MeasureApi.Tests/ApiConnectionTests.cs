@@ -70,6 +70,8 @@ public class ApiConnectionTests : IClassFixture<MeasureApiFactory>, IClassFixtur
     [InlineData("""{"type":"basic","username":"u","password":"p"}""", "Authorization", "Basic dTpw")]
     [InlineData("""{"type":3,"apiKey":"k-1","placement":"header","paramName":"X-Api-Key"}""", "X-Api-Key", "k-1")]
     [InlineData("""{"type":"OAuth2","authenticatedResponse":{"access_token":"at-9"}}""", "Authorization", "Bearer at-9")]
+    [InlineData("""{"type":3,"apiKey":"k-1","placement":"query","paramName":"access_token"}""", "access_token", "k-1")]
+    [InlineData("""{"type":3,"apiKey":"k-1","placement":"cookie","paramName":"sid"}""", "Cookie", "sid=k-1")]
     public async Task Send_authenticates_by_type(string authentication, string header, string expected)
     {
         var (_, result) = await PostAsync("/api/api-connection/send", """
@@ -78,7 +80,8 @@ public class ApiConnectionTests : IClassFixture<MeasureApiFactory>, IClassFixtur
             """, ("$AUTH", authentication));
 
         Assert.True(result.GetProperty("success").GetBoolean());
-        Assert.Equal(expected, _api.CallsTo("/items").Last().Headers[header]);
+        var call = _api.CallsTo("/items").Last();
+        Assert.Equal(expected, call.Headers.GetValueOrDefault(header) ?? call.Query.GetValueOrDefault(header));
     }
 
     [Theory]
@@ -112,6 +115,18 @@ public class ApiConnectionTests : IClassFixture<MeasureApiFactory>, IClassFixtur
         Assert.True(result.GetProperty("success").GetBoolean());
         Assert.Equal("plain text", result.GetProperty("body").GetString());
         Assert.Empty(FieldNames(result));
+    }
+
+    [Fact]
+    public async Task Send_posts_a_json_array_body_as_it_is()
+    {
+        var (_, result) = await PostAsync("/api/api-connection/send", """
+            {"profile":{"id":"$ID","apiConnectionSettings":{"globalApiSettings":{"baseUrl":"$API"}}},
+             "endpoint":{"urlPath":"items","method":"POST","payloadSettings":{"body":"[{\"id\":1},{\"id\":2}]"}}}
+            """);
+
+        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+        Assert.Equal("""[{"id":1},{"id":2}]""", _api.CallsTo("/items").Last().Body);
     }
 
     [Fact]
@@ -179,6 +194,15 @@ public class ApiConnectionTests : IClassFixture<MeasureApiFactory>, IClassFixtur
         var fields = result.GetProperty("extractedFields").EnumerateArray()
             .Select(f => $"{f.GetProperty("name").GetString()}:{f.GetProperty("fieldType").GetString()}:{f.GetProperty("fieldValueType").GetString()}");
         Assert.Equal(["id:Value:Number", "when:Date:Date"], fields);
+    }
+
+    [Fact]
+    public async Task ExtractFields_takes_numbers_with_thousands_separators_as_values()
+    {
+        var (_, result) = await PostAsync("/api/api-connection/extract-fields", """{"body":[{"a":"1.234,56","b":"12,50"}]}""");
+
+        Assert.Equal(["a:Value", "b:Value"], result.GetProperty("extractedFields").EnumerateArray()
+            .Select(f => $"{f.GetProperty("name").GetString()}:{f.GetProperty("fieldType").GetString()}"));
     }
 
     [Theory]
@@ -301,6 +325,41 @@ public class ApiConnectionTests : IClassFixture<MeasureApiFactory>, IClassFixtur
         Assert.Equal("tok-123", _api.CallsTo("/items").Last().Query["access_token"]);
     }
 
+    [Theory]
+    [InlineData("{}", """{"tk":"TK-77"}""", """{"tk":"WRONG"}""", "WRONG")]
+    [InlineData("""{"tk":"TK-77"}""", """{"x":"1"}""", """{"x":"2"}""", "TK-77")]
+    public async Task ApiCube_sends_the_runtime_variables_of_each_run_over_the_profile_ones(
+        string profileVariables, string firstRun, string secondRun, string sent)
+    {
+        var id = NewId();
+        const string body = """
+            {"profile":{"id":"$ID","connectionType":1,"apiConnectionSettings":{"globalApiSettings":{"baseUrl":"$API"},"runtimeVariables":$PV}},
+             "runtimeVariables":$RV,
+             "cube":{"id":9,"name":"Itens","type":1,"generalBusinessIntegratorEndpoint":{"urlPath":"items","dataExtractionPath":"items",
+               "payloadSettings":{"params":[{"key":"access_token","value":"@tk"}]}},"generalBusinessIntegratorCubeFields":[{"name":"id","isSelected":true}]}}
+            """;
+
+        await PostAsync("/api/cubeprocessor/process", body, ("$ID", id), ("$PV", profileVariables), ("$RV", firstRun));
+        await PostAsync("/api/cubeprocessor/process", body, ("$ID", id), ("$PV", profileVariables), ("$RV", secondRun));
+
+        Assert.Equal(sent, _api.CallsTo("/items").Last().Query["access_token"]);
+    }
+
+    [Theory]
+    [InlineData("big", "items")]
+    [InlineData("big?root=1", "")]
+    public async Task ApiCube_keeps_a_large_integer_whole(string urlPath, string extractionPath)
+    {
+        var (_, result) = await PostAsync("/api/cubeprocessor/process", """
+            {"profile":{"id":"$ID","connectionType":1,"apiConnectionSettings":{"globalApiSettings":{"baseUrl":"$API"}}},
+             "cube":{"id":10,"name":"Big","type":1,"generalBusinessIntegratorEndpoint":{"urlPath":"$PATH","dataExtractionPath":"$EXTRACT"},
+               "generalBusinessIntegratorCubeFields":[{"name":"id","isSelected":true}]}}
+            """, ("$PATH", urlPath), ("$EXTRACT", extractionPath));
+
+        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+        Assert.Equal("1234567890123456789", result.GetProperty("cubeRawData")[0].GetProperty("id").GetRawText());
+    }
+
     // ---- rules the jobs rest on ----
 
     [Theory]
@@ -359,6 +418,21 @@ public class ApiConnectionTests : IClassFixture<MeasureApiFactory>, IClassFixtur
         Assert.Equal(before + 2, _api.CallsTo("/login").Length);
     }
 
+    [Fact]
+    public async Task PreRequest_failure_is_not_cached()
+    {
+        var id = NewId();
+        const string body = """
+            {"profile":{"id":"$ID","apiConnectionSettings":{"globalApiSettings":{"baseUrl":"$API","authentication":{"type":"PreRequest",
+               "preRequestUrl":"$API/$LOGIN","tokenExtraction":{"path":"data.token"}}}}},"endpoint":{"urlPath":"items"}}
+            """;
+
+        await PostAsync("/api/api-connection/send", body, ("$ID", id), ("$LOGIN", "missing"));
+        var (_, result) = await PostAsync("/api/api-connection/send", body, ("$ID", id), ("$LOGIN", "login"));
+
+        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+    }
+
     [Theory]
     [InlineData("items", """{"type":"PageNumber","paramName":"page","pageSize":2,"pageSizeParamName":"size"}""", null, 2, 3)]
     [InlineData("items", """{"type":"PageNumber","paramName":"page","pageSize":3,"pageSizeParamName":"size"}""", null, 2, 3)]
@@ -367,7 +441,9 @@ public class ApiConnectionTests : IClassFixture<MeasureApiFactory>, IClassFixtur
     [InlineData("items?paged=1", """{"type":"Cursor","cursorParamName":"cursor","nextCursorPath":"nextCursor"}""", null, 2, 3)]
     [InlineData("items?paged=1", """{"type":"LinkInBody","nextLinkPath":"next"}""", null, 2, 3)]
     [InlineData("items?paged=1", """{"type":"LinkInHeader"}""", null, 2, 3)]
+    [InlineData("items?paged=1&fields=a,b", """{"type":"LinkInHeader"}""", null, 2, 3)]
     [InlineData("items", """{"type":"DateRange","initialDate":"2024-01-01","endDate":"2024-03-15","datePeriod":"Month"}""", null, 3, 3)]
+    [InlineData("items", """{"type":"DateRange","initialDate":"2023-12-01","endDate":"2024-02-15","datePeriod":"Month","location":"Header"}""", null, 3, 2)]
     [InlineData("same", """{"type":"PageNumber","paramName":"page","pageSize":2,"pageSizeParamName":"size"}""", null, 2, 2)]
     public async Task Pagination_stops_at_the_last_page(string urlPath, string pagination, int? limit, int calls, int rows)
     {

@@ -86,6 +86,11 @@ public sealed class LocalApi : IDisposable
             case "/items":
                 answer = ItemsPage(query, headers, response);
                 break;
+            case "/big":
+                // The rows at the root with ?root, else under "items".
+                object[] big = [new { id = 1234567890123456789L }];
+                answer = query.ContainsKey("root") ? big : new { items = big };
+                break;
             case "/same":
                 // Ignores every paging parameter: the same page on each call.
                 answer = new { items = Items.Take(2) };
@@ -100,8 +105,9 @@ public sealed class LocalApi : IDisposable
 
     /// <summary>
     /// page/size, offset/limit, cursor ("paged" without cursor: rows 1-2 and next cursor "c2"; "c2": row 3),
-    /// startDate/endDate (rows created in the window); the next link goes in the body ("next")
-    /// and in the Link header. No paging parameter: all rows.
+    /// startDate/endDate in the query or headers (rows created in the window); the next link (with
+    /// the "fields" parameter, if given) goes in the body ("next") and in the Link header. No paging
+    /// parameter: all rows.
     /// </summary>
     private object ItemsPage(Dictionary<string, string> query, Dictionary<string, string> headers, HttpListenerResponse response)
     {
@@ -111,8 +117,9 @@ public sealed class LocalApi : IDisposable
             rows = Items.Skip((int.Parse(page) - 1) * int.Parse(query["size"])).Take(int.Parse(query["size"]));
         else if (query.TryGetValue("offset", out var offset))
             rows = Items.Skip(int.Parse(offset)).Take(int.Parse(query["limit"]));
-        else if (query.TryGetValue("startDate", out var start))
-            rows = Items.Where(i => string.CompareOrdinal(Created(i), start) >= 0 && string.CompareOrdinal(Created(i), query["endDate"]) <= 0);
+        else if (query.TryGetValue("startDate", out var start) || headers.TryGetValue("startDate", out start))
+            rows = Items.Where(i => string.CompareOrdinal(Created(i), start) >= 0
+                && string.CompareOrdinal(Created(i), query.GetValueOrDefault("endDate") ?? headers["endDate"]) <= 0);
         else if (query.ContainsKey("cursor") || query.ContainsKey("paged"))
         {
             var first = !query.ContainsKey("cursor");
@@ -120,7 +127,8 @@ public sealed class LocalApi : IDisposable
             nextCursor = first ? "c2" : null;
         }
 
-        var next = nextCursor == null ? null : $"{BaseUrl}/items?cursor={nextCursor}";
+        var fields = query.TryGetValue("fields", out var f) ? $"fields={f}&" : "";
+        var next = nextCursor == null ? null : $"{BaseUrl}/items?{fields}cursor={nextCursor}";
         if (next != null)
             response.AddHeader("Link", $"<{next}>; rel=\"next\"");
         return new { items = rows, nextCursor, next, echoAuth = headers.GetValueOrDefault("Authorization") };

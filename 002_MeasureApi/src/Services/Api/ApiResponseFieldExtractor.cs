@@ -235,9 +235,9 @@ public sealed class ApiResponseFieldExtractor : IApiResponseFieldExtractor
             return false;
         }
 
-        // Strips currency symbols and letters, then turns every comma into a dot before parsing;
-        // "1,234.56" becomes "1.234.56", which fails TryParse, so such strings fall to Text.
-        var normalized = Regex.Replace(value, "[^0-9,.-]", string.Empty).Replace(",", ".");
+        // Strips currency symbols and letters and every separator but the last (thousands), then
+        // turns a comma into a dot before parsing: "1.234,56" and "1,234.56" both give "1234.56".
+        var normalized = Regex.Replace(Regex.Replace(value, "[^0-9,.-]", string.Empty), "[,.](?=.*[,.])", string.Empty).Replace(",", ".");
         return double.TryParse(normalized, NumberStyles.Any, CultureInfo.InvariantCulture, out _);
     }
 

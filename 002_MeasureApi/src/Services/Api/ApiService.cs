@@ -230,11 +230,10 @@ public class ApiService : IApiService
                 // Check if we got empty array
                 if (extractedData == null || extractedData.Count == 0)
                 {
-                    // For query-parameter date ranges an empty chunk is normal (a month with no
-                    // activity), so the loop continues to the next period instead of treating the
-                    // empty response as the end of data.
-                    if (pagination?.Type == PaginationType.DateRange &&
-                        pagination.Location == PaginationLocation.Param)
+                    // For date ranges an empty chunk is normal (a month with no activity), wherever
+                    // the window is placed, so the loop continues to the next period instead of
+                    // treating the empty response as the end of data.
+                    if (pagination?.Type == PaginationType.DateRange)
                     {
                         _logger.LogDebug("Extraction returned empty array for date-range pagination; continuing.");
                         extractedData = new List<Dictionary<string, object>>();
@@ -661,6 +660,12 @@ public class ApiService : IApiService
             }
         }
 
+        // An API key placed in the query goes into the query parameters; BuildHeaders places the
+        // header and cookie ones.
+        if (globalAuthForParams is { Type: AuthenticationType.ApiKey, Placement: ApiKeyPlacement.Query } &&
+            !string.IsNullOrEmpty(globalAuthForParams.ApiKey) && !string.IsNullOrEmpty(globalAuthForParams.ParamName))
+            queryParams[globalAuthForParams.ParamName] = _variableInterpolator.Resolve(globalAuthForParams.ApiKey, now, globalAuthForParams.RuntimeVariables);
+
         // Build final URL
         var finalUrl = baseUrl.TrimEnd('/');
         if (!string.IsNullOrEmpty(urlPath))
@@ -779,11 +784,15 @@ public class ApiService : IApiService
             case AuthenticationType.ApiKey:
                 if (!string.IsNullOrEmpty(apiKey) && !string.IsNullOrEmpty(authentication.ParamName))
                 {
-                    // API keys placed in the body are added by BuildBody; only header placement is
-                    // handled here.
+                    // API keys placed in the body are added by BuildBody and in the query by
+                    // BuildRequestConfig; header and cookie placement are handled here.
                     if (authentication.Placement == ApiKeyPlacement.Header)
                     {
                         result[authentication.ParamName] = apiKey;
+                    }
+                    else if (authentication.Placement == ApiKeyPlacement.Cookie)
+                    {
+                        result["Cookie"] = $"{authentication.ParamName}={apiKey}";
                     }
                 }
                 break;
@@ -833,8 +842,10 @@ public class ApiService : IApiService
             {
                 try
                 {
-                    // The body must be a JSON object to be kept; a JSON array or scalar fails this
-                    // deserialization and falls through to the query wrapper.
+                    // A JSON array or scalar is sent as it is; a JSON object is parsed so an API key
+                    // can be added. Text that is not JSON falls through to the query wrapper.
+                    if (System.Text.Json.JsonSerializer.Deserialize<JsonElement>(candidate).ValueKind != JsonValueKind.Object)
+                        return candidate;
                     var parsed = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(candidate, _jsonOptions);
 
                     // Apply API Key in body if specified
@@ -1781,9 +1792,8 @@ public class ApiService : IApiService
             case System.Text.Json.JsonValueKind.String:
                 return element.GetString();
             case System.Text.Json.JsonValueKind.Number:
-                // All numbers become double, so integers above 2^53 lose precision, and 3 is
-                // returned as 3.0.
-                return element.GetDouble();
+                // An integral number that fits a long stays a long; any other number becomes double.
+                return element.TryGetInt64(out var longValue) ? (object)longValue : element.GetDouble();
             case System.Text.Json.JsonValueKind.True:
                 return true;
             case System.Text.Json.JsonValueKind.False:
@@ -1806,11 +1816,11 @@ public class ApiService : IApiService
             return result;
 
         // Parse Link header: <url>; rel="next", <url>; rel="prev"
-        var links = header.Split(',');
+        var links = Regex.Split(header, @",(?=\s*<)");
         foreach (var link in links)
         {
-            // The header is split on commas and semicolons without regard to quoting, so a URL
-            // that contains a comma is split apart.
+            // Entries are split only at a comma that opens the next <url>, so a comma inside a URL
+            // stays in it; each entry is then split on semicolons.
             var parts = link.Split(';');
             if (parts.Length >= 2)
             {

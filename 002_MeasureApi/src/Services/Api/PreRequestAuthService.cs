@@ -55,7 +55,7 @@ public class PreRequestAuthService : IPreRequestAuthService
     private readonly ILogger<PreRequestAuthService> _logger;
     /// <summary>
     /// Keyed by BuildCacheKey, so one profile with different runtime variables holds separate
-    /// tokens. Failed results are stored too.
+    /// tokens. Only successful results are stored.
     /// </summary>
     private readonly ConcurrentDictionary<string, PreRequestAuthResult> _tokenCache = new();
 
@@ -85,8 +85,7 @@ public class PreRequestAuthService : IPreRequestAuthService
         => await ExecutePreRequestAsync(profileId, authentication, temporaryExecutionKey: null, cancellationToken);
 
     /// <summary>
-    /// A failed result is cached like a success and has no expiry, so it is returned until
-    /// ClearCache runs.
+    /// Only a successful result is cached; a failed one is tried again on the next call.
     /// </summary>
     public async Task<PreRequestAuthResult> ExecutePreRequestAsync(
         string profileId,
@@ -125,11 +124,12 @@ public class PreRequestAuthService : IPreRequestAuthService
             }
 
             // Only the first waiter reaches here; later waiters return the entry it stored when
-            // they re-check.
+            // they re-check, or try again if it failed.
             var result = await ExecutePreRequestInternalAsync(authentication, temporaryExecutionKey, cancellationToken);
 
-            // Cache the result
-            _tokenCache[cacheKey] = result;
+            // Cache the result when it succeeded
+            if (result.Success)
+                _tokenCache[cacheKey] = result;
 
             return result;
         }

@@ -115,7 +115,7 @@ public class ApiDataFetcher : BaseDataFetcher, IDataFetcher
 
     /// <summary>
     /// Mutates the shared profile object in place, so later users of the same profile see these
-    /// runtime variables.
+    /// runtime variables. The request's variables win; profile variables it does not name stay.
     /// </summary>
     private static void ApplyRuntimeVariables(ProfileConnectionConfig? profile, Dictionary<string, string>? runtimeVariables)
     {
@@ -126,11 +126,13 @@ public class ApiDataFetcher : BaseDataFetcher, IDataFetcher
             return;
         }
 
-        profile.ApiConnectionSettings.RuntimeVariables = runtimeVariables;
+        var merged = new Dictionary<string, string>(profile.ApiConnectionSettings.RuntimeVariables ?? new());
+        foreach (var (key, value) in runtimeVariables) merged[key] = value;
+        profile.ApiConnectionSettings.RuntimeVariables = merged;
         if (profile.ApiConnectionSettings.GlobalApiSettings?.Authentication != null)
         {
             // Keep auth-related runtime variables aligned too (basic/api_key use template rendering)
-            profile.ApiConnectionSettings.GlobalApiSettings.Authentication.RuntimeVariables = runtimeVariables;
+            profile.ApiConnectionSettings.GlobalApiSettings.Authentication.RuntimeVariables = merged;
         }
     }
 
@@ -289,9 +291,11 @@ public class ApiDataFetcher : BaseDataFetcher, IDataFetcher
                 break;
                 
             case System.Text.Json.JsonValueKind.Number:
-                // Numbers become double when they fit; otherwise the raw JSON text is kept as a
-                // string.
-                if (element.TryGetDouble(out var doubleValue))
+                // Integral numbers that fit a long stay long, others become double when they fit;
+                // otherwise the raw JSON text is kept as a string.
+                if (element.TryGetInt64(out var longValue))
+                    result[normalizedPrefix] = longValue;
+                else if (element.TryGetDouble(out var doubleValue))
                     result[normalizedPrefix] = doubleValue;
                 else
                     result[normalizedPrefix] = element.GetRawText();
@@ -323,7 +327,7 @@ public class ApiDataFetcher : BaseDataFetcher, IDataFetcher
         return element.ValueKind switch
         {
             System.Text.Json.JsonValueKind.String => element.GetString()!,
-            System.Text.Json.JsonValueKind.Number => element.TryGetDouble(out var d) ? d : element.GetRawText(),
+            System.Text.Json.JsonValueKind.Number => element.TryGetInt64(out var l) ? l : element.TryGetDouble(out var d) ? d : element.GetRawText(),
             System.Text.Json.JsonValueKind.True => true,
             System.Text.Json.JsonValueKind.False => false,
             System.Text.Json.JsonValueKind.Null => null!,
@@ -362,8 +366,8 @@ public class ApiDataFetcher : BaseDataFetcher, IDataFetcher
             .OrderBy(q => q.Key)
             .ToList();
         
-        // Runtime variables and the pre-request token are not part of this key, so requests that
-        // differ only in those share one cache entry.
+        // Runtime variables (the profile's and the request's) are part of this key; the pre-request
+        // token is not, since it follows from the profile and those variables.
         var keyData = new
         {
             ConnectionType = ConnectionType.ToString(),
@@ -375,6 +379,7 @@ public class ApiDataFetcher : BaseDataFetcher, IDataFetcher
             LimitDataCount = request.Options?.LimitDataCount,
             Headers = normalizedHeaders,
             QueryParams = normalizedQueryParams,
+            RuntimeVariables = new[] { request.Profile?.ApiConnectionSettings?.RuntimeVariables, request.RuntimeVariables },
             Payload = request.Cube?.GeneralBusinessIntegratorEndpoint?.PayloadSettings
         };
         

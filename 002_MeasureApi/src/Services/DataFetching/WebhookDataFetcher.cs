@@ -439,9 +439,10 @@ namespace MeasureApi.Services.DataFetching
                     break;
 
                 case System.Text.Json.JsonValueKind.Number:
-                    // Any number that fits in a double becomes a double, so large integers can
-                    // lose precision. The raw text is used only when TryGetDouble fails.
-                    result[normalizedKey] = element.TryGetDouble(out var doubleValue) ? doubleValue : element.GetRawText();
+                    // An integral number that fits a long stays a long; any other number that fits
+                    // in a double becomes a double. The raw text is used only when both fail.
+                    result[normalizedKey] = element.TryGetInt64(out var longValue) ? longValue
+                        : element.TryGetDouble(out var doubleValue) ? doubleValue : element.GetRawText();
                     break;
 
                 case System.Text.Json.JsonValueKind.True:
@@ -467,7 +468,7 @@ namespace MeasureApi.Services.DataFetching
             return element.ValueKind switch
             {
                 System.Text.Json.JsonValueKind.String => element.GetString(),
-                System.Text.Json.JsonValueKind.Number => element.TryGetDouble(out var d) ? d : element.GetRawText(),
+                System.Text.Json.JsonValueKind.Number => element.TryGetInt64(out var l) ? l : element.TryGetDouble(out var d) ? d : element.GetRawText(),
                 System.Text.Json.JsonValueKind.True => true,
                 System.Text.Json.JsonValueKind.False => false,
                 System.Text.Json.JsonValueKind.Null => null,
