@@ -180,6 +180,36 @@ public class SendTests : IClassFixture<MeasureApiFactory>
     }
 
     [Fact]
+    public async Task Process_joins_related_webhook_and_uploaded_file_cubes_with_the_request_auth_and_configured_base_url()
+    {
+        var (webhook, upload) = (Cloud.NewId(), Cloud.NewId());
+        await Cloud.SeedAsync("bi-studio-webhooks", $"wh{webhook}/{webhook}/a.json", Cloud.Utf8("[{\"loja\":\"Centro\",\"gerente\":\"Ana\"},{\"loja\":\"Bairro\",\"gerente\":\"Rui\"}]"));
+        await Cloud.SeedAsync("bi-studio-local-files", $"up/{upload}.csv", Cloud.Utf8("produto,nome\n1,Pão\n2,Leite\n"));
+        static object Related(int id, string key, string value) => new { id, name = $"Cubo {id}", generalBusinessIntegratorCubeFields = new[] {
+            new { id = 1, name = key, isSelected = true }, new { id = 2, name = value, isSelected = true } } };
+        static object Joined(string name, int target) => new { name, isSelected = true, outgoingRelationships = new[] { new { targetCubeId = target, targetFieldId = 1 } } };
+
+        var result = await Cloud.PostAsync(Client, "/api/cubeprocessor/process", new
+        {
+            authToken = Cloud.Token, // no baseUrl: it comes from HubCountApi:BaseUrl
+            cube = new { id = Cloud.NewId(), name = "Pedidos", generalBusinessIntegratorCubeFields = new object[] {
+                Joined("loja", webhook), Joined("produto", upload), new { name = "gerente", isSelected = true }, new { name = "nome", isSelected = true } } },
+            profile = CsvProfile(Csv("loja,produto\nCentro,1\nBairro,2\nCentro,2\n")),
+            cubesWithRelationship = new Dictionary<string, object>
+            {
+                ["Lojas"] = new { cube = Related(webhook, "loja", "gerente"), profile = new { id = "p2", connectionType = 4, webhookToken = $"wh{webhook}" } },
+                ["Produtos"] = new { cube = Related(upload, "produto", "nome"),
+                    profile = new { id = "p3", connectionType = 3, localFileConnectionSettings = new { fileType = "Csv", blobName = $"up/{upload}.csv" } } }
+            }
+        });
+
+        Assert.True((bool)result["success"]!, result.ToJsonString());
+        var rows = result["cubeRawData"]!.AsArray();
+        Assert.Equal(["Ana", "Rui", "Ana"], rows.Select(r => (string?)r!["gerente"]));
+        Assert.Equal(["Pão", "Leite", "Leite"], rows.Select(r => (string?)r!["nome"]));
+    }
+
+    [Fact]
     public async Task Load_last_published_runs_the_snapshot_with_and_without_a_filter()
     {
         var client = Client;

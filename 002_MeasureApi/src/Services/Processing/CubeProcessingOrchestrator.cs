@@ -251,6 +251,8 @@ public class CubeProcessingOrchestrator : ICubeProcessingOrchestrator
                     ApiConfig = request.ApiConfig,
                     PreRequestToken = pushPreRequestToken,
                     RuntimeVariables = request.RuntimeVariables,
+                    AuthToken = request.AuthToken,
+                    BaseUrl = request.BaseUrl,
                     CubesWithRelationship = null // Evitar recursão infinita
                 };
 
