@@ -3,6 +3,9 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using MeasureApi.Services.Database;
+using MeasureApi.Services.Database.Engines;
+using MeasureApi.Services.Security;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace MeasureApi.Tests;
 
@@ -234,6 +237,14 @@ public class DatabaseTests : IClassFixture<MeasureApiFactory>
         Assert.StartsWith(error, result.GetProperty("error").GetString());
     }
 
+    [Fact]
+    public async Task Network_policy_reads_the_host_behind_an_upper_case_protocol_prefix()
+    {
+        var policy = new OutboundNetworkPolicy { BlockPrivateNetworks = true };
+
+        Assert.Equal(OutboundNetworkPolicy.BlockedDestinationMessage, await policy.CheckHostAsync("TCP:10.0.0.5,1433"));
+    }
+
     private static JsonObject Profile(string engine) => new() { ["id"] = "db-" + engine, ["connectionType"] = 0, ["dbConnectionSettings"] = Settings(engine) };
 
     [Theory, MemberData(nameof(Engines))]
@@ -388,6 +399,21 @@ public class DatabaseTests : IClassFixture<MeasureApiFactory>
     }
 
     [Theory]
+    [InlineData("pg", "SELECT a FROM t;\n", "SELECT a FROM t LIMIT 5")]
+    [InlineData("my", "SELECT a FROM t;\n", "SELECT a FROM t LIMIT 5")]
+    [InlineData("oracle", "SELECT a FROM t ORDER BY a;\n", "SELECT a FROM t ORDER BY a FETCH FIRST 5 ROWS ONLY")]
+    public void Limit_goes_before_a_trailing_semicolon_and_line_break(string engine, string sql, string expected)
+    {
+        IDatabaseEngine target = engine switch
+        {
+            "pg" => new PostgresDatabaseEngine(NullLogger<PostgresDatabaseEngine>.Instance),
+            "my" => new MySqlDatabaseEngine(NullLogger<MySqlDatabaseEngine>.Instance),
+            _ => new OracleDatabaseEngine(NullLogger<OracleDatabaseEngine>.Instance)
+        };
+        Assert.Equal(expected, target.ApplyLimit(sql, 5));
+    }
+
+    [Theory]
     [InlineData("WITH a AS (SELECT 1 x), b AS (SELECT x FROM a) SELECT x FROM b", "WITH a AS (SELECT 1 x), b AS (SELECT x FROM a)", "SELECT x FROM b")]
     [InlineData("SELECT x FROM (WITH a AS (SELECT 1 x) SELECT x FROM a) s", "", "SELECT x FROM (WITH a AS (SELECT 1 x) SELECT x FROM a) s")]
     public void Split_separates_a_leading_with_from_the_main_select(string sql, string cte, string main)
@@ -425,6 +451,7 @@ public class DatabaseTests : IClassFixture<MeasureApiFactory>
     [InlineData("SELECT * INTO x FROM t", false, "SELECT INTO")]
     [InlineData("SELECT a AS comment FROM t", false, "'COMMENT'")]
     [InlineData("SELECT /*! DELETE */ 1", false, "executáveis")]
+    [InlineData("SELECT a FROM t WHERE id <= 3# it's the last id\nORDER BY a", true, null)]
     [InlineData("SELECT (1", false, "Parênteses")]
     [InlineData("SELECT 'x", false, "Literal")]
     [InlineData("   ", false, "não fornecida")]

@@ -254,9 +254,9 @@ namespace MeasureApi.Services.Database
                     continue;
                 }
 
-                // "#" starts a comment only at the beginning of the text or after whitespace, so
-                // identifiers such as a#b stay intact.
-                if (current == '#' && (index == 0 || char.IsWhiteSpace(query[index - 1])))
+                // "#" starts a comment wherever it does not continue a word: identifiers such as a#b
+                // are read whole by the word branch below, so they stay intact.
+                if (current == '#')
                 {
                     SkipLineComment(query, sanitized, ref index);
                     continue;

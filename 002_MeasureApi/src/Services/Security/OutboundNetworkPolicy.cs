@@ -328,7 +328,7 @@ public sealed class OutboundNetworkPolicy
 
         var colon = value.IndexOf(':');
         // Strips SQL Server protocol prefixes: "tcp:db1,1433" becomes "db1".
-        if (colon > 0 && value[..colon] is "tcp" or "np" or "lpc" or "admin")
+        if (colon > 0 && value[..colon].ToLowerInvariant() is "tcp" or "np" or "lpc" or "admin")
             value = value[(colon + 1)..];
 
         // "srv\\SQLEXPRESS" or "srv/service" keeps only "srv".

@@ -44,7 +44,7 @@ public class MySqlDatabaseEngine : BaseDatabaseEngine
 
         // Appends LIMIT at the end, so the query must not already end in something that cannot be
         // followed by LIMIT; queries that already have a top-level LIMIT are left as is.
-        return $"{query.TrimEnd(';')} LIMIT {limit}";
+        return $"{query.Trim().TrimEnd(';')} LIMIT {limit}";
     }
 
     public override async Task<DatabaseReadResult> ExecuteQueryAsync(

@@ -115,10 +115,10 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
 
         if (DatabaseQueryHelpers.HasOrderByAtDepthZero(query))
         {
-            return $"{query.TrimEnd(';')} FETCH FIRST {limit} ROWS ONLY";
+            return $"{query.Trim().TrimEnd(';')} FETCH FIRST {limit} ROWS ONLY";
         }
 
-        return $"{query.TrimEnd(';')} ORDER BY 1 FETCH FIRST {limit} ROWS ONLY";
+        return $"{query.Trim().TrimEnd(';')} ORDER BY 1 FETCH FIRST {limit} ROWS ONLY";
     }
 
     public override string ApplyPagination(string query, int pageNumber, int pageSize)
@@ -154,6 +154,8 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
             finalQuery = finalQuery.TrimEnd(';');
 
             using var connection = await GetConnectionWithFallback(settings, cancellationToken);
+            // Sem transação explícita o driver faz autocommit e encerra a transação read-only antes da query.
+            using var transaction = connection.BeginTransaction();
 
             using var command = connection.CreateCommand();
             command.CommandText = "SET TRANSACTION READ ONLY";

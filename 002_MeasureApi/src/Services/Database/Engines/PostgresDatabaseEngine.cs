@@ -46,7 +46,7 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
 
         // Trailing semicolons are removed first, so "SELECT 1;" with limit 100 becomes "SELECT 1
         // LIMIT 100".
-        return $"{query.TrimEnd(';')} LIMIT {limit}";
+        return $"{query.Trim().TrimEnd(';')} LIMIT {limit}";
     }
 
     public override async Task<DatabaseReadResult> ExecuteQueryAsync(

@@ -52,9 +52,9 @@ namespace MeasureApi.Services.Database.Mappings
                 return jsType;
             }
 
-            // Prefix matching follows dictionary enumeration order, so "TIMESTAMP(3)" may match
-            // "TIME" and become "string" rather than "Date".
-            foreach (var mapping in TypeMapping)
+            // Longer keys are tried first, so "TIMESTAMP(3)" matches "TIMESTAMP" and becomes "Date"
+            // rather than "TIME" and "string".
+            foreach (var mapping in TypeMapping.OrderByDescending(m => m.Key.Length))
             {
                 if (normalized.StartsWith(mapping.Key, StringComparison.OrdinalIgnoreCase))
                 {

@@ -52,6 +52,7 @@ public static class SapHanaTypeMapping
 
         // Espacial e Avançado
         { "ST_GEOMETRY", "Object" },
+        { "ST_POINT", "Object" },
         { "JSON", "Object" }
     };
 
