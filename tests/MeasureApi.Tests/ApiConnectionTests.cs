@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using MeasureApi.Models;
 using MeasureApi.Services.Api;
+using MeasureApi.Services.DataFetching;
 using MeasureApi.Tests.ApiConnection;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -127,6 +128,16 @@ public class ApiConnectionTests : IClassFixture<MeasureApiFactory>, IClassFixtur
 
         Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
         Assert.Equal("""[{"id":1},{"id":2}]""", _api.CallsTo("/items").Last().Body);
+
+        // A configured Content-Type with a charset is sent as given.
+        (_, result) = await PostAsync("/api/api-connection/send", """
+            {"profile":{"id":"$ID","apiConnectionSettings":{"globalApiSettings":{"baseUrl":"$API",
+               "headers":[{"key":"Content-Type","value":"application/json; charset=utf-8"}]}}},
+             "endpoint":{"urlPath":"items","method":"POST","payloadSettings":{"body":"[{\"id\":3}]"}}}
+            """);
+
+        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+        Assert.Equal("application/json; charset=utf-8", _api.CallsTo("/items").Last().Headers["Content-Type"]);
     }
 
     [Fact]
@@ -348,6 +359,7 @@ public class ApiConnectionTests : IClassFixture<MeasureApiFactory>, IClassFixtur
     [Theory]
     [InlineData("big", "items")]
     [InlineData("big?root=1", "")]
+    [InlineData("big", "items.0")]
     public async Task ApiCube_keeps_a_large_integer_whole(string urlPath, string extractionPath)
     {
         var (_, result) = await PostAsync("/api/cubeprocessor/process", """
@@ -358,6 +370,39 @@ public class ApiConnectionTests : IClassFixture<MeasureApiFactory>, IClassFixtur
 
         Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
         Assert.Equal("1234567890123456789", result.GetProperty("cubeRawData")[0].GetProperty("id").GetRawText());
+    }
+
+    [Fact]
+    public async Task ApiFetcher_leaves_a_shared_profile_as_it_was()
+    {
+        var fetcher = _factory.Services.GetRequiredService<IDataFetcherFactory>().GetFetcher(ConnectionType.API);
+        var profile = new ProfileConnectionConfig
+        {
+            Id = NewId(),
+            ConnectionType = ConnectionType.API,
+            ApiConnectionSettings = new ApiConnectionSettings
+            {
+                GlobalApiSettings = new GlobalApiSettingsDto { BaseUrl = Api },
+                RuntimeVariables = new Dictionary<string, string> { ["tk"] = "TK-77" }
+            }
+        };
+        var cube = new CubeDto
+        {
+            Id = 11,
+            GeneralBusinessIntegratorEndpoint = new EndpointDto
+            {
+                UrlPath = "items",
+                DataExtractionPath = "items",
+                PayloadSettings = new EndpointPayloadSettingsDto { Params = [new KeyValueDto { Key = "access_token", Value = "@tk" }] }
+            }
+        };
+        var options = new ProcessingOptions { ForceRefresh = true };
+
+        // One run with its own variables, then one without, both on the same profile object.
+        await fetcher.FetchAsync(new CubeProcessRequest { Cube = cube, Profile = profile, Options = options, RuntimeVariables = new() { ["tk"] = "RUN-1" } });
+        await fetcher.FetchAsync(new CubeProcessRequest { Cube = cube, Profile = profile, Options = options });
+
+        Assert.Equal(["RUN-1", "TK-77"], _api.CallsTo("/items").TakeLast(2).Select(c => c.Query["access_token"]));
     }
 
     // ---- rules the jobs rest on ----
@@ -475,6 +520,7 @@ public class ApiConnectionTests : IClassFixture<MeasureApiFactory>, IClassFixtur
     [InlineData("""{"items":[{"name":"a"},{"name":"b"}]}""", "items.name", "value:Category")]
     [InlineData("""[{"id":"2024-05-01","ok":true}]""", null, "id:Date,ok:Category")]
     [InlineData("""{"id":1,"who":{"n":"x"},"tags":[{"k":"x"}]}""", null, "id:Value,who:Object,who.n:Category,tags:Object,tags.k:Category")]
+    [InlineData("""{"data":{"id":1,"who":{"n":"x"}}}""", "data", "id:Value,who:Object,who.n:Category")]
     [InlineData("""{"rows":[{"id":1}]}""", "nope", "")]
     public void Fields_are_extracted_at_the_path_and_flattened(string body, string? path, string expected)
     {

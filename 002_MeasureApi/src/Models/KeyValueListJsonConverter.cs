@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -40,9 +41,15 @@ namespace MeasureApi.Models
                         // Lower-casing makes "Key" and "KEY" match as well.
                         var prop = reader.GetString()?.ToLowerInvariant();
                         reader.Read();
-                        // GetString throws if the value is not a string or null; a JSON null
-                        // becomes "".
-                        var val = reader.GetString() ?? "";
+                        // A number or boolean is kept as its text, as in the object form; a JSON
+                        // null becomes "", and GetString throws for a nested object or array.
+                        var val = reader.TokenType switch
+                        {
+                            JsonTokenType.Number => reader.TryGetInt64(out var n) ? n.ToString() : reader.GetDouble().ToString(CultureInfo.InvariantCulture),
+                            JsonTokenType.True   => "true",
+                            JsonTokenType.False  => "false",
+                            _                    => reader.GetString() ?? ""
+                        };
 
                         if (prop == "key")         entry.Key = val;
                         else if (prop == "value")  entry.Value = val;
@@ -72,9 +79,9 @@ namespace MeasureApi.Models
                     switch (reader.TokenType)
                     {
                         case JsonTokenType.String:          propValue = reader.GetString() ?? ""; break;
-                        // Integers keep exact digits; other numbers go through double and use
-                        // current culture formatting.
-                        case JsonTokenType.Number:          propValue = reader.TryGetInt64(out var l) ? l.ToString() : reader.GetDouble().ToString(); break;
+                        // Integers keep exact digits; other numbers go through double and are
+                        // written with a dot, whatever the server's culture.
+                        case JsonTokenType.Number:          propValue = reader.TryGetInt64(out var l) ? l.ToString() : reader.GetDouble().ToString(CultureInfo.InvariantCulture); break;
                         case JsonTokenType.True:            propValue = "true"; break;
                         case JsonTokenType.False:           propValue = "false"; break;
                         case JsonTokenType.Null:            propValue = ""; break;

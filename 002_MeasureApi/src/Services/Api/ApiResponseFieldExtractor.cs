@@ -324,6 +324,13 @@ public sealed class ApiResponseFieldExtractor : IApiResponseFieldExtractor
             return dictEnumerable.ToList();
         }
 
+        // A single object (the response, or a path that resolves to a JSON object) is one row,
+        // not a list of its key/value pairs.
+        if (target is IDictionary)
+        {
+            return ExtractSingleObjectFromResponse(target);
+        }
+
         if (target is IEnumerable enumerable and not string)
         {
             var rows = new List<Dictionary<string, object?>>();

@@ -479,7 +479,11 @@ public class ApiService : IApiService
                     // FirstOrDefault on a dictionary yields a default pair whose Value is null
                     // when no Content-Type exists, which triggers the JSON fallback.
                     var requestContentType = headers?.FirstOrDefault(h => h.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)).Value ?? "application/json";
-                    request.Content = new StringContent(body, Encoding.UTF8, requestContentType);
+                    // Parsed whole, so parameters such as a charset are kept; a value without a
+                    // charset gets utf-8, the encoding of the body.
+                    var mediaType = MediaTypeHeaderValue.Parse(requestContentType);
+                    mediaType.CharSet ??= Encoding.UTF8.WebName;
+                    request.Content = new StringContent(body, Encoding.UTF8, mediaType);
                 }
 
                 _logger.LogDebug("Executing {Method} {Url}", method, url);
@@ -1385,6 +1389,10 @@ public class ApiService : IApiService
             }
             return resultList;
         }
+
+        // A path that resolves to a single object gives that object as one record.
+        if (data is Dictionary<string, object> single)
+            return new List<Dictionary<string, object>> { single };
 
         // Fallback for List<Dictionary<string, object>>
         if (data is List<Dictionary<string, object>> listResult)

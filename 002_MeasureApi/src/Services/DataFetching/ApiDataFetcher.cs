@@ -50,11 +50,11 @@ public class ApiDataFetcher : BaseDataFetcher, IDataFetcher
             }
 
             // Runtime variables (query/path/header/payload templates) must always win over profile defaults.
-            ApplyRuntimeVariables(request.Profile, request.RuntimeVariables);
+            var profile = ApplyRuntimeVariables(request.Profile, request.RuntimeVariables);
 
             // Executa requisição paginada usando infraestrutura existente
             var apiResult = await _apiService.ExecutePaginatedRequestAsync(
-                request.Profile,
+                profile,
                 endpoint,
                 request.Options?.LimitDataCount,
                 request.Options?.ForceRefresh ?? false,
@@ -114,19 +114,20 @@ public class ApiDataFetcher : BaseDataFetcher, IDataFetcher
     }
 
     /// <summary>
-    /// Mutates the shared profile object in place, so later users of the same profile see these
-    /// runtime variables. The request's variables win; profile variables it does not name stay.
+    /// Returns a copy of the profile that carries these runtime variables, so the caller's profile,
+    /// which other requests may share, is left as it was. The request's variables win; profile
+    /// variables it does not name stay.
     /// </summary>
-    private static void ApplyRuntimeVariables(ProfileConnectionConfig? profile, Dictionary<string, string>? runtimeVariables)
+    private static ProfileConnectionConfig? ApplyRuntimeVariables(ProfileConnectionConfig? profile, Dictionary<string, string>? runtimeVariables)
     {
-        // An empty or null variable map leaves the profile untouched, so earlier values stay in
-        // place.
+        // An empty or null variable map leaves the profile as it is, so its own values apply.
         if (profile?.ApiConnectionSettings == null || runtimeVariables == null || runtimeVariables.Count == 0)
         {
-            return;
+            return profile;
         }
 
-        var merged = new Dictionary<string, string>(profile.ApiConnectionSettings.RuntimeVariables ?? new());
+        profile = System.Text.Json.JsonSerializer.Deserialize<ProfileConnectionConfig>(System.Text.Json.JsonSerializer.Serialize(profile))!;
+        var merged = new Dictionary<string, string>(profile.ApiConnectionSettings!.RuntimeVariables ?? new());
         foreach (var (key, value) in runtimeVariables) merged[key] = value;
         profile.ApiConnectionSettings.RuntimeVariables = merged;
         if (profile.ApiConnectionSettings.GlobalApiSettings?.Authentication != null)
@@ -134,6 +135,7 @@ public class ApiDataFetcher : BaseDataFetcher, IDataFetcher
             // Keep auth-related runtime variables aligned too (basic/api_key use template rendering)
             profile.ApiConnectionSettings.GlobalApiSettings.Authentication.RuntimeVariables = merged;
         }
+        return profile;
     }
 
     /// <summary>
