@@ -236,8 +236,8 @@ public class FormulaEvaluator
     }
 
     /// <summary>
-    /// The first error wins. When an outer function such as IFERROR evaluates an inner one that
-    /// fails, the inner message is kept.
+    /// The first error wins. When an outer function evaluates an inner one that fails, the inner
+    /// message is kept; IFERROR drops it when it takes its fallback.
     /// </summary>
     private static void SetRuntimeError(string message)
     {
@@ -270,15 +270,19 @@ public class FormulaEvaluator
                         args.Result = null;
                     }},
                     {"IFERROR", (args) => {
+                        // An error that a function inside the first argument records is handled
+                        // here by the fallback, so it is dropped and does not fail the formula.
+                        var error = _runtimeError.Value;
                         try { 
                             var res = args.Parameters.Evaluate(0);
-                            if (res == null || (res is double d && (double.IsNaN(d) || double.IsInfinity(d)))) {
+                            if (res == null || _runtimeError.Value != error || (res is double d && (double.IsNaN(d) || double.IsInfinity(d)))) {
+                                _runtimeError.Value = error;
                                 args.Result = args.Parameters.Evaluate(1);
                             } else {
                                 args.Result = res;
                             }
                         }
-                        catch { args.Result = args.Parameters.Evaluate(1); }
+                        catch { _runtimeError.Value = error; args.Result = args.Parameters.Evaluate(1); }
                     }},
                     {"IFEMPTY", (args) => {
                         var res = args.Parameters.Evaluate(0);
@@ -630,8 +634,10 @@ public class FormulaEvaluator
 
         var s = value as string;
         if (s != null) {
-            // Try to parse as number, as requested ("sempre deve vir como número")
-            if (double.TryParse(s, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var num))
+            // Try to parse as number, as requested ("sempre deve vir como número"). As in VALUE,
+            // the last of ',' and '.' is the decimal mark, so "1,5" gives 1.5 and not 15.
+            var t = s.LastIndexOf(',') > s.LastIndexOf('.') ? s.Replace(".", "").Replace(",", ".") : s.Replace(",", "");
+            if (double.TryParse(t, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var num))
                 return num;
 
             return s;
@@ -716,9 +722,6 @@ public class FormulaEvaluator
         }
 
         var str = arg.ToString();
-        // Try invariant/iso parse first
-        if (DateTime.TryParse(str, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
-            return true;
 
         string[] exactFormats =
         {
@@ -760,7 +763,12 @@ public class FormulaEvaluator
             "yyyy.MM.dd hh:mm:ss tt"
         };
 
+        // The exact formats come first, so "05/03/2024" is read day-first as 5 March.
         if (DateTime.TryParseExact(str, exactFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
+            return true;
+
+        // Then the invariant/iso parse
+        if (DateTime.TryParse(str, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
             return true;
 
         errorMessage = $"Invalid date format: {arg.GetType().Name} - Value: {str}";

@@ -196,7 +196,9 @@ public class CubeProcessingTests : IClassFixture<MeasureApiFactory>
     public async Task Failed_formulas_leave_the_field_null_and_say_why()
     {
         var fields = Fields.Replace("[preco] * [quantidade]", "[preco] *").TrimEnd().TrimEnd(']') + """
-            ,{"name":"a","isSelected":true,"formula":"[b] + 1"},{"name":"b","isSelected":true,"formula":"[a] + 1"}]
+            ,{"name":"a","isSelected":true,"formula":"[b] + 1"},{"name":"b","isSelected":true,"formula":"[a] + 1"},
+             {"name":"c","isSelected":true,"formula":"[s] + [d]"},{"name":"s","isSelected":true,"formula":"[s] + 1"},
+             {"name":"d","isSelected":true,"formula":"[c] + 1"}]
             """;
 
         var r = await Process(Req(fields: fields));
@@ -205,6 +207,7 @@ public class CubeProcessingTests : IClassFixture<MeasureApiFactory>
         {
             Assert.Null(row!["total"]);
             Assert.Null(row["a"]);
+            Assert.Null(row["d"]); // c -> s -> s, then c -> d -> c
         });
         var errors = r["formulaErrors"]!.AsArray();
         var parse = errors.Where(e => (string)e!["fieldName"]! == "total").ToList();
@@ -230,6 +233,9 @@ public class CubeProcessingTests : IClassFixture<MeasureApiFactory>
     [InlineData("ROUND({preco} / 3, 2) + ${quantidade}", "5.5")]
     [InlineData("[desconhecido] + [vazio] + 1", "1")]
     [InlineData("IFERROR(1 / 0, -1)", "-1")]
+    [InlineData("IFERROR(VALUE('x'), 1) + IFERROR(CONCAT(VALUE('x'), 'a'), 2)", "3")]
+    [InlineData("[texto] * 2", "3")]                                   // "1,5" is 1.5
+    [InlineData("DATE_ONLY(PARSE_DATE('05/03/2024'), 'yyyy-MM-dd')", "2024-03-05")] // day first
     public void Formula_functions(string formula, string expected)
     {
         var ok = Evaluate(formula, out var result, out var error);
@@ -266,7 +272,7 @@ public class CubeProcessingTests : IClassFixture<MeasureApiFactory>
         new FormulaEvaluator().TryEvaluateFormula(formula, new Dictionary<string, object?>
         {
             ["preco"] = 10.5, ["quantidade"] = 2.0, ["categoria"] = "Norte",
-            ["data"] = new DateTime(2024, 1, 15), ["vazio"] = null,
+            ["data"] = new DateTime(2024, 1, 15), ["vazio"] = null, ["texto"] = "1,5",
         }, out result, out error);
 
     // ---------------------------------------------------------------- periods and aggregations

@@ -84,6 +84,7 @@ public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDispos
     [InlineData("csv")]
     [InlineData("csv;")]
     [InlineData("xlsx")]
+    [InlineData("xlsx;")]
     [InlineData("sheets")]
     [InlineData("O'Brien")]
     public async Task Cube_from_a_file_or_a_sheet_gives_rows_and_a_measure(string source)
@@ -98,9 +99,11 @@ public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDispos
                 profile = new { id = "p", connectionType = 3, localFileConnectionSettings = new { filePath = File("vendas.csv", "data;produto;valor\n2024-01-05;A;10,5\n2024-02-06;B;20\n2024-03-06;C;5\n") } };
                 break;
             case "xlsx":
+            case "xlsx;": // values as text with decimal commas
                 // The table starts at C3 under a title, on the second sheet.
                 var rows = new List<Dictionary<string, object?>> { Row(null, "Relatório"), Row(), Row(null, null, "Data", "Produto", "Valor") };
-                rows.AddRange(VendasRows().Select(r => Row(null, null, r["Data"], r["Produto"], r["Valor"])));
+                rows.AddRange(VendasRows().Select(r => Row(null, null, r["Data"], r["Produto"],
+                    source == "xlsx;" ? Convert.ToString(r["Valor"], new System.Globalization.CultureInfo("pt-BR")) : r["Valor"])));
                 var path = Xlsx("cubo.xlsx", ("Capa", new[] { Row("x") }), ("Vendas", rows));
                 sheet = new { sheetId = "Vendas", startCell = "C3" };
                 profile = new { id = "p", connectionType = 3, localFileConnectionSettings = new { filePath = path, fileType = "xlsx" } };
@@ -216,15 +219,15 @@ public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDispos
     {
         var path = Xlsx("h.xlsx", ("S", new[]
         {
-            Row(null, null, null, null, null),
-            Row("Data", null, "Valor", "Valor", "Hora"),
-            Row(45296, "x", 1, 2, 0.5)
+            Row(null, null, null, null, null, null),
+            Row("Data", null, "Valor", "Valor", "Hora", "Valor 2"),
+            Row(45296, "x", 1, 2, 0.5, 3)
         }));
 
         var page = await Files().GetSheetPageAsync(path, "xlsx", 0, 0, 10);
 
-        Assert.Equal(new[] { "data", "column2", "valor", "valor_2", "hora" }, page.Headers);
-        Assert.Equal(new object?[] { new DateTime(2024, 1, 5), "x", 1.0, 2.0, TimeSpan.FromHours(12) }, page.Rows.Single());
+        Assert.Equal(new[] { "data", "column2", "valor", "valor_2", "hora", "valor_2_2" }, page.Headers);
+        Assert.Equal(new object?[] { new DateTime(2024, 1, 5), "x", 1.0, 2.0, TimeSpan.FromHours(12), 3.0 }, page.Rows.Single());
     }
 
     [Theory]

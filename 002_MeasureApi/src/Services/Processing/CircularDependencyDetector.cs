@@ -41,8 +41,7 @@ public static class CircularDependencyDetector
             var fieldName = FieldNormalizer.NormalizeConfigFieldPath(field.Name ?? "");
             if (!visited.Contains(fieldName))
             {
-                // The stack is emptied before each new root because HasCycle returns early on a
-                // cycle without popping the fields above it.
+                // Each new root starts from an empty stack.
                 recursionStack.Clear();
                 HasCycle(fieldName, new List<string>(), fieldDependencies, visited, recursionStack, circularFields);
             }
@@ -90,22 +89,23 @@ public static class CircularDependencyDetector
         visited.Add(fieldName);
         recursionStack.Add(fieldName);
 
+        var found = false;
         if (fieldDependencies.TryGetValue(fieldName, out var dependencies))
         {
             foreach (var dep in dependencies)
             {
                 var newPath = new List<string>(path) { fieldName };
-                // The first cycle found ends the search from this root; fields left unvisited are
-                // picked up by later roots in the outer loop.
+                // Every dependency is searched even after a cycle is found, because this field is
+                // now visited and no later root comes back to the dependencies left out.
                 if (HasCycle(dep, newPath, fieldDependencies, visited, recursionStack, circularFields))
                 {
-                    return true;
+                    found = true;
                 }
             }
         }
 
         recursionStack.Remove(fieldName);
-        return false;
+        return found;
     }
 
     /// <summary>

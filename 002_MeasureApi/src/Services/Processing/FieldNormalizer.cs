@@ -352,8 +352,12 @@ public static class FieldNormalizer
             }
             else
             {
-                counts[normalized]++;
-                result.Add($"{normalized}_{counts[normalized]}");
+                // A suffixed name already in use is skipped: "Id", "Id", "Id_2" -> "Id", "Id_2",
+                // "Id_2_2"; "Id_2", "Id", "Id" -> "Id_2", "Id", "Id_3".
+                string name;
+                do name = $"{normalized}_{++counts[normalized]}"; while (counts.ContainsKey(name));
+                counts[name] = 1;
+                result.Add(name);
             }
         }
 

@@ -20,7 +20,7 @@ public class FieldProcessor : IFieldProcessor
     public FieldProcessor(ILogger<FieldProcessor> logger)
     {
         _logger = logger;
-        _formulaEvaluator = new FormulaEvaluator(logger as ILogger<FormulaEvaluator>);
+        _formulaEvaluator = new FormulaEvaluator(logger);
     }
 
     public RowsProcessResult ProcessRows(List<Dictionary<string, object>> rows, List<CubeFieldDto> fields, ConnectionType? cubeType = null)
@@ -175,8 +175,8 @@ public class FieldProcessor : IFieldProcessor
         // Creating a list wrapper is acceptable for Python parity and less code duplication.
         var rows = new List<Dictionary<string, object>> { row };
         var result = ProcessRows(rows, fields, cubeType);
-        // Errors carry RowIndex 0 here, not rowIndex, because the bulk path numbers rows by list
-        // position.
+        // The bulk path numbers rows by list position, so its 0 is replaced by rowIndex.
+        foreach (var error in result.Errors) error.RowIndex = rowIndex;
         return new RowProcessResult { Item = result.Rows[0], Errors = result.Errors };
     }
 

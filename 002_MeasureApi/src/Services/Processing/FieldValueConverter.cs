@@ -57,6 +57,10 @@ namespace MeasureApi.Services.Processing
             // Remove espaços e símbolos de moeda
             var cleaned = value.Replace(" ", "").Replace("R$", "").Replace("$", "");
 
+            // The last of ',' and '.' is the decimal mark, as in the formulas' VALUE, so "1,5" is
+            // 1.5 and not 15.
+            cleaned = cleaned.LastIndexOf(',') > cleaned.LastIndexOf('.') ? cleaned.Replace(".", "").Replace(",", ".") : cleaned;
+
             // Tenta parse com cultura invariante (ponto como decimal)
             if (double.TryParse(cleaned, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var result))
             {
