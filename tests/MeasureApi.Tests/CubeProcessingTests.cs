@@ -295,6 +295,10 @@ public class CubeProcessingTests : IClassFixture<MeasureApiFactory>
 
         var categories = result.Data.Single(m => m.Period == (EReportPeriod)period).Categories!;
         Assert.Equal(key, Assert.Single(categories["-"]).Key);
+        // The key falls in the date's own period, also for a week across the new year.
+        Assert.Equal(
+            PeriodCalculator.GetPeriod(DateTime.Parse(date, CultureInfo.InvariantCulture), (EReportPeriod)period, (EWeekStartDay)weekStart),
+            PeriodCalculator.GetPeriod(DateTime.Parse(key, CultureInfo.InvariantCulture), (EReportPeriod)period, (EWeekStartDay)weekStart));
     }
 
     [Theory]
@@ -344,6 +348,17 @@ public class CubeProcessingTests : IClassFixture<MeasureApiFactory>
         Assert.Equal("""{"-":{"2024-01-01":3}}""", Categories(r, 101, 5));
     }
 
+    [Theory]
+    [InlineData("itens[1].v", "10")] // an index part picks one element of a JSON array
+    [InlineData("item", "")]         // a missing key named like a member of the JSON element
+    [InlineData("valueKind", "")]
+    public void Nested_path_on_json_data(string path, string expected)
+    {
+        var json = System.Text.Json.JsonDocument.Parse("""{"itens":[{"v":1},{"v":10}],"id":5}""").RootElement;
+
+        Assert.Equal(expected, string.Join(",", NestedPathNavigator.GetValues(json, path)));
+    }
+
     // ---------------------------------------------------------------- filters, joins, row cap
 
     [Theory]
@@ -386,6 +401,22 @@ public class CubeProcessingTests : IClassFixture<MeasureApiFactory>
         Assert.Null(r["cubeMeasureWarnings"]);
         Assert.Equal(dailyReceita, Categories(r, 101, 7));
         Assert.Equal("""{"-":{"2024-01-01":3}}""", Categories(r, 102, 5));
+    }
+
+    [Fact]
+    public async Task Date_filter_naming_no_period_preset_is_reported_as_invalid()
+    {
+        // A number such as a year names no preset, as legacy text or as periodPreset.
+        Assert.False(new DateFilterResolver().TryResolveLegacy("2024", out _, out var error));
+        Assert.Equal("Date filter value '2024' is invalid.", error);
+        var measure = Receita.TrimEnd('}') + ""","filters":[{"filterItems":[{"valueFieldName":"data","comparisonType":1,"dateFilterValue":{"kind":"period","periodPreset":2024}}]}]}""";
+
+        var r = await Process(Req(measures: $"[{measure}]"));
+
+        var warning = Assert.Single(r["cubeMeasureWarnings"]!.AsArray())!;
+        Assert.Equal("invalidFilterDate", (string)warning["warningType"]!);
+        Assert.Equal("Unsupported date filter periodPreset '2024'.", (string)warning["details"]!);
+        Assert.Equal("{}", Categories(r, 101, 7));
     }
 
     [Fact]

@@ -58,6 +58,11 @@ public sealed class DateFilterResolver
                     error = "Period date filter requires periodPreset.";
                     return false;
                 }
+                if (!Enum.IsDefined(value.PeriodPreset.Value))
+                {
+                    error = $"Unsupported date filter periodPreset '{value.PeriodPreset.Value}'.";
+                    return false;
+                }
                 resolution = ResolvePeriod(value.PeriodPreset.Value, currentDate);
                 return true;
 
@@ -351,10 +356,11 @@ public sealed class DateFilterResolver
             _ => default,
         };
         // Success is the alias list or Enum.TryParse. Enum.TryParse also accepts numeric strings
-        // such as "3", so a number string can select a preset.
+        // such as "3", so a number string can select a preset; a number that names no preset,
+        // such as a year, fails.
         return compact is "CURRENTWEEK" or "CURRENTMONTH" or "CURRENTQUARTER" or "CURRENTYEAR"
             or "PREVIOUSWEEK" or "PREVIOUSMONTH" or "PREVIOUSQUARTER" or "PREVIOUSYEAR"
-            || Enum.TryParse(compact, ignoreCase: true, out preset);
+            || Enum.TryParse(compact, ignoreCase: true, out preset) && Enum.IsDefined(preset);
     }
 
     /// <summary>

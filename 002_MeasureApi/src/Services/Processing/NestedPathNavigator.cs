@@ -124,13 +124,13 @@ public static class NestedPathNavigator
                 // Negative indexes cannot reach here because the pattern only admits digits.
                 results.AddRange(GetValuesRecursive(currentList2[numericIndex], parts, index + 1));
             }
-            // IEnumerable não-indexável (ex.: IEnumerable<T>) ou índice fora do intervalo:
-            // avança o enumerador até o índice desejado.
-            else if (current is IEnumerable currentEnumerable)
+            // IEnumerable não-indexável (ex.: IEnumerable<T>), array JSON ou índice fora do
+            // intervalo: avança o enumerador até o índice desejado.
+            else if (current is IEnumerable || current is JsonElement { ValueKind: JsonValueKind.Array })
             {
                 // Also reached for an IList when the index is past Count, where Skip yields
                 // nothing; a null element at the index is treated as absent.
-                var target = System.Linq.Enumerable.Cast<object?>(currentEnumerable)
+                var target = EnumerateListInternal(current)
                     .Skip(numericIndex)
                     .FirstOrDefault();
                 if (target != null)
@@ -278,10 +278,10 @@ public static class NestedPathNavigator
                     }
                 }
             }
-            else
+            else if (current is not (JsonElement or IDictionary))
             {
-                // Reflection is the last resort for plain objects; JsonElement and IDictionary
-                // never get here because they are handled above.
+                // Reflection is the last resort for plain objects; a JsonElement or IDictionary
+                // whose key is missing is not searched for its own members.
                 var prop = TryGetInstanceProperty(current, key);
                 if (prop != null)
                 {
@@ -571,8 +571,9 @@ public static class NestedPathNavigator
             return je.ValueKind switch
             {
                 JsonValueKind.String => je.GetString(),
-                // Preserva a precisão total retornando decimal.
-                JsonValueKind.Number => je.GetDecimal(),
+                // Preserva a precisão total retornando decimal; fora do intervalo do decimal, double
+                // ou, se nem este couber, o texto do número.
+                JsonValueKind.Number => je.TryGetDecimal(out var number) ? number : je.TryGetDouble(out var real) ? real : je.GetRawText(),
                 JsonValueKind.True => true,
                 JsonValueKind.False => false,
                 JsonValueKind.Null => null,

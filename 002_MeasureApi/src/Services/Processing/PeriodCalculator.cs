@@ -56,7 +56,7 @@ public static class PeriodCalculator
         var firstDayOfWeek = date.AddDays(offset);
 
         // ── Determine the week number and the year it belongs to ──────────────
-        var week = Calendar.GetWeekOfYear(firstDayOfWeek, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+        var week = ISOWeek.GetWeekOfYear(firstDayOfWeek);
         var year = firstDayOfWeek.Year;
 
         // Example: Friday 1 Jan 2021 is week 53 of the calendar, so it is credited to 2020.
@@ -130,8 +130,7 @@ public static class PeriodCalculator
     /// </summary>
     public static string FormatPeriodDate(DateTime date)
     {
-        // Uses the current culture's calendar and digits, so output can differ from ISO form under
-        // non-Gregorian cultures.
-        return date.ToString("yyyy-MM-dd");
+        // The invariant culture keeps the Gregorian calendar, whatever the process culture.
+        return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     }
 }
