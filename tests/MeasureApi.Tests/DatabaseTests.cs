@@ -402,12 +402,16 @@ public class DatabaseTests : IClassFixture<MeasureApiFactory>
     [InlineData("pg", "SELECT a FROM t;\n", "SELECT a FROM t LIMIT 5")]
     [InlineData("my", "SELECT a FROM t;\n", "SELECT a FROM t LIMIT 5")]
     [InlineData("oracle", "SELECT a FROM t ORDER BY a;\n", "SELECT a FROM t ORDER BY a FETCH FIRST 5 ROWS ONLY")]
+    [InlineData("odbc", "SELECT a FROM t; ", "SELECT a FROM t LIMIT 5")]
+    [InlineData("hana", "SELECT a FROM t;\n", "SELECT a FROM t LIMIT 5")]
     public void Limit_goes_before_a_trailing_semicolon_and_line_break(string engine, string sql, string expected)
     {
         IDatabaseEngine target = engine switch
         {
             "pg" => new PostgresDatabaseEngine(NullLogger<PostgresDatabaseEngine>.Instance),
             "my" => new MySqlDatabaseEngine(NullLogger<MySqlDatabaseEngine>.Instance),
+            "odbc" => new OdbcDatabaseEngine(NullLogger<OdbcDatabaseEngine>.Instance),
+            "hana" => new SapHanaDatabaseEngine(NullLogger<SapHanaDatabaseEngine>.Instance),
             _ => new OracleDatabaseEngine(NullLogger<OracleDatabaseEngine>.Instance)
         };
         Assert.Equal(expected, target.ApplyLimit(sql, 5));

@@ -68,7 +68,7 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
             return query;
         }
 
-        return $"{query.TrimEnd(';')} LIMIT {limit}";
+        return $"{query.Trim().TrimEnd(';')} LIMIT {limit}";
     }
 
     public override string ApplyPagination(string query, int pageNumber, int pageSize)

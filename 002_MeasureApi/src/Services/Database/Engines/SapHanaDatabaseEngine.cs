@@ -57,7 +57,7 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
             return query;
 
         // SAP HANA suporta TOP e LIMIT
-        return $"{query.TrimEnd(';')} LIMIT {limit}";
+        return $"{query.Trim().TrimEnd(';')} LIMIT {limit}";
     }
 
     public override async Task<DatabaseReadResult> ExecuteQueryAsync(
