@@ -146,8 +146,10 @@ public class CubeProcessingTests : IClassFixture<MeasureApiFactory>
         Assert.Equal("[]", (await Post(client, "process-all", "[]")).ToJsonString());
     }
 
-    [Fact]
-    public async Task Pipe_answers_one_bom_prefixed_line_with_the_pascal_case_response()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // a duplex client keeps its write side open while it reads the reply
+    public async Task Pipe_answers_one_bom_prefixed_line_with_the_pascal_case_response(bool halfClose)
     {
         _ = _factory.Server; // starts the host, and with it the pipe server
         var path = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + _factory.PipeName);
@@ -160,9 +162,9 @@ public class CubeProcessingTests : IClassFixture<MeasureApiFactory>
 
         using var stream = new NetworkStream(socket);
         await stream.WriteAsync(Encoding.UTF8.GetBytes(Req()));
-        socket.Shutdown(SocketShutdown.Send); // the server reads to the end of the stream
+        if (halfClose) socket.Shutdown(SocketShutdown.Send);
         using var buffer = new MemoryStream();
-        await stream.CopyToAsync(buffer);
+        await stream.CopyToAsync(buffer).WaitAsync(TimeSpan.FromSeconds(30)); // the server closes after its reply
         var bytes = buffer.ToArray();
 
         Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes[..3]);

@@ -285,7 +285,8 @@ public class DatabaseTests : IClassFixture<MeasureApiFactory>
     [InlineData("fb", "ITEM")]
     [InlineData("odbc-pg", "item")]
     [InlineData("odbc-my", "item")]
-    public async Task Distinct_filter_values_come_from_a_distinct_query(string engine, string filterField)
+    [InlineData("odbc-my", "item", "grupo")] // GROUP is reserved: its alias must be quoted
+    public async Task Distinct_filter_values_come_from_a_distinct_query(string engine, string filterField, string? groupField = null)
     {
         // 1728 rows: a distinct over the first 200 (the in-memory fallback) would miss groups 10-12.
         var result = await Post("/api/cubeprocessor/get-distinct-filter-values", new()
@@ -294,6 +295,7 @@ public class DatabaseTests : IClassFixture<MeasureApiFactory>
             ["profile"] = Profile(engine),
             ["valueField"] = "grupo",
             ["labelField"] = "grupo",
+            ["groupField"] = groupField,
             ["dataFilters"] = new JsonArray(new JsonObject
             {
                 ["filterName"] = "f",
@@ -305,20 +307,23 @@ public class DatabaseTests : IClassFixture<MeasureApiFactory>
         Assert.Equal(Enumerable.Range(1, 12), Values(result).Select(int.Parse).Order());
     }
 
-    [Fact]
-    public async Task Distinct_filter_values_fall_back_to_memory_when_the_distinct_query_fails()
+    [Theory]
+    [InlineData("pg", "SELECT categoria_id AS \"Cat\" FROM vendas", new[] { "1", "2", "3" })]
+    // The safety limit of 200 rows applies to the main query only, not to the 1728 rows of its subquery.
+    [InlineData("fb", "SELECT COUNT(*) AS \"Cat\" FROM (SELECT A.ID FROM VENDAS A, VENDAS B, VENDAS C) D", new[] { "1728" })]
+    public async Task Distinct_filter_values_fall_back_to_memory_when_the_distinct_query_fails(string engine, string query, string[] values)
     {
-        // "cat" does not exist for PostgreSQL ("Cat" is quoted); the in-memory path matches it case-insensitively.
+        // "cat" does not exist for PostgreSQL or Firebird ("Cat" is quoted); the in-memory path matches it case-insensitively.
         var result = await Post("/api/cubeprocessor/get-distinct-filter-values", new()
         {
-            ["cube"] = new JsonObject { ["id"] = 10, ["query"] = "SELECT categoria_id AS \"Cat\" FROM vendas" },
-            ["profile"] = Profile("pg"),
+            ["cube"] = new JsonObject { ["id"] = 10, ["query"] = query },
+            ["profile"] = Profile(engine),
             ["valueField"] = "cat",
             ["labelField"] = "cat"
         });
 
         Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
-        Assert.Equal(["1", "2", "3"], Values(result).Order());
+        Assert.Equal(values, Values(result).Order());
     }
 
     // ---- DatabaseQueryHelpers: clause handling at depth zero ----

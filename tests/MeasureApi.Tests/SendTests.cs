@@ -311,14 +311,16 @@ public class SendTests : IClassFixture<MeasureApiFactory>
         Assert.Equal(reused ? ["Total"] : [], result["cubeMeasureData"]!.AsArray().Select(m => (string)m!["variableName"]!));
     }
 
-    [Fact]
-    public async Task Distinct_filter_values_of_a_csv_cube_apply_the_data_filter()
+    [Theory]
+    [InlineData("Produto", "produto")]
+    [InlineData("Nome Produto", "Nome Produto")] // a column name with a space
+    public async Task Distinct_filter_values_of_a_csv_cube_apply_the_data_filter(string header, string field)
     {
         var result = await Cloud.PostAsync(Client, "/api/cubeprocessor/get-distinct-filter-values", new
         {
             cube = new { id = Cloud.NewId(), name = "Vendas" },
-            profile = CsvProfile(Csv("Produto,Valor\nA,10.5\nB,3\nA,7\n")),
-            valueField = "produto", labelField = "produto",
+            profile = CsvProfile(Csv($"{header},Valor\nA,10.5\nB,3\nA,7\n")),
+            valueField = field, labelField = field,
             dataFilters = new[] { new { filterName = "f", filterItems = new[] { new { valueFieldName = "valor", comparisonType = 2, valueFixedString = "5" } } } }
         });
 

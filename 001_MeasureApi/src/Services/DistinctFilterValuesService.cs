@@ -65,10 +65,11 @@ namespace MeasureApi.Services
 
                 var connectionType = request.Profile.ConnectionType.Value;
 
-                // Sanitize field names to prevent SQL injection
-                var valueField = SanitizeFieldName(request.ValueField.Trim());
-                var labelField = SanitizeFieldName(request.LabelField.Trim());
-                var groupField = string.IsNullOrWhiteSpace(request.GroupField) ? null : SanitizeFieldName(request.GroupField.Trim());
+                // Sanitize field names to prevent SQL injection; other sources keep nested paths ("a>b", "a.b") and spaces
+                Func<string, string> sanitize = connectionType == ConnectionType.Database ? SanitizeFieldName : name => name;
+                var valueField = sanitize(request.ValueField.Trim());
+                var labelField = sanitize(request.LabelField.Trim());
+                var groupField = string.IsNullOrWhiteSpace(request.GroupField) ? null : sanitize(request.GroupField.Trim());
 
                 if (string.IsNullOrEmpty(valueField) || string.IsNullOrEmpty(labelField))
                 {
@@ -135,8 +136,15 @@ namespace MeasureApi.Services
             {
                 if (TryBuildWhereClause(request.DataFilters, request.Profile.DbConnectionSettings?.DatabaseType, out var whereClause))
                 {
-                    // No leading "_": Firebird rejects such an alias.
-                    baseQuery = $"SELECT * FROM ({baseQuery}) filtered_for_distinct WHERE {whereClause}";
+                    // No leading "_": Firebird rejects such an alias. The CTEs stay in front of the wrapper, and
+                    // SQL Server, which rejects an ORDER BY in a derived table without TOP or OFFSET, loses it.
+                    var (ctes, mainQuery) = DatabaseQueryHelpers.SplitCTEAndMainQuery(baseQuery);
+                    if (request.Profile.DbConnectionSettings?.DatabaseType == DatabaseType.SQLServer &&
+                        !DatabaseQueryHelpers.HasTopAtDepthZero(mainQuery) && !DatabaseQueryHelpers.HasOffsetAtDepthZero(mainQuery))
+                    {
+                        mainQuery = DatabaseQueryHelpers.StripOrderBy(mainQuery);
+                    }
+                    baseQuery = $"{ctes} SELECT * FROM ({mainQuery}) filtered_for_distinct WHERE {whereClause}".TrimStart();
                 }
                 else
                 {
@@ -234,9 +242,9 @@ namespace MeasureApi.Services
             // Convert results to DistinctFilterValue
             var distinctValues = new List<DistinctFilterValue>();
 
-            // Find column indices
-            int valueIndex = result.Fields.IndexOf("value");
-            int labelIndex = result.Fields.IndexOf("label");
+            // Find column indices (Oracle and SAP HANA return unquoted aliases in upper case)
+            int valueIndex = result.Fields.FindIndex(f => string.Equals(f, "value", StringComparison.OrdinalIgnoreCase));
+            int labelIndex = result.Fields.FindIndex(f => string.Equals(f, "label", StringComparison.OrdinalIgnoreCase));
             int groupIndex = groupField != null ? result.Fields.IndexOf("group") : -1;
 
             if (valueIndex < 0 || labelIndex < 0)
@@ -301,7 +309,8 @@ namespace MeasureApi.Services
 
         private string BuildStandardDistinctQuery(string ctes, string mainQuery, string valueField, string labelField, string? groupField = null, string quote = "\"")
         {
-            var groupFieldSelect = groupField != null ? $", {quote}{groupField}{quote} AS {quote}group{quote}" : string.Empty;
+            // GROUP is reserved, so its alias is quoted even behind ODBC: "group" is an alias on MySQL too.
+            var groupFieldSelect = groupField != null ? $", {quote}{groupField}{quote} AS {(quote == "" ? "\"group\"" : $"{quote}group{quote}")}" : string.Empty;
             var query = $@"SELECT DISTINCT {quote}{valueField}{quote} AS value, {quote}{labelField}{quote} AS label{groupFieldSelect} FROM ({mainQuery}) AS _sub_query_for_distinct LIMIT {MaxResults}";
             
             if (!string.IsNullOrEmpty(ctes))
@@ -313,10 +322,10 @@ namespace MeasureApi.Services
 
         private string BuildOracleDistinctQuery(string ctes, string mainQuery, string valueField, string labelField, string? groupField = null)
         {
-            // Oracle limits rows through ROWNUM in an outer query
+            // Oracle limits rows through ROWNUM in an outer query; an unquoted alias may not start with "_"
             var groupFieldSelect = groupField != null ? $", {groupField} AS \"group\"" : string.Empty;
             var groupFieldSelectOuter = groupField != null ? ", \"group\"" : string.Empty;
-            var query = $@"SELECT value, label{groupFieldSelectOuter} FROM (SELECT DISTINCT {valueField} AS value, {labelField} AS label{groupFieldSelect} FROM ({mainQuery}) _sub_query_for_distinct) WHERE ROWNUM <= {MaxResults}";
+            var query = $@"SELECT value, label{groupFieldSelectOuter} FROM (SELECT DISTINCT {valueField} AS value, {labelField} AS label{groupFieldSelect} FROM ({mainQuery}) sub_query_for_distinct) WHERE ROWNUM <= {MaxResults}";
             
             if (!string.IsNullOrEmpty(ctes))
             {
@@ -674,12 +683,12 @@ namespace MeasureApi.Services
             // Check if query has ORDER BY
             if (Regex.IsMatch(query, @"\bORDER\s+BY\b", RegexOptions.IgnoreCase))
             {
-                // Replace SELECT with SELECT TOP N
-                return Regex.Replace(query, @"\bSELECT\b", $"SELECT TOP {200}", RegexOptions.IgnoreCase);
+                // Add TOP N to the main SELECT (after any DISTINCT)
+                return DatabaseQueryHelpers.AddTopAfterFirstSelect(query, 200);
             }
 
             // Without ORDER BY: add TOP and ORDER BY 1
-            return Regex.Replace(query, @"\bSELECT\b", $"SELECT TOP {200}", RegexOptions.IgnoreCase) + " ORDER BY 1";
+            return DatabaseQueryHelpers.AddTopAfterFirstSelect(query, 200) + " ORDER BY 1";
         }
 
         private string ApplyStandardLimit(string query)
@@ -720,8 +729,8 @@ namespace MeasureApi.Services
                 return query;
             }
 
-            // Firebird uses FIRST after SELECT
-            return Regex.Replace(query, @"\bSELECT\b", $"SELECT FIRST {200}", RegexOptions.IgnoreCase);
+            // Firebird uses FIRST after the main SELECT
+            return DatabaseQueryHelpers.AddFirstSkipAfterFirstSelect(query, 200, 0);
         }
 
         private string ApplySapHanaLimit(string query)

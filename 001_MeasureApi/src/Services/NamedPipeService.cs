@@ -3,6 +3,7 @@ using System.Text;
 using MeasureApi.Models;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace MeasureApi.Services;
 
@@ -89,8 +90,10 @@ public class NamedPipeService : INamedPipeService
             using (var reader = new StreamReader(pipeServer, Encoding.UTF8))
             using (var writer = new StreamWriter(pipeServer, Encoding.UTF8) { AutoFlush = true })
             {
-                // Lê a requisição
-                var requestJson = await reader.ReadToEndAsync();
+                // Lê a requisição: um único valor JSON, sem esperar o fim do stream (o cliente pode
+                // manter o pipe aberto para ler a resposta); datas ficam como texto até a deserialização
+                var jsonReader = new JsonTextReader(reader) { DateParseHandling = DateParseHandling.None };
+                var requestJson = await jsonReader.ReadAsync() ? (await JToken.ReadFromAsync(jsonReader)).ToString(Formatting.None) : null;
 
                 if (string.IsNullOrEmpty(requestJson))
                 {
