@@ -10,7 +10,7 @@ namespace MeasureApi.Tests;
 
 /// <summary>
 /// Local files (CSV/XLSX), Google Sheets through the replacement library and the Sheets stand-in
-/// that tests/services/sheets.sh starts (spreadsheet SPREAD1, tabs Vendas and O'Brien), and the
+/// that tests/services/sheets.sh starts (spreadsheet SPREAD1, tabs Vendas, O'Brien and Lacuna), and the
 /// configuration list.
 /// </summary>
 public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDisposable
@@ -86,6 +86,7 @@ public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDispos
     [InlineData("xlsx")]
     [InlineData("sheets")]
     [InlineData("O'Brien")]
+    [InlineData("Lacuna")] // a blank row under the header
     public async Task Cube_from_a_file_or_a_sheet_gives_rows_and_a_measure(string source)
     {
         object? sheet = null, profile, options = null;
@@ -116,7 +117,7 @@ public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDispos
             cube = new
             {
                 id = 7,
-                type = source is "sheets" or "O'Brien" ? 2 : 3,
+                type = source is "sheets" or "O'Brien" or "Lacuna" ? 2 : 3,
                 generalBusinessIntegratorCubeSheet = sheet,
                 generalBusinessIntegratorCubeFields = new[]
                 {
@@ -133,7 +134,7 @@ public class LocalFileAndSheetsTests : IClassFixture<MeasureApiFactory>, IDispos
         var result = await Post("/api/cubeprocessor/process", request);
 
         Assert.True((bool)result["success"]!, result.ToJsonString());
-        Assert.Equal("""{"data":"2024-01-05T00:00:00","produto":"A","valor":10.5}""", result["cubeRawData"]![0]!.ToJsonString());
+        Assert.Equal("""{"data":"2024-01-05T00:00:00","produto":"A","valor":10.5}""", result["cubeRawData"]![source == "Lacuna" ? 1 : 0]!.ToJsonString());
         var month = result["cubeMeasureData"]!.AsArray().Single(m => (int)m!["period"]! == 0)!;
         Assert.Equal("""{"-":{"2024-01-01":10.5,"2024-02-01":20,"2024-03-01":5}}""", month["categories"]!.ToJsonString());
     }

@@ -210,6 +210,33 @@ public class SendTests : IClassFixture<MeasureApiFactory>
     }
 
     [Fact]
+    public async Task Process_reads_each_uploaded_file_blob_with_the_request_auth()
+    {
+        var (cube, first, second) = (Cloud.NewId(), $"up/{Cloud.NewId()}.csv", $"up/{Cloud.NewId()}.csv");
+        await Cloud.SeedAsync("bi-studio-local-files", first, Cloud.Utf8("produto\nA\n"));
+        await Cloud.SeedAsync("bi-studio-local-files", second, Cloud.Utf8("produto\nB\n"));
+        var client = Client;
+        async Task<string> ProcessAsync(string blobName, string authToken, int? limitDataCount)
+        {
+            var result = await Cloud.PostAsync(client, "/api/cubeprocessor/process", new
+            {
+                authToken, cube = new { id = cube, name = "Produtos", generalBusinessIntegratorCubeFields = Fields("produto") },
+                profile = new { id = "p3", connectionType = 3, localFileConnectionSettings = new { fileType = "Csv", blobName } },
+                options = new { limitDataCount }
+            });
+            return (bool)result["success"]! ? (string)result["cubeRawData"]![0]!["produto"]! : (string)result["error"]!;
+        }
+
+        // Without a limit only the downloaded file is kept; with one, the fetched rows are kept too.
+        foreach (var limit in new int?[] { null, 10 })
+        {
+            Assert.Equal("A", await ProcessAsync(first, Cloud.Token, limit));
+            Assert.Equal("B", await ProcessAsync(second, Cloud.Token, limit));
+            Assert.Contains("HTTP 401", await ProcessAsync(second, "wrong", limit));
+        }
+    }
+
+    [Fact]
     public async Task Load_last_published_runs_the_snapshot_with_and_without_a_filter()
     {
         var client = Client;

@@ -23,6 +23,8 @@ data,produto,valor
 EOF
 # Tab O'Brien: the same rows, under a name with a quote.
 cp "$SHEETS_DIR/sheets/SPREAD1/Vendas.csv" "$SHEETS_DIR/sheets/SPREAD1/O'Brien.csv"
+# Tab Lacuna: the same rows under a blank first row, which the API returns as an empty row.
+{ echo "data,produto,valor"; echo ",,"; tail -n +2 "$SHEETS_DIR/sheets/SPREAD1/Vendas.csv"; } > "$SHEETS_DIR/sheets/SPREAD1/Lacuna.csv"
 
 # Built in Release into its own folder, so the solution's Debug build does not touch the running copy.
 dotnet build stubs/MeasureApi.StandIn -c Release -o "$SHEETS_DIR/bin" -nologo -v q >/dev/null

@@ -4,15 +4,16 @@ using MeasureApi.Services.BiStudioLocalFiles;
 namespace MeasureApi.Services;
 
 /// <summary>
-/// Caches downloaded blobs by name for two hours; a hit is reused only while unexpired and the temp
-/// file still exists on disk.
+/// Caches downloaded blobs by name and auth token for two hours, so a token reuses only a download
+/// the blob service authorized for it; a hit is reused only while unexpired and the temp file still
+/// exists on disk.
 /// </summary>
 public sealed class BlobWebLocalUploadResolver : IWebLocalBlobUploadResolver
 {
     private static readonly TimeSpan CacheTtl = TimeSpan.FromHours(2);
 
     private readonly IBiStudioLocalFileBlobService _blobService;
-    private readonly Dictionary<string, CachedBlob> _cache = new(StringComparer.Ordinal);
+    private readonly Dictionary<(string BlobName, string? AuthToken), CachedBlob> _cache = new();
 
     public BlobWebLocalUploadResolver(IBiStudioLocalFileBlobService blobService)
     {
@@ -29,7 +30,7 @@ public sealed class BlobWebLocalUploadResolver : IWebLocalBlobUploadResolver
 
         lock (_cache)
         {
-            if (_cache.TryGetValue(settings.BlobName, out var cached)
+            if (_cache.TryGetValue((settings.BlobName, authToken), out var cached)
                 && DateTime.UtcNow <= cached.ExpiresUtc
                 && File.Exists(cached.FullPath))
             {
@@ -42,7 +43,7 @@ public sealed class BlobWebLocalUploadResolver : IWebLocalBlobUploadResolver
         var path = await _blobService.DownloadToTempFileAsync(settings.BlobName, authToken, ct);
         lock (_cache)
         {
-            _cache[settings.BlobName] = new CachedBlob(path, DateTime.UtcNow.Add(CacheTtl));
+            _cache[(settings.BlobName, authToken)] = new CachedBlob(path, DateTime.UtcNow.Add(CacheTtl));
         }
 
         return path;

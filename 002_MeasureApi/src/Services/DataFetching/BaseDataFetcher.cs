@@ -58,9 +58,15 @@ public abstract class BaseDataFetcher
         if (cachedResult != null && cachedResult.Success)
         {
             _logger?.LogDebug("Dados recuperados do cache: {CacheKey}", cacheKey);
-            // Sets FromCache on the object returned from the cache.
-            cachedResult.FromCache = true;
-            return cachedResult;
+            // A copy marked FromCache is returned; the cached object, which a caller of the miss may
+            // still hold, is left as it is.
+            return new DataFetchResult
+            {
+                Success = cachedResult.Success, Fields = cachedResult.Fields, Rows = cachedResult.Rows,
+                PrebuiltRows = cachedResult.PrebuiltRows, Error = cachedResult.Error,
+                ColumnDefinitions = cachedResult.ColumnDefinitions, TimeToGetData = cachedResult.TimeToGetData,
+                FromCache = true
+            };
         }
 
         // Cache miss - busca dados e salva no cache

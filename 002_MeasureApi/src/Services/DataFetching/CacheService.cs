@@ -55,6 +55,8 @@ public class CacheService : ICacheService
         // Registra callback para limpar chave do HashSet quando item expirar
         options.RegisterPostEvictionCallback((key, value, reason, state) =>
         {
+            // A replaced entry's key still holds the new entry, so it stays in the set.
+            if (reason == EvictionReason.Replaced) return;
             // Eviction callbacks can run on another thread, so the key set is changed only under
             // the lock.
             lock (_keysLock)
@@ -65,8 +67,7 @@ public class CacheService : ICacheService
 
         lock (_keysLock)
         {
-            // The key is recorded before Set, so an overwrite that evicts the old entry may have
-            // its callback remove this key from the set.
+            // The key is recorded before Set; an overwrite's Replaced callback leaves it in the set.
             _cacheKeys.Add(cacheKey);
         }
 
@@ -132,6 +133,7 @@ public class CacheService : ICacheService
         // Registra callback para limpar chave do HashSet quando item expirar
         options.RegisterPostEvictionCallback((key, val, reason, state) =>
         {
+            if (reason == EvictionReason.Replaced) return;
             lock (_keysLock)
             {
                 _cacheKeys.Remove(key?.ToString() ?? string.Empty);

@@ -127,7 +127,7 @@ public class LocalFileDataFetcher : BaseDataFetcher, IDataFetcher
     protected override string GenerateCacheKey(CubeProcessRequest request)
     {
         var settings = request.Profile?.LocalFileConnectionSettings;
-        var pathForKey = settings?.FilePath;
+        var pathForKey = _networkPolicy.FilterRawLocalFilePath(settings?.FilePath);
         if (!string.IsNullOrWhiteSpace(settings?.ServerUploadId)
             && _webUploadResolver.TryResolveServerUpload(settings.ServerUploadId!, out var uploadPath))
         {
@@ -142,6 +142,9 @@ public class LocalFileDataFetcher : BaseDataFetcher, IDataFetcher
         {
             connectionType = ConnectionType.ToString(),
             filePath = pathForKey,
+            // A blob upload is read with the request's token, so its data is kept per blob and token.
+            blobName = settings?.BlobName,
+            authToken = string.IsNullOrWhiteSpace(settings?.BlobName) ? null : request.AuthToken,
             fileType = request.Profile?.LocalFileConnectionSettings?.FileType?.ToString(),
             sheetName = request.Cube?.GeneralBusinessIntegratorCubeSheet?.SheetId,
             fileLastModified = fileInfo?.LastWriteTimeUtc,

@@ -186,7 +186,8 @@ namespace MeasureApi.Services.DataFetching
                             {
                                 try
                                 {
-                                    var root = System.Text.Json.JsonDocument.Parse(line).RootElement;
+                                    using var lineDoc = System.Text.Json.JsonDocument.Parse(line);
+                                    var root = lineDoc.RootElement;
                                     // ConvertJsonElement wraps a non-object line as {"value": raw
                                     // JSON text}. A line that fails both parses is logged and
                                     // skipped, and the rest of the file still loads.

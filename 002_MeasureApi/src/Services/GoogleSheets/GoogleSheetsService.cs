@@ -97,7 +97,7 @@ namespace MeasureApi.Services.GoogleSheets
                 }
 
                 // Configurar SheetsService com HttpClientFactory customizada
-                var service = CreateSheetsService(tokens);
+                using var service = CreateSheetsService(tokens);
 
                 // Ler dados usando SheetsService
                 // Determinar a linha de início e número de colunas pela range startCell
@@ -200,8 +200,8 @@ namespace MeasureApi.Services.GoogleSheets
                         _logger.LogInformation("Primeira página recebida: {RowCount} linhas. Primeira linha tem {ColCount} colunas. Primeira célula: {FirstCell} (tipo: {FirstCellType})",
                             valueList.Count,
                             valueList[0]?.Count ?? 0,
-                            valueList[0]?[0],
-                            valueList[0]?[0]?.GetType().Name ?? "null");
+                            valueList[0]?.FirstOrDefault(),
+                            valueList[0]?.FirstOrDefault()?.GetType().Name ?? "null");
                     }
 
                     // Processar e adicionar linhas deste bloco
@@ -450,7 +450,7 @@ namespace MeasureApi.Services.GoogleSheets
 
                 // Não usa cache
                 // Criar SheetsService
-                var sheetsService = CreateSheetsService(tokens);
+                using var sheetsService = CreateSheetsService(tokens);
 
                 var (headerStartCol, headerRowIndex) = ParseCellRef(startCell);
                 var dataStartRow = headerRowIndex + 2; // 1-based row following the header

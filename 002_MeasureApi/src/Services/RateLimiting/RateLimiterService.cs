@@ -30,12 +30,22 @@ public class RateLimiterService : IRateLimiter, IDisposable
         // A cap of zero or less disables limiting for the call and creates no state.
         if (maxRequestsPerMinute <= 0) return;
 
-        var state = _states.GetOrAdd(profileId, _ => new RateLimiterState
+        RateLimiterState state;
+        do
         {
-            MaxRequestsPerMinute = maxRequestsPerMinute
-        });
+            state = _states.GetOrAdd(profileId, _ => new RateLimiterState
+            {
+                MaxRequestsPerMinute = maxRequestsPerMinute
+            });
+            // The cleanup may drop the state between GetOrAdd and the lock; once touched under its
+            // lock the state is kept, so the profile's current state is taken until one stays.
+            lock (state.SyncRoot)
+                state.LastAccessed = DateTimeOffset.UtcNow;
+        }
+        while (!_states.TryGetValue(profileId, out var current) || current != state);
 
         TaskCompletionSource<bool>? waiter;
+        CancellationTokenRegistration registration = default;
         lock (state.SyncRoot)
         {
             state.LastAccessed = DateTimeOffset.UtcNow;
@@ -54,7 +64,7 @@ public class RateLimiterService : IRateLimiter, IDisposable
             // the queue processor.
             waiter = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             if (cancellationToken.CanBeCanceled)
-                cancellationToken.Register(() => waiter.TrySetCanceled(cancellationToken));
+                registration = cancellationToken.Register(() => waiter.TrySetCanceled(cancellationToken));
 
             state.WaitingQueue.Enqueue(waiter);
             // At most one processor loop per profile; the Processing flag is read and set under
@@ -73,6 +83,10 @@ public class RateLimiterService : IRateLimiter, IDisposable
         catch (TaskCanceledException)
         {
             throw;
+        }
+        finally
+        {
+            registration.Dispose();
         }
     }
 
