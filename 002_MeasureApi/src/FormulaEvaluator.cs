@@ -392,7 +392,7 @@ public class FormulaEvaluator
                         var str = val?.ToString() ?? "";
                         // The last of ',' and '.' is the decimal mark and the other is a thousands
                         // separator, so "1,5" gives 1.5 and "1.234,56" gives 1234.56.
-                        str = str.LastIndexOf(',') > str.LastIndexOf('.') ? str.Replace(".", "").Replace(",", ".") : str.Replace(",", "");
+                        str = FieldValueConverter.NormalizeDecimalMark(str);
                         // Parse string to double using invariant culture
                         if (double.TryParse(str, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d)) {
                             args.Result = d;
@@ -636,8 +636,7 @@ public class FormulaEvaluator
         if (s != null) {
             // Try to parse as number, as requested ("sempre deve vir como número"). As in VALUE,
             // the last of ',' and '.' is the decimal mark, so "1,5" gives 1.5 and not 15.
-            var t = s.LastIndexOf(',') > s.LastIndexOf('.') ? s.Replace(".", "").Replace(",", ".") : s.Replace(",", "");
-            if (double.TryParse(t, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var num))
+            if (double.TryParse(FieldValueConverter.NormalizeDecimalMark(s), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var num))
                 return num;
 
             return s;

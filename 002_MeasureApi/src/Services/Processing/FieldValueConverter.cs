@@ -57,9 +57,8 @@ namespace MeasureApi.Services.Processing
             // Remove espaços e símbolos de moeda
             var cleaned = value.Replace(" ", "").Replace("R$", "").Replace("$", "");
 
-            // The last of ',' and '.' is the decimal mark, as in the formulas' VALUE, so "1,5" is
-            // 1.5 and not 15.
-            cleaned = cleaned.LastIndexOf(',') > cleaned.LastIndexOf('.') ? cleaned.Replace(".", "").Replace(",", ".") : cleaned;
+            // "1,5" is 1.5 and not 15, as in the formulas' VALUE.
+            cleaned = NormalizeDecimalMark(cleaned);
 
             // Tenta parse com cultura invariante (ponto como decimal)
             if (double.TryParse(cleaned, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var result))
@@ -77,6 +76,13 @@ namespace MeasureApi.Services.Processing
             // string.
             return null;
         }
+
+        /// <summary>
+        /// The last of ',' and '.' is the decimal mark and the other a thousands separator, so
+        /// "1,5" becomes "1.5" and "1.234,56" becomes "1234.56", ready for an invariant parse.
+        /// </summary>
+        internal static string NormalizeDecimalMark(string value) =>
+            value.LastIndexOf(',') > value.LastIndexOf('.') ? value.Replace(".", "").Replace(",", ".") : value.Replace(",", "");
 
         /// <summary>
         /// Extrai valor numérico de um objeto (pode ter sido convertido de Source para object)
