@@ -169,7 +169,7 @@ public partial class Program
                                              .Equals("electron", StringComparison.OrdinalIgnoreCase);
                 var errorResponse = new
                 {
-                    StatusCode = 500,
+                    StatusCode = StatusCodes.Status500InternalServerError,
                     Error = "Erro interno no servidor",
                     Details = app.Environment.IsDevelopment() || isVisualCubeClient
                         ? exception?.ToString() ?? "Ocorreu um erro inesperado. Tente novamente mais tarde."

@@ -61,7 +61,7 @@ public static class CubeProcessorEndpoints
                     Success = false,
                     Error = "Erro interno: " + ex.Message
                 },
-                statusCode: 500);
+                statusCode: StatusCodes.Status500InternalServerError);
         }
     }
 
@@ -99,7 +99,7 @@ public static class CubeProcessorEndpoints
         {
             logger.LogError(ex, "Erro não tratado ao processar lote de cubos");
 
-            return Results.Json(new { Error = "Erro interno: " + ex.Message }, statusCode: 500);
+            return Results.Json(new { Error = "Erro interno: " + ex.Message }, statusCode: StatusCodes.Status500InternalServerError);
         }
     }
 
@@ -143,7 +143,7 @@ public static class CubeProcessorEndpoints
                     Success = false,
                     Error = "Erro interno: " + ex.Message
                 },
-                statusCode: 500);
+                statusCode: StatusCodes.Status500InternalServerError);
         }
     }
 
@@ -180,7 +180,7 @@ public static class CubeProcessorEndpoints
                     Success = false,
                     Error = "Erro interno: " + ex.Message
                 },
-                statusCode: 500);
+                statusCode: StatusCodes.Status500InternalServerError);
         }
     }
 
@@ -217,7 +217,7 @@ public static class CubeProcessorEndpoints
                     Success = false,
                     Error = "Erro interno: " + ex.Message
                 },
-                statusCode: 500);
+                statusCode: StatusCodes.Status500InternalServerError);
         }
     }
 
@@ -262,7 +262,7 @@ public static class CubeProcessorEndpoints
                     Success = false,
                     Error = "Erro interno: " + ex.Message
                 },
-                statusCode: 500);
+                statusCode: StatusCodes.Status500InternalServerError);
         }
     }
 

@@ -58,7 +58,7 @@ public static class DatabaseEndpoints
                     Success = false,
                     Error = "Erro interno: " + ex.Message
                 },
-                statusCode: 500);
+                statusCode: StatusCodes.Status500InternalServerError);
         }
     }
 
@@ -122,7 +122,7 @@ public static class DatabaseEndpoints
                     Success = false,
                     Error = "Erro interno: " + ex.Message
                 },
-                statusCode: 500);
+                statusCode: StatusCodes.Status500InternalServerError);
         }
     }
 
@@ -167,7 +167,7 @@ public static class DatabaseEndpoints
                     Success = false,
                     Error = "Erro interno: " + ex.Message
                 },
-                statusCode: 500);
+                statusCode: StatusCodes.Status500InternalServerError);
         }
     }
 
@@ -225,7 +225,7 @@ public static class DatabaseEndpoints
                     Success = false,
                     Error = "Erro interno: " + ex.Message
                 },
-                statusCode: 500);
+                statusCode: StatusCodes.Status500InternalServerError);
         }
     }
 }
