@@ -218,8 +218,7 @@ public partial class Program
             {
                 httpContext.Request.Body.Position = 0;
                 using var reader = new StreamReader(httpContext.Request.Body, System.Text.Encoding.UTF8, true, leaveOpen: true);
-                var body = await reader.ReadToEndAsync();
-                return body;
+                return await reader.ReadToEndAsync();
             }
 
             return "Body não disponível (stream não seekable)";
