@@ -480,8 +480,8 @@ namespace MeasureApi.Services
                         string? groupValue = null;
                         if (groupValueList != null)
                         {
-                            var gObj = i < groupValueList.Count ? groupValueList[i] : (groupValueList.Count > 0 ? groupValueList[0] : null);
-                            groupValue = gObj?.ToString();
+                            var groupObj = i < groupValueList.Count ? groupValueList[i] : (groupValueList.Count > 0 ? groupValueList[0] : null);
+                            groupValue = groupObj?.ToString();
                         }
 
                         distinctValues.Add(new DistinctFilterValue
@@ -511,16 +511,16 @@ namespace MeasureApi.Services
         /// <summary>
         /// Normalizes a value to always be a List, whether it's a single value or already a list
         /// </summary>
-        private List<object?> ToList(object? obj)
+        private List<object?> ToList(object? value)
         {
-            if (obj == null)
+            if (value == null)
                 return new List<object?>();
             
-            if (obj is string)
-                return new List<object?> { obj };
+            if (value is string)
+                return new List<object?> { value };
             
             // Check if it's already a list/array
-            if (obj is System.Collections.IEnumerable enumerable && !(obj is string))
+            if (value is System.Collections.IEnumerable enumerable && !(value is string))
             {
                 var list = new List<object?>();
                 foreach (var item in enumerable)
@@ -531,7 +531,7 @@ namespace MeasureApi.Services
             }
             
             // Single value, wrap in list
-            return new List<object?> { obj };
+            return new List<object?> { value };
         }
 
         private async Task<List<DistinctFilterValue>> GetDistinctValuesFromComplexQueryAsync(
@@ -1016,9 +1016,9 @@ namespace MeasureApi.Services
             return _dateFilterResolver.TryResolveLegacy(rawValue, out resolution!, out _);
         }
 
-        private MeasureApi.Models.GetDistinctFilterValuesResponse CreateErrorResponse(string error, DateTime startTime)
+        private GetDistinctFilterValuesResponse CreateErrorResponse(string error, DateTime startTime)
         {
-            return new MeasureApi.Models.GetDistinctFilterValuesResponse
+            return new GetDistinctFilterValuesResponse
             {
                 Success = false,
                 Error = error,
