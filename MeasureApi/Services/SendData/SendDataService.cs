@@ -295,7 +295,7 @@ public class SendDataService : ISendDataService
             }
 
             // 5. Obter SAS URL para upload (ANTES de verificar dados vazios - para poder limpar o blob)
-            var (sasUrl, projectKey, sasError) = await _blobUploadService.GetBlobSasUrlAsync(
+            var (sasUrl, blobKey, sasError) = await _blobUploadService.GetBlobSasUrlAsync(
                 companyId, cubeId, cubeToSend.ProjectId, authToken, baseUrl);
 
             if (!string.IsNullOrEmpty(sasError))
