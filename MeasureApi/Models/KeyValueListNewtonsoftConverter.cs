@@ -18,24 +18,22 @@ public class KeyValueListNewtonsoftConverter : JsonConverter<List<KeyValueDto>>
 
         if (reader.TokenType == JsonToken.StartArray)
         {
-            var array = JArray.Load(reader);
-            foreach (var token in array)
+            foreach (var token in JArray.Load(reader))
             {
                 // Non-object elements such as strings or numbers are skipped silently and do not
                 // cause an error.
-                if (token is not JObject obj) continue;
+                if (token is not JObject element) continue;
                 // If an element has both "key" and "Key", the lower-case one wins. A missing or
                 // null key becomes "".
-                var key = (obj["key"] ?? obj["Key"])?.ToString() ?? "";
-                var value = (obj["value"] ?? obj["Value"])?.ToString() ?? "";
+                var key = (element["key"] ?? element["Key"])?.ToString() ?? "";
+                var value = (element["value"] ?? element["Value"])?.ToString() ?? "";
                 // Entries with an empty key are dropped. Their value is discarded with them.
                 if (!string.IsNullOrEmpty(key)) list.Add(new KeyValueDto { Key = key, Value = value });
             }
         }
         else if (reader.TokenType == JsonToken.StartObject)
         {
-            var obj = JObject.Load(reader);
-            foreach (var prop in obj.Properties())
+            foreach (var prop in JObject.Load(reader).Properties())
                 list.Add(new KeyValueDto { Key = prop.Name, Value = prop.Value?.ToString() ?? "" });
         }
 
