@@ -37,10 +37,9 @@ namespace MeasureApi.Models
                 return;
             }
             // Converts enum member to camelCase string
-            string text = value.Value.ToString();
+            string name = value.Value.ToString();
             // Written as camelCase so output matches the casing the reader accepts.
-            string camelCase = JsonNamingPolicy.CamelCase.ConvertName(text);
-            writer.WriteStringValue(camelCase);
+            writer.WriteStringValue(JsonNamingPolicy.CamelCase.ConvertName(name));
         }
 
         /// <summary>
@@ -110,10 +109,10 @@ namespace MeasureApi.Models
                 writer.WriteNull();
                 return;
             }
-            string text = value.Value.ToString();
+            string name = value.Value.ToString();
             // Lowers only the first letter, the same result as the camelCase policy for
             // single-word-start names.
-            writer.WriteValue(char.ToLowerInvariant(text[0]) + text.Substring(1));
+            writer.WriteValue(char.ToLowerInvariant(name[0]) + name.Substring(1));
         }
     }
 }
