@@ -6,7 +6,7 @@ namespace MeasureApi.Services.RateLimiting;
 /// </summary>
 public class RateLimiterService : IRateLimiter, IDisposable
 {
-    private const int _oneMinuteMs = 60 * 1000;
+    private const int _oneMinuteMs = 60 * _oneSecondMs;
     private const int _oneSecondMs = 1000;
     private const int _perSecondLimit = 1;
     private const int _schedulerPaddingMs = 10;
@@ -17,7 +17,7 @@ public class RateLimiterService : IRateLimiter, IDisposable
 
     public RateLimiterService(int? cleanupIntervalMs = null)
     {
-        _cleanupIntervalMs = cleanupIntervalMs ?? 5 * 60 * 1000;
+        _cleanupIntervalMs = cleanupIntervalMs ?? 5 * _oneMinuteMs;
         _cleanupTimer = new Timer(CleanupStaleStates, null, _cleanupIntervalMs, _cleanupIntervalMs);
     }
 
