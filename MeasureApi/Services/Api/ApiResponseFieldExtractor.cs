@@ -37,18 +37,18 @@ public sealed class ApiResponseFieldExtractor : IApiResponseFieldExtractor
             {
                 // Fields keep the order of first appearance across rows, which sets the order of
                 // the returned list.
-                if (!samplesByField.TryGetValue(fieldName, out var list))
+                if (!samplesByField.TryGetValue(fieldName, out var samples))
                 {
-                    list = [];
-                    samplesByField[fieldName] = list;
+                    samples = [];
+                    samplesByField[fieldName] = samples;
                     fieldOrder.Add(fieldName);
                 }
 
                 // Each field keeps at most MaxSampleRows samples; a list value counts as one
                 // sample.
-                if (list.Count < MaxSampleRows)
+                if (samples.Count < MaxSampleRows)
                 {
-                    list.Add(value);
+                    samples.Add(value);
                 }
             }
         }
@@ -269,16 +269,16 @@ public sealed class ApiResponseFieldExtractor : IApiResponseFieldExtractor
 
         if (response is IDictionary idict)
         {
-            var at = new Dictionary<string, object?>();
+            var converted = new Dictionary<string, object?>();
             foreach (var key in idict.Keys)
             {
                 if (key is not null)
                 {
-                    at[key.ToString() ?? string.Empty] = idict[key];
+                    converted[key.ToString() ?? string.Empty] = idict[key];
                 }
             }
 
-            return [at];
+            return [converted];
         }
 
         return [];
@@ -342,9 +342,9 @@ public sealed class ApiResponseFieldExtractor : IApiResponseFieldExtractor
                     continue;
                 }
 
-                if (item is JsonElement je2 && je2.ValueKind == JsonValueKind.Object)
+                if (item is JsonElement element && element.ValueKind == JsonValueKind.Object)
                 {
-                    if (ConvertJsonElement(je2) is Dictionary<string, object?> converted)
+                    if (ConvertJsonElement(element) is Dictionary<string, object?> converted)
                     {
                         rows.Add(converted);
                     }
@@ -391,11 +391,11 @@ public sealed class ApiResponseFieldExtractor : IApiResponseFieldExtractor
             if (value is IDictionary dictValue)
             {
                 var converted = new Dictionary<string, object?>();
-                foreach (var key2 in dictValue.Keys)
+                foreach (var innerKey in dictValue.Keys)
                 {
-                    if (key2 is not null)
+                    if (innerKey is not null)
                     {
-                        converted[key2.ToString() ?? string.Empty] = dictValue[key2];
+                        converted[innerKey.ToString() ?? string.Empty] = dictValue[innerKey];
                     }
                 }
                 result[normalizedKey] = converted;
@@ -568,7 +568,7 @@ public sealed class ApiResponseFieldExtractor : IApiResponseFieldExtractor
             current = extracted;
         }
 
-        return current is JsonElement je2 ? ConvertJsonElement(je2) : current;
+        return current is JsonElement element ? ConvertJsonElement(element) : current;
     }
 
     private static object? ExtractPropertyFromItem(object? item, string propertyName)
