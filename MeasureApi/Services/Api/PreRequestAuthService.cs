@@ -464,11 +464,11 @@ public class PreRequestAuthService : IPreRequestAuthService
                         var found = false;
                         if (current.ValueKind == JsonValueKind.Object)
                         {
-                            foreach (var prop2 in current.EnumerateObject())
+                            foreach (var property in current.EnumerateObject())
                             {
-                                if (prop2.Name.Equals(segment, StringComparison.OrdinalIgnoreCase))
+                                if (property.Name.Equals(segment, StringComparison.OrdinalIgnoreCase))
                                 {
-                                    current = prop2.Value;
+                                    current = property.Value;
                                     found = true;
                                     break;
                                 }
