@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -517,7 +518,7 @@ public class ApiService : IApiService
 
                 // A 429 without a recognised delay field is returned as an ordinary failure
                 // instead of being retried.
-                if ((int)response.StatusCode == 429 && TryGetThrottleDelay(parsedData, out var throttleDelay))
+                if (response.StatusCode == HttpStatusCode.TooManyRequests && TryGetThrottleDelay(parsedData, out var throttleDelay))
                 {
                     _logger.LogWarning(
                         "API throttling received for {Method} {Url}. Retrying in {DelaySeconds} seconds",
