@@ -147,8 +147,7 @@ public class ApiService : IApiService
                 // Auto-detect grouped structure ONLY if structure indicates grouping
                 if (extractedData.Count > 0)
                 {
-                    var responseData = response.Data;
-                    if (responseData is System.Text.Json.JsonElement element)
+                    if (response.Data is System.Text.Json.JsonElement element)
                     {
                         var elementToCheck = element;
                         bool pathValid = true;
@@ -1384,8 +1383,7 @@ public class ApiService : IApiService
                 }
                 else
                 {
-                    var val = ConvertJsonElement(item);
-                    resultList.Add(new Dictionary<string, object> { { "value", val } });
+                    resultList.Add(new Dictionary<string, object> { { "value", ConvertJsonElement(item) } });
                 }
             }
             return resultList;
@@ -1673,8 +1671,7 @@ public class ApiService : IApiService
                 var projectedList = new List<object?>();
                 foreach (var item in enumerable)
                 {
-                    var extractedProp = ExtractPropertyFromItem(item, part);
-                    projectedList.Add(extractedProp);
+                    projectedList.Add(ExtractPropertyFromItem(item, part));
                 }
                 current = projectedList;
                 continue;
@@ -1698,8 +1695,7 @@ public class ApiService : IApiService
                     var projectedList = new List<object?>();
                     foreach (var item in je.EnumerateArray())
                     {
-                        var extractedProp = ExtractPropertyFromItem(item, part);
-                        projectedList.Add(extractedProp);
+                        projectedList.Add(ExtractPropertyFromItem(item, part));
                     }
                     current = projectedList;
                     continue;
