@@ -648,7 +648,7 @@ public class ApiService : IApiService
         var queryParams = _variableInterpolator.ResolveDictionary(
             MergeKeyValueLists(globalSettings?.QueryParams, endpointPayloadSettings?.Params), now, runtimeVariables);
 
-        // Apply PreRequest token to params when configured (resolves empty params issue)
+        // Apply PreRequest token to params when configured
         var globalAuthForParams = globalSettings?.Authentication;
         // A pre-request token placed in a query parameter overwrites any configured parameter of
         // the same name.
