@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -146,8 +147,7 @@ public class ApiService : IApiService
                 // Auto-detect grouped structure ONLY if structure indicates grouping
                 if (extractedData.Count > 0)
                 {
-                    var responseData = response.Data;
-                    if (responseData is System.Text.Json.JsonElement element)
+                    if (response.Data is System.Text.Json.JsonElement element)
                     {
                         var elementToCheck = element;
                         bool pathValid = true;
@@ -517,7 +517,7 @@ public class ApiService : IApiService
 
                 // A 429 without a recognised delay field is returned as an ordinary failure
                 // instead of being retried.
-                if ((int)response.StatusCode == 429 && TryGetThrottleDelay(parsedData, out var throttleDelay))
+                if (response.StatusCode == HttpStatusCode.TooManyRequests && TryGetThrottleDelay(parsedData, out var throttleDelay))
                 {
                     _logger.LogWarning(
                         "API throttling received for {Method} {Url}. Retrying in {DelaySeconds} seconds",
@@ -648,7 +648,7 @@ public class ApiService : IApiService
         var queryParams = _variableInterpolator.ResolveDictionary(
             MergeKeyValueLists(globalSettings?.QueryParams, endpointPayloadSettings?.Params), now, runtimeVariables);
 
-        // Apply PreRequest token to params when configured (resolves empty params issue)
+        // Apply PreRequest token to params when configured
         var globalAuthForParams = globalSettings?.Authentication;
         // A pre-request token placed in a query parameter overwrites any configured parameter of
         // the same name.
@@ -1383,8 +1383,7 @@ public class ApiService : IApiService
                 }
                 else
                 {
-                    var val = ConvertJsonElement(item);
-                    resultList.Add(new Dictionary<string, object> { { "value", val } });
+                    resultList.Add(new Dictionary<string, object> { { "value", ConvertJsonElement(item) } });
                 }
             }
             return resultList;
@@ -1672,8 +1671,7 @@ public class ApiService : IApiService
                 var projectedList = new List<object?>();
                 foreach (var item in enumerable)
                 {
-                    var extractedProp = ExtractPropertyFromItem(item, part);
-                    projectedList.Add(extractedProp);
+                    projectedList.Add(ExtractPropertyFromItem(item, part));
                 }
                 current = projectedList;
                 continue;
@@ -1697,8 +1695,7 @@ public class ApiService : IApiService
                     var projectedList = new List<object?>();
                     foreach (var item in je.EnumerateArray())
                     {
-                        var extractedProp = ExtractPropertyFromItem(item, part);
-                        projectedList.Add(extractedProp);
+                        projectedList.Add(ExtractPropertyFromItem(item, part));
                     }
                     current = projectedList;
                     continue;
