@@ -91,11 +91,11 @@ namespace MeasureApi.Services.Database
 
             // Only depth-0 tokens are kept, so SELECTs inside subqueries or CTE bodies do not
             // count as extra statements.
-            var hasMultipleStatementGap = tokens
+            var rootTokens = tokens
                 .Where(token => token.Depth == 0)
                 .ToList();
 
-            var rootQuerySelectIndexes = hasMultipleStatementGap
+            var rootQuerySelectIndexes = rootTokens
                 .Select((token, index) => new { token, index })
                 .Where(item => item.token.Text.Equals("SELECT", StringComparison.OrdinalIgnoreCase))
                 .Select(item => item.index)
@@ -118,7 +118,7 @@ namespace MeasureApi.Services.Database
             // ALL SELECT 2" passes and two adjacent SELECTs fail.
             foreach (var selectIndex in rootQuerySelectIndexes.Skip(1))
             {
-                if (!IsSetOperatorSelect(hasMultipleStatementGap, selectIndex))
+                if (!IsSetOperatorSelect(rootTokens, selectIndex))
                 {
                     return SqlQueryValidationResult.Invalid("Apenas uma instrução SQL é permitida");
                 }
