@@ -195,14 +195,14 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
     /// </summary>
     private static bool IsHanaOdbcDriver(string driverName)
     {
-        var lower = driverName.ToUpperInvariant();
-        return lower.Contains("HDBODBC") || lower.Contains("SAP HANA") || lower.Contains("HANAODBC");
+        var upper = driverName.ToUpperInvariant();
+        return upper.Contains("HDBODBC") || upper.Contains("SAP HANA") || upper.Contains("HANAODBC");
     }
 
     public static bool IsSqlAnywhereOdbcDriver(string driverName)
     {
-        var lower = driverName.ToUpperInvariant();
-        return lower.Contains("SQL ANYWHERE") || lower.Contains("SQLANYWHERE") || lower.Contains("SQLANY");
+        var upper = driverName.ToUpperInvariant();
+        return upper.Contains("SQL ANYWHERE") || upper.Contains("SQLANYWHERE") || upper.Contains("SQLANY");
     }
 
     public static bool IsSqlAnywhereOdbcSettings(DbConnectionSettings settings)
@@ -217,8 +217,8 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
     /// </summary>
     private static bool IsHanaOdbcConnectionString(string connectionString)
     {
-        var lower = connectionString.ToUpperInvariant();
-        return lower.Contains("HDBODBC") || lower.Contains("HANAODBC") || lower.Contains("SAP HANA");
+        var upper = connectionString.ToUpperInvariant();
+        return upper.Contains("HDBODBC") || upper.Contains("HANAODBC") || upper.Contains("SAP HANA");
     }
 
     /// <summary>
