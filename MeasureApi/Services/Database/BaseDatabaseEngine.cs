@@ -109,12 +109,12 @@ namespace MeasureApi.Services.Database
                 // Capturar tipo de dado da coluna
                 try
                 {
-                    var (originalDataType, complexDataType) = GetColumnTypeInfo(reader, i);
+                    var (originalDataType, jsDataType) = GetColumnTypeInfo(reader, i);
                     columnDefinitions.Add(new ColumnDefinitionDto
                     {
                         Name = fieldName,
                         OriginalDataType = originalDataType,
-                        DataTypeName = complexDataType
+                        DataTypeName = jsDataType
                     });
                 }
                 catch (Exception ex)
@@ -246,8 +246,8 @@ namespace MeasureApi.Services.Database
         /// </summary>
         /// <param name="reader">DataReader contendo os dados</param>
         /// <param name="columnIndex">Índice da coluna</param>
-        /// <returns>Tupla com (originalDataType, complexDataType)</returns>
-        protected abstract (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex);
+        /// <returns>Tupla com (originalDataType, jsDataType)</returns>
+        protected abstract (string originalDataType, string jsDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex);
 
         /// <summary>
         /// Constrói uma query COUNT(*) baseada na query original

@@ -179,7 +179,7 @@ public class FirebirdDatabaseEngine : BaseDatabaseEngine
         return false;
     }
 
-    protected override (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string originalDataType, string jsDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         try
         {

@@ -155,7 +155,7 @@ public class MySqlDatabaseEngine : BaseDatabaseEngine
         return base.ExtractErrorDetails(ex, originalQuery, modifiedQuery);
     }
 
-    protected override (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string originalDataType, string jsDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         try
         {

@@ -405,7 +405,7 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
         return Regex.Replace(withoutLimit, @"^\s*SELECT\s+", $"SELECT TOP {limitValue}{startAt} ", RegexOptions.IgnoreCase);
     }
 
-    protected override (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string originalDataType, string jsDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         try
         {

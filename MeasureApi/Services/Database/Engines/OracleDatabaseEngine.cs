@@ -264,7 +264,7 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
         return $"Não foi possível conectar ao banco de dados. Verifique todos os dados de conexão e a disponibilidade do servidor. Detalhes: {message}";
     }
 
-    protected override (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string originalDataType, string jsDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         try
         {

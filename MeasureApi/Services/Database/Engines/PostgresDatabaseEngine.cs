@@ -131,7 +131,7 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
         return base.ExtractErrorDetails(ex, originalQuery, modifiedQuery);
     }
 
-    protected override (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string originalDataType, string jsDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         try
         {

@@ -187,7 +187,7 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
     /// <summary>
     /// Extrai informações do tipo da coluna do SAP HANA.
     /// </summary>
-    protected override (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string originalDataType, string jsDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         // Any failure reading the type degrades the column to "unknown" / "string".
         try

@@ -138,7 +138,7 @@ public class SqlServerDatabaseEngine : BaseDatabaseEngine
         return base.ExtractErrorDetails(ex, originalQuery, modifiedQuery);
     }
 
-    protected override (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string originalDataType, string jsDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         try
         {
