@@ -143,14 +143,14 @@ namespace MeasureApi.Services.Database
                 // synchronously and ignores the cancellation token.
                 while (await dbReader.ReadAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    rows.Add(ReadRowBatch(reader, buffer, fieldCount));
+                    rows.Add(ReadRow(reader, buffer, fieldCount));
                 }
             }
             else
             {
                 while (reader.Read())
                 {
-                    rows.Add(ReadRowBatch(reader, buffer, fieldCount));
+                    rows.Add(ReadRow(reader, buffer, fieldCount));
                 }
             }
 
@@ -166,7 +166,7 @@ namespace MeasureApi.Services.Database
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-        private List<object?> ReadRowBatch(IDataReader reader, object[] buffer, int fieldCount)
+        private List<object?> ReadRow(IDataReader reader, object[] buffer, int fieldCount)
         {
             // If GetValues throws, the whole row is read again field by field, so one bad column
             // does not drop the row.
