@@ -359,18 +359,17 @@ public class DatabaseService : IDatabaseService
                 stopwatch.Stop();
                 // Only Error reaches the client. ErrorDetails built above is not copied into the
                 // paginated response.
-                var errorResponse = new DatabaseExecutePaginatedQueryResponse
+                return new DatabaseExecutePaginatedQueryResponse
                 {
                     Success = false,
                     Error = result.Error,
                     ExecutionTimeMs = stopwatch.ElapsedMilliseconds
                 };
-                return errorResponse;
             }
 
             stopwatch.Stop();
 
-            var response = new DatabaseExecutePaginatedQueryResponse
+            return new DatabaseExecutePaginatedQueryResponse
             {
                 Success = true,
                 Fields = result.Fields,
@@ -381,8 +380,6 @@ public class DatabaseService : IDatabaseService
                 PageSize = pageSize,
                 ExecutionTimeMs = stopwatch.ElapsedMilliseconds
             };
-
-            return response;
         }
         catch (OperationCanceledException)
         {

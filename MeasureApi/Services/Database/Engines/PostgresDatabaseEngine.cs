@@ -77,9 +77,7 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
             cmd.CommandTimeout = 0; // Sem timeout
             
             await using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
-            var result = await ReadDataReaderAsync(reader, cancellationToken);
-            
-            return result;
+            return await ReadDataReaderAsync(reader, cancellationToken);
         }
         catch (OperationCanceledException)
         {

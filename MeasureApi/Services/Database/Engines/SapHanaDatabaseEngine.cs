@@ -109,8 +109,7 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
             var reader = await cmd.ExecuteReaderAsync(cancellationToken);
             try
             {
-                var result = await ReadHanaDataReaderAsync(reader, cancellationToken);
-                return result;
+                return await ReadHanaDataReaderAsync(reader, cancellationToken);
             }
             finally
             {
