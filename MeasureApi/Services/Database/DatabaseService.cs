@@ -527,10 +527,10 @@ public class DatabaseService : IDatabaseService
             return new DatabaseGetTableColumnsResponse { Success = false, Error = "Configurações de banco de dados não fornecidas" };
         }
 
-        var networkErrorCols = await CheckNetworkPolicyAsync(settings);
-        if (networkErrorCols != null)
+        var networkError = await CheckNetworkPolicyAsync(settings);
+        if (networkError != null)
         {
-            return new DatabaseGetTableColumnsResponse { Success = false, Error = networkErrorCols };
+            return new DatabaseGetTableColumnsResponse { Success = false, Error = networkError };
         }
 
         if (string.IsNullOrEmpty(schemaName) || string.IsNullOrEmpty(tableName))
