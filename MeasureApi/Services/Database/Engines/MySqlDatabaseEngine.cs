@@ -143,7 +143,7 @@ public class MySqlDatabaseEngine : BaseDatabaseEngine
     {
         // Needs both the error number and the word TRANSACTION, so that a 1193 about some other
         // variable is not taken as read-only mode being unsupported.
-        return ex.Number == 1193 && ex.Message.Contains("TRANSACTION", StringComparison.OrdinalIgnoreCase);
+        return ex.Number == (int)MySqlErrorCode.UnknownSystemVariable && ex.Message.Contains("TRANSACTION", StringComparison.OrdinalIgnoreCase);
     }
 
     protected override DatabaseErrorDetails ExtractErrorDetails(Exception ex, string originalQuery = null, string modifiedQuery = null)
