@@ -62,7 +62,7 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
             if (settings.Port.HasValue && !string.IsNullOrEmpty(settings.GetDatabaseName()))
             {
                 var host = settings.Host;
-                var port = settings.Port!.Value;
+                var port = settings.Port.Value;
                 var databaseName = settings.GetDatabaseName();
 
                 // Padrão 1: Easy Connect com Service Name
