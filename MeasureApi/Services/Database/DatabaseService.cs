@@ -161,7 +161,7 @@ public class DatabaseService : IDatabaseService
     }
 
 
-    public async Task<DatabaseExecutePaginatedQueryResponse> ExecutePaginatedQueryAsync(DbConnectionSettings settings, string query, Dictionary<string, string>? queryReplacements = null, int pageNumber = 1, int pageSize = 10, CancellationToken cancellationToken = default)
+    public async Task<DatabaseExecutePaginatedQueryResponse> ExecutePaginatedQueryAsync(DbConnectionSettings settings, string query, Dictionary<string, string>? queryReplacements = null, int pageNumber = 1, int pageSize = SqlQuerySecurity.DefaultPageSize, CancellationToken cancellationToken = default)
     {
         var stopwatch = Stopwatch.StartNew();
 

@@ -25,7 +25,7 @@ public interface IDatabaseService
         string query,
         Dictionary<string, string>? queryReplacements = null,
         int pageNumber = 1,
-        int pageSize = 10,
+        int pageSize = SqlQuerySecurity.DefaultPageSize,
         CancellationToken cancellationToken = default);
 
     Task<DatabaseGetStructureResponse> GetDatabaseStructureAsync(
