@@ -57,10 +57,10 @@ public static class DatabaseErrorExtractor
         };
 
         // PostgreSQL geralmente inclui posição na mensagem
-        var positionMatch = Regex.Match(ex.Message, @"line (\d+)", RegexOptions.IgnoreCase);
+        var lineMatch = Regex.Match(ex.Message, @"line (\d+)", RegexOptions.IgnoreCase);
         // Only the first "line N" in the text is used. A number too large for int fails TryParse
         // and leaves LineNumber unset.
-        if (positionMatch.Success && int.TryParse(positionMatch.Groups[1].Value, out var line))
+        if (lineMatch.Success && int.TryParse(lineMatch.Groups[1].Value, out var line))
         {
             error.LineNumber = line;
         }
