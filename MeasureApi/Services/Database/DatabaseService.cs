@@ -942,7 +942,7 @@ public class DatabaseService : IDatabaseService
             settings.Name,
             settings.Username,
             Query = query.Trim(),
-            Replacements = queryReplacements != null ? queryReplacements.OrderBy(kvp => kvp.Key).ToDictionary(kvp => kvp.Key, kvp => kvp.Value) : null
+            Replacements = queryReplacements?.OrderBy(kvp => kvp.Key).ToDictionary(kvp => kvp.Key, kvp => kvp.Value)
         };
         // Replacements are sorted by key and nulls are omitted, so the same inputs give the same
         // JSON and therefore the same key.
