@@ -109,12 +109,12 @@ namespace MeasureApi.Services.Database
                 // Capturar tipo de dado da coluna
                 try
                 {
-                    var (originalDataType, complexDataType) = GetColumnTypeInfo(reader, i);
+                    var (originalDataType, jsDataType) = GetColumnTypeInfo(reader, i);
                     columnDefinitions.Add(new ColumnDefinitionDto
                     {
                         Name = fieldName,
                         OriginalDataType = originalDataType,
-                        DataTypeName = complexDataType
+                        DataTypeName = jsDataType
                     });
                 }
                 catch (Exception ex)
@@ -143,14 +143,14 @@ namespace MeasureApi.Services.Database
                 // synchronously and ignores the cancellation token.
                 while (await dbReader.ReadAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    rows.Add(ReadRowBatch(reader, buffer, fieldCount));
+                    rows.Add(ReadRow(reader, buffer, fieldCount));
                 }
             }
             else
             {
                 while (reader.Read())
                 {
-                    rows.Add(ReadRowBatch(reader, buffer, fieldCount));
+                    rows.Add(ReadRow(reader, buffer, fieldCount));
                 }
             }
 
@@ -166,7 +166,7 @@ namespace MeasureApi.Services.Database
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-        private List<object?> ReadRowBatch(IDataReader reader, object[] buffer, int fieldCount)
+        private List<object?> ReadRow(IDataReader reader, object[] buffer, int fieldCount)
         {
             // If GetValues throws, the whole row is read again field by field, so one bad column
             // does not drop the row.
@@ -246,8 +246,8 @@ namespace MeasureApi.Services.Database
         /// </summary>
         /// <param name="reader">DataReader contendo os dados</param>
         /// <param name="columnIndex">Índice da coluna</param>
-        /// <returns>Tupla com (originalDataType, complexDataType)</returns>
-        protected abstract (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex);
+        /// <returns>Tupla com (originalDataType, jsDataType)</returns>
+        protected abstract (string originalDataType, string jsDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex);
 
         /// <summary>
         /// Constrói uma query COUNT(*) baseada na query original

@@ -161,7 +161,7 @@ public class DatabaseService : IDatabaseService
     }
 
 
-    public async Task<DatabaseExecutePaginatedQueryResponse> ExecutePaginatedQueryAsync(DbConnectionSettings settings, string query, Dictionary<string, string>? queryReplacements = null, int pageNumber = 1, int pageSize = 10, CancellationToken cancellationToken = default)
+    public async Task<DatabaseExecutePaginatedQueryResponse> ExecutePaginatedQueryAsync(DbConnectionSettings settings, string query, Dictionary<string, string>? queryReplacements = null, int pageNumber = 1, int pageSize = SqlQuerySecurity.DefaultPageSize, CancellationToken cancellationToken = default)
     {
         var stopwatch = Stopwatch.StartNew();
 
@@ -359,18 +359,17 @@ public class DatabaseService : IDatabaseService
                 stopwatch.Stop();
                 // Only Error reaches the client. ErrorDetails built above is not copied into the
                 // paginated response.
-                var errorResponse = new DatabaseExecutePaginatedQueryResponse
+                return new DatabaseExecutePaginatedQueryResponse
                 {
                     Success = false,
                     Error = result.Error,
                     ExecutionTimeMs = stopwatch.ElapsedMilliseconds
                 };
-                return errorResponse;
             }
 
             stopwatch.Stop();
 
-            var response = new DatabaseExecutePaginatedQueryResponse
+            return new DatabaseExecutePaginatedQueryResponse
             {
                 Success = true,
                 Fields = result.Fields,
@@ -381,8 +380,6 @@ public class DatabaseService : IDatabaseService
                 PageSize = pageSize,
                 ExecutionTimeMs = stopwatch.ElapsedMilliseconds
             };
-
-            return response;
         }
         catch (OperationCanceledException)
         {
@@ -530,10 +527,10 @@ public class DatabaseService : IDatabaseService
             return new DatabaseGetTableColumnsResponse { Success = false, Error = "Configurações de banco de dados não fornecidas" };
         }
 
-        var networkErrorCols = await CheckNetworkPolicyAsync(settings);
-        if (networkErrorCols != null)
+        var networkError = await CheckNetworkPolicyAsync(settings);
+        if (networkError != null)
         {
-            return new DatabaseGetTableColumnsResponse { Success = false, Error = networkErrorCols };
+            return new DatabaseGetTableColumnsResponse { Success = false, Error = networkError };
         }
 
         if (string.IsNullOrEmpty(schemaName) || string.IsNullOrEmpty(tableName))
@@ -945,7 +942,7 @@ public class DatabaseService : IDatabaseService
             settings.Name,
             settings.Username,
             Query = query.Trim(),
-            Replacements = queryReplacements != null ? queryReplacements.OrderBy(kvp => kvp.Key).ToDictionary(kvp => kvp.Key, kvp => kvp.Value) : null
+            Replacements = queryReplacements?.OrderBy(kvp => kvp.Key).ToDictionary(kvp => kvp.Key, kvp => kvp.Value)
         };
         // Replacements are sorted by key and nulls are omitted, so the same inputs give the same
         // JSON and therefore the same key.

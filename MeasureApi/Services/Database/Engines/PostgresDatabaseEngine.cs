@@ -77,9 +77,7 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
             cmd.CommandTimeout = 0; // Sem timeout
             
             await using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
-            var result = await ReadDataReaderAsync(reader, cancellationToken);
-            
-            return result;
+            return await ReadDataReaderAsync(reader, cancellationToken);
         }
         catch (OperationCanceledException)
         {
@@ -131,7 +129,7 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
         return base.ExtractErrorDetails(ex, originalQuery, modifiedQuery);
     }
 
-    protected override (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string originalDataType, string jsDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         try
         {

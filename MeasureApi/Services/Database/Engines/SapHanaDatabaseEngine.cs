@@ -109,8 +109,7 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
             var reader = await cmd.ExecuteReaderAsync(cancellationToken);
             try
             {
-                var result = await ReadHanaDataReaderAsync(reader, cancellationToken);
-                return result;
+                return await ReadHanaDataReaderAsync(reader, cancellationToken);
             }
             finally
             {
@@ -187,7 +186,7 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
     /// <summary>
     /// Extrai informações do tipo da coluna do SAP HANA.
     /// </summary>
-    protected override (string originalDataType, string complexDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string originalDataType, string jsDataType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         // Any failure reading the type degrades the column to "unknown" / "string".
         try
