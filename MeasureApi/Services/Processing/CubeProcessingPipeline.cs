@@ -47,8 +47,7 @@ namespace MeasureApi.Services.Processing
             {
                 // 1. Converter resultado da busca para dicionários
                 // Usa as linhas já montadas pelo fetcher quando disponíveis.
-                var prebuiltRows = fetchResult.PrebuiltRows;
-                var rows = prebuiltRows ?? FieldNormalizer.ConvertRowsToDictionaries(
+                var rows = fetchResult.PrebuiltRows ?? FieldNormalizer.ConvertRowsToDictionaries(
                     fetchResult.Fields,
                     fetchResult.Rows);
 
@@ -223,8 +222,8 @@ namespace MeasureApi.Services.Processing
                 if (rowValues == null || rowValues.Count == 0)
                 {
                     var normalizedName = FieldNormalizer.NormalizeFieldName(filter.FilterFieldName);
-                    if (row.TryGetValue(normalizedName, out var directValue2))
-                        rowValues = ToList(directValue2);
+                    if (row.TryGetValue(normalizedName, out var directValue))
+                        rowValues = ToList(directValue);
                 }
 
                 // A row missing the filtered field fails the filter.
@@ -253,20 +252,20 @@ namespace MeasureApi.Services.Processing
             return true;
         }
 
-        private List<object> ToList(object? obj)
+        private List<object> ToList(object? value)
         {
-            if (obj == null) return new List<object>();
+            if (value == null) return new List<object>();
             // Strings are IEnumerable of chars, so they are wrapped whole before the enumerable
             // branch would split them.
-            if (obj is string) return new List<object> { obj };
-            if (obj is System.Collections.IEnumerable enumerable)
+            if (value is string) return new List<object> { value };
+            if (value is System.Collections.IEnumerable enumerable)
             {
                 var result = new List<object>();
                 foreach (var item in enumerable)
                     result.Add(item);
                 return result;
             }
-            return new List<object> { obj };
+            return new List<object> { value };
         }
 
         private bool ValuesAreEqual(object? value1, object? value2)
@@ -292,11 +291,11 @@ namespace MeasureApi.Services.Processing
 
             // Verificar se deve retornar dados brutos
             var getPreviewData = request.Options?.GetMeasurePreviewData ?? false;
-            var sendRawData = request.Options?.DoNotSendCubeRawData ?? false;
+            var doNotSendRawData = request.Options?.DoNotSendCubeRawData ?? false;
 
             // Raw rows are dropped only when both flags are set; DoNotSendCubeRawData alone still
             // returns rows.
-            if (getPreviewData && sendRawData)
+            if (getPreviewData && doNotSendRawData)
                 return null;
 
             // Aplicar limite apenas em casos de volume extremo
