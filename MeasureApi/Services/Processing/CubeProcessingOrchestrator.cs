@@ -226,7 +226,7 @@ public class CubeProcessingOrchestrator : ICubeProcessingOrchestrator
                     "Processando cubo relacionado {CubeId} - {CubeName}",
                     cubeId, cube.Name);
 
-                var pushPreRequestToken = await GetRelatedPreRequestTokenAsync(
+                var relatedPreRequestToken = await GetRelatedPreRequestTokenAsync(
                     request,
                     key,
                     profile,
@@ -249,7 +249,7 @@ public class CubeProcessingOrchestrator : ICubeProcessingOrchestrator
                         GoogleSheetsTokens = relationshipCube.GoogleSheetsCredential?.Credential
                     },
                     ApiConfig = request.ApiConfig,
-                    PreRequestToken = pushPreRequestToken,
+                    PreRequestToken = relatedPreRequestToken,
                     RuntimeVariables = request.RuntimeVariables,
                     AuthToken = request.AuthToken,
                     BaseUrl = request.BaseUrl,
