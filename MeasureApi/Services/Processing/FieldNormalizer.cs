@@ -59,10 +59,10 @@ public static class FieldNormalizer
         
         foreach (var row in rowsSpan)
         {
-            int rowCount = row.Count;
+            int valueCount = row.Count;
             // Rows shorter than the header list get only their leading keys. Extra values past the
             // last header are dropped.
-            int length = rowCount < headersCount ? rowCount : headersCount;
+            int length = valueCount < headersCount ? valueCount : headersCount;
             
             // Usar capacity para alocar corretamente desde o início
             var rowDict = new Dictionary<string, object>(length);
