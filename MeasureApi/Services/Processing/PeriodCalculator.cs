@@ -121,8 +121,7 @@ public static class PeriodCalculator
 
         // Undoes the forward shift applied when the week number was computed, so the result falls
         // on the configured start day.
-        candidate = candidate.AddDays(-offset);
-        return candidate;
+        return candidate.AddDays(-offset);
     }
 
     /// <summary>
