@@ -11,8 +11,8 @@ namespace MeasureApi.Services.Processing;
 /// </summary>
 public class FieldProcessor : IFieldProcessor
 {
-    private static readonly Regex VarPattern1 = new Regex(@"\$?\{([^}]+)\}", RegexOptions.Compiled);
-    private static readonly Regex VarPattern2 = new Regex(@"\[([^\]]+)\]", RegexOptions.Compiled);
+    private static readonly Regex BraceVariablePattern = new Regex(@"\$?\{([^}]+)\}", RegexOptions.Compiled);
+    private static readonly Regex BracketVariablePattern = new Regex(@"\[([^\]]+)\]", RegexOptions.Compiled);
     private readonly ILogger<FieldProcessor> _logger;
     private readonly FormulaEvaluator _formulaEvaluator;
     private const int MaxFormulaErrors = 5000;
@@ -49,10 +49,10 @@ public class FieldProcessor : IFieldProcessor
                 
             // 1. Robust Field Extraction (FastField Replication)
             // We handle both specific path mapping (from cube definition) and generic fallback
-            var fAccess = context.RegularFields.AsSpan();
-            for (int j = 0; j < fAccess.Length; j++)
+            var regularFields = context.RegularFields.AsSpan();
+            for (int j = 0; j < regularFields.Length; j++)
             {
-                ref var field = ref fAccess[j];
+                ref var field = ref regularFields[j];
                             
                 // Try primary path (supports nested >, ., and array extraction)
                 var values = NestedPathNavigator.GetValues(row, field.Path);
@@ -118,19 +118,19 @@ public class FieldProcessor : IFieldProcessor
                     }
                 }
 
-                var fas = context.SortedCalculatedFields.AsSpan();
-                for (int j = 0; j < fas.Length; j++)
+                var calculatedFields = context.SortedCalculatedFields.AsSpan();
+                for (int j = 0; j < calculatedFields.Length; j++)
                 {
-                    ref var field = ref fas[j];
+                    ref var field = ref calculatedFields[j];
                     // Circular fields were already set to null above and are never evaluated.
                     if (context.CircularFields.Contains(field.NormalizedName)) continue;
 
                     // Try evaluate
-                    if (_formulaEvaluator.TryEvaluateFormula(field.Formula!, resultRow, out object? val, out string? err, i, field.FormulaVariables))
+                    if (_formulaEvaluator.TryEvaluateFormula(field.Formula!, resultRow, out object? value, out string? error, i, field.FormulaVariables))
                     {
                         // Sorted order guarantees that the fields a formula depends on are already
                         // in resultRow when it is evaluated.
-                        resultRow[field.NormalizedName] = FieldValueConverter.ConvertValue(val, field.Type);
+                        resultRow[field.NormalizedName] = FieldValueConverter.ConvertValue(value, field.Type);
                     }
                     else
                     {
@@ -141,7 +141,7 @@ public class FieldProcessor : IFieldProcessor
                             {
                                 RowIndex = i,
                                 FieldName = field.NormalizedName,
-                                Error = err ?? "Erro ao avaliar fórmula",
+                                Error = error ?? "Erro ao avaliar fórmula",
                                 Formula = field.Formula
                             });
                         }
@@ -228,12 +228,12 @@ public class FieldProcessor : IFieldProcessor
 
     private List<string> ExtractVariablesFromFormula(string formula) {
             var set = new HashSet<string>();
-            var m1 = VarPattern1.Matches(formula);
+            var braceMatches = BraceVariablePattern.Matches(formula);
             // "${x}", "{x}" and "[x]" references are normalized the same way as field names, so they
             // match resultRow keys. The set removes repeats.
-            foreach(Match m in m1) set.Add(FieldNormalizer.NormalizeFieldName(m.Groups[1].Value.Trim()));
-            var m2 = VarPattern2.Matches(formula);
-            foreach(Match m in m2) set.Add(FieldNormalizer.NormalizeFieldName(m.Groups[1].Value.Trim()));
+            foreach(Match m in braceMatches) set.Add(FieldNormalizer.NormalizeFieldName(m.Groups[1].Value.Trim()));
+            var bracketMatches = BracketVariablePattern.Matches(formula);
+            foreach(Match m in bracketMatches) set.Add(FieldNormalizer.NormalizeFieldName(m.Groups[1].Value.Trim()));
             return set.ToList();
     }
 
