@@ -4,8 +4,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Text.Json;
 
-using MeasureApi.Services.Processing;
-
 namespace MeasureApi.Services.Processing;
 
 /// <summary>
@@ -30,16 +28,16 @@ public static class NestedPathNavigator
     /// Navigates nested data structures and returns all values found at the path.
     /// Supports bracket notation, dot notation, array traversal, parent selection, and composite paths.
     /// </summary>
-    public static List<object> GetValues(object obj, string path)
+    public static List<object> GetValues(object source, string path)
     {
-        if (obj == null || string.IsNullOrWhiteSpace(path))
+        if (source == null || string.IsNullOrWhiteSpace(path))
             return new List<object>();
 
         var parts = ExpandPathParts(path);
 
         // Results are flattened one level and JsonElements are turned into plain values only once,
         // after the whole walk.
-        return FinalizeResults(GetValuesRecursive(obj, parts, 0));
+        return FinalizeResults(GetValuesRecursive(source, parts, 0));
     }
 
     /// <summary>
@@ -119,10 +117,10 @@ public static class NestedPathNavigator
         if (IsIndexKey(key, out int numericIndex))
         {
             // IList (tipado ou não): indexação direta.
-            if (current is IList currentList2 && numericIndex < currentList2.Count)
+            if (current is IList currentList && numericIndex < currentList.Count)
             {
                 // Negative indexes cannot reach here because the pattern only admits digits.
-                results.AddRange(GetValuesRecursive(currentList2[numericIndex], parts, index + 1));
+                results.AddRange(GetValuesRecursive(currentList[numericIndex], parts, index + 1));
             }
             // IEnumerable não-indexável (ex.: IEnumerable<T>), array JSON ou índice fora do
             // intervalo: avança o enumerador até o índice desejado.
@@ -317,9 +315,9 @@ public static class NestedPathNavigator
             bool hasNodes = false;
             // Without a matching key, an object that wraps its records in "nodes" is searched
             // through each node with the same key.
-            if (current is IDictionary dict2 && dict2.Contains("nodes"))
+            if (current is IDictionary dict && dict.Contains("nodes"))
             {
-                nodes = dict2["nodes"];
+                nodes = dict["nodes"];
                 hasNodes = true;
             }
             else if (current is JsonElement je)
@@ -346,15 +344,15 @@ public static class NestedPathNavigator
     /// <summary>
     /// Checks whether an object represents a list (array or JsonElement array).
     /// </summary>
-    private static bool IsListInternal(object? obj)
+    private static bool IsListInternal(object? value)
     {
-        if (obj == null) return false;
-        if (obj is string) return false;
-        if (obj is IDictionary) return false;
+        if (value == null) return false;
+        if (value is string) return false;
+        if (value is IDictionary) return false;
         // Dictionaries and strings are enumerable but are treated as single values here, not
         // lists.
-        if (obj is IEnumerable) return true;
-        if (obj is JsonElement json)
+        if (value is IEnumerable) return true;
+        if (value is JsonElement json)
             return json.ValueKind == JsonValueKind.Array;
         return false;
     }
@@ -362,14 +360,14 @@ public static class NestedPathNavigator
     /// <summary>
     /// Enumerates an object representing a list (array or JsonElement array).
     /// </summary>
-    private static IEnumerable<object?> EnumerateListInternal(object? obj)
+    private static IEnumerable<object?> EnumerateListInternal(object? value)
     {
-        if (obj is JsonElement json && json.ValueKind == JsonValueKind.Array)
+        if (value is JsonElement json && json.ValueKind == JsonValueKind.Array)
         {
             foreach (var item in json.EnumerateArray())
                 yield return item;
         }
-        else if (obj is IEnumerable enumerable)
+        else if (value is IEnumerable enumerable)
         {
             foreach (var item in enumerable)
                 yield return item;
@@ -379,11 +377,11 @@ public static class NestedPathNavigator
     /// <summary>
     /// Checks whether an object has a property with a given name (case-insensitive for fallback).
     /// </summary>
-    private static bool HasProperty(object? obj, string key)
+    private static bool HasProperty(object? value, string key)
     {
-        if (obj == null) return false;
+        if (value == null) return false;
 
-        if (obj is IDictionary dict)
+        if (value is IDictionary dict)
         {
             if (dict.Contains(key)) return true;
             foreach (var k in dict.Keys)
@@ -391,7 +389,7 @@ public static class NestedPathNavigator
                 if (string.Equals(k?.ToString(), key, StringComparison.OrdinalIgnoreCase)) return true;
             }
         }
-        else if (obj is JsonElement json && json.ValueKind == JsonValueKind.Object)
+        else if (value is JsonElement json && json.ValueKind == JsonValueKind.Object)
         {
             return json.TryGetProperty(key, out _) || TryGetPropertyCaseInsensitive(json, key, out _);
         }
