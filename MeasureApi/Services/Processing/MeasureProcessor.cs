@@ -219,10 +219,10 @@ namespace MeasureApi.Services.Processing
         public async Task<MeasureResult> ProcessSingleMeasureAsync(CustomVariableDto measure, List<Dictionary<string, object>> data, EWeekStartDay? weekStartDay = null)
         {
             var weekStart = weekStartDay ?? EWeekStartDay.Sunday;
-            var singlePeriodResult = new List<EReportPeriod> { EReportPeriod.Mensal };
+            var monthlyPeriod = new List<EReportPeriod> { EReportPeriod.Mensal };
             // Only monthly buckets are computed here. A single value is returned only when the
             // sole category is "-"; it is the sum across all months.
-            var measureData = ProcessSingleMeasureWithPeriods(measure, data, singlePeriodResult, weekStart).Data.FirstOrDefault();
+            var measureData = ProcessSingleMeasureWithPeriods(measure, data, monthlyPeriod, weekStart).Data.FirstOrDefault();
 
             if (measureData == null)
             {
@@ -591,10 +591,10 @@ namespace MeasureApi.Services.Processing
                 data.Count,
                 RowParallelOptions,
                 () => (
-                    new List<object?>(),
-                    new List<object?>(),
-                    new List<object?>(),
-                    new List<ProcessingWarningDto>()),
+                    DateScratch: new List<object?>(),
+                    ValueScratch: new List<object?>(),
+                    GroupScratch: new List<object?>(),
+                    Warnings: new List<ProcessingWarningDto>()),
                 (rowIndex, _, local) =>
                 {
                     slots[rowIndex] = TryProjectRow(
@@ -609,15 +609,15 @@ namespace MeasureApi.Services.Processing
                         isDistinctValueCount,
                         isRowCount,
                         useUnitValueFallback,
-                        local.Item1,
-                        local.Item2,
-                        local.Item3,
-                        local.Item4);
+                        local.DateScratch,
+                        local.ValueScratch,
+                        local.GroupScratch,
+                        local.Warnings);
                     return local;
                 },
                 local =>
                 {
-                    if (local.Item4.Count == 0)
+                    if (local.Warnings.Count == 0)
                     {
                         return;
                     }
@@ -625,7 +625,7 @@ namespace MeasureApi.Services.Processing
                     // Workers finish concurrently, so merging into the shared list needs the lock.
                     lock (mergeLock)
                     {
-                        mergedWarnings.AddRange(local.Item4);
+                        mergedWarnings.AddRange(local.Warnings);
                     }
                 });
 
@@ -1201,24 +1201,24 @@ namespace MeasureApi.Services.Processing
                     0,
                     data.Count,
                     RowParallelOptions,
-                    () => (new List<object?>(), new List<ProcessingWarningDto>()),
+                    () => (Scratch: new List<object?>(), Warnings: new List<ProcessingWarningDto>()),
                     (rowIndex, _, local) =>
                     {
                         passed[rowIndex] = RowPassesCompiledFilters(
                             data[rowIndex], compiled.Groups, measureName, rowIndex,
-                            local.Item2, local.Item1);
+                            local.Warnings, local.Scratch);
                         return local;
                     },
                     local =>
                     {
-                        if (local.Item2.Count == 0)
+                        if (local.Warnings.Count == 0)
                         {
                             return;
                         }
 
                         lock (mergeLock)
                         {
-                            mergedWarnings.AddRange(local.Item2);
+                            mergedWarnings.AddRange(local.Warnings);
                         }
                     });
 
@@ -1887,9 +1887,9 @@ namespace MeasureApi.Services.Processing
             }
 
             // DateTimeOffset
-            if (value is DateTimeOffset dto)
+            if (value is DateTimeOffset dateTimeOffset)
             {
-                return IsAcceptedDateRange(dto.DateTime) ? dto.DateTime : null;
+                return IsAcceptedDateRange(dateTimeOffset.DateTime) ? dateTimeOffset.DateTime : null;
             }
 
             // Handle JsonElement directly
@@ -1927,36 +1927,36 @@ namespace MeasureApi.Services.Processing
             }
 
             // Check for numbers first (Unix timestamp or general numbers like Excel dates)
-            if (value is long l2)
+            if (value is long longValue)
             {
-                var ts = TryParseNumericTimestamp(l2);
+                var ts = TryParseNumericTimestamp(longValue);
                 if (ts.HasValue)
                 {
                     return ts;
                 }
             }
 
-            if (value is int n)
+            if (value is int intValue)
             {
-                var ts = TryParseNumericTimestamp(n);
+                var ts = TryParseNumericTimestamp(intValue);
                 if (ts.HasValue)
                 {
                     return ts;
                 }
             }
 
-            if (value is double d2)
+            if (value is double doubleValue)
             {
-                var ts = TryParseNumericTimestamp(d2);
+                var ts = TryParseNumericTimestamp(doubleValue);
                 if (ts.HasValue)
                 {
                     return ts;
                 }
             }
             
-            if (value is decimal dec)
+            if (value is decimal decimalValue)
             {
-                var ts = TryParseNumericTimestamp((double)dec);
+                var ts = TryParseNumericTimestamp((double)decimalValue);
                 if (ts.HasValue)
                 {
                     return ts;
@@ -2524,11 +2524,11 @@ namespace MeasureApi.Services.Processing
 
             if (double.TryParse(str, 
                 System.Globalization.NumberStyles.Any, 
-                System.Globalization.CultureInfo.InvariantCulture, out var outVal))
+                System.Globalization.CultureInfo.InvariantCulture, out var parsed))
             {
-                return (double.IsNaN(outVal) || double.IsInfinity(outVal))
+                return (double.IsNaN(parsed) || double.IsInfinity(parsed))
                     ? null
-                    : outVal;
+                    : parsed;
             }
 
             return null;
