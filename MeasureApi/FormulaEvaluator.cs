@@ -629,15 +629,15 @@ public class FormulaEvaluator
         if (value is double || value is int || value is long || value is decimal || value is float)
             return Convert.ToDouble(value);
 
-        if (value is bool) return (bool)value;
-        if (value is DateTime) return (DateTime)value;
+        if (value is bool) return value;
+        if (value is DateTime) return value;
 
         var s = value as string;
         if (s != null) {
             // Try to parse as number, as requested ("sempre deve vir como número"). As in VALUE,
             // the last of ',' and '.' is the decimal mark, so "1,5" gives 1.5 and not 15.
-            if (double.TryParse(FieldValueConverter.NormalizeDecimalMark(s), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var num))
-                return num;
+            if (double.TryParse(FieldValueConverter.NormalizeDecimalMark(s), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var number))
+                return number;
 
             return s;
         }
