@@ -719,16 +719,16 @@ namespace MeasureApi.Services.GoogleSheets
         /// <summary>
         /// Converte número de coluna para nome (1 = "A", 2 = "B", ..., 27 = "AA")
         /// </summary>
-        private string ToColumnName(int num)
+        private string ToColumnName(int columnNumber)
         {
             var result = "";
-            while (num > 0)
+            while (columnNumber > 0)
             {
                 // This is bijective base 26, with no zero digit. For example, 27 gives remainder 0
                 // ("A") and then 1 ("A"), which is "AA". An input of 0 or less returns "".
-                var mod = (num - 1) % 26;
+                var mod = (columnNumber - 1) % 26;
                 result = (char)('A' + mod) + result;
-                num = (num - 1) / 26;
+                columnNumber = (columnNumber - 1) / 26;
             }
             return result;
         }
@@ -748,7 +748,7 @@ namespace MeasureApi.Services.GoogleSheets
 
             var colStr = match.Groups[1].Value.ToUpper();
             // A row of 0 is clamped to index 0.
-            var rowNum = Math.Max(0, int.Parse(match.Groups[2].Value) - 1);
+            var rowIndex = Math.Max(0, int.Parse(match.Groups[2].Value) - 1);
 
             var colNum = 0;
             foreach (var ch in colStr)
@@ -759,7 +759,7 @@ namespace MeasureApi.Services.GoogleSheets
             }
             var colIndex = Math.Max(0, colNum - 1);
 
-            return (colIndex, rowNum);
+            return (colIndex, rowIndex);
         }
 
         /// <summary>
