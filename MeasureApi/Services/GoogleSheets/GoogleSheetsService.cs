@@ -293,11 +293,11 @@ namespace MeasureApi.Services.GoogleSheets
                                             }
                                             else if (value is int intValue)
                                             {
-                                                numValue = (double)intValue;
+                                                numValue = intValue;
                                             }
                                             else if (value is long longValue)
                                             {
-                                                numValue = (double)longValue;
+                                                numValue = longValue;
                                             }
                                             else if (value is decimal decValue)
                                             {
@@ -305,7 +305,7 @@ namespace MeasureApi.Services.GoogleSheets
                                             }
                                             else if (value is float fltValue)
                                             {
-                                                numValue = (double)fltValue;
+                                                numValue = fltValue;
                                             }
 
                                             // Se conseguiu converter para número e é DATE/DATE_TIME, tratar como serial
