@@ -137,15 +137,15 @@ namespace MeasureApi.Services.DataFetching
                     {
                         try
                         {
-                            using var doc2 = System.Text.Json.JsonDocument.Parse(segment);
-                            var root2 = doc2.RootElement;
-                            if (root2.ValueKind == System.Text.Json.JsonValueKind.Array)
+                            using var segmentDoc = System.Text.Json.JsonDocument.Parse(segment);
+                            var segmentRoot = segmentDoc.RootElement;
+                            if (segmentRoot.ValueKind == System.Text.Json.JsonValueKind.Array)
                             {
-                                foreach (var el in root2.EnumerateArray()) items.Add(ConvertJsonElementToDictionary(el));
+                                foreach (var el in segmentRoot.EnumerateArray()) items.Add(ConvertJsonElementToDictionary(el));
                             }
-                            else if (root2.ValueKind == System.Text.Json.JsonValueKind.Object)
+                            else if (segmentRoot.ValueKind == System.Text.Json.JsonValueKind.Object)
                             {
-                                foreach (var prop in root2.EnumerateObject())
+                                foreach (var prop in segmentRoot.EnumerateObject())
                                 {
                                     if (prop.Value.ValueKind == System.Text.Json.JsonValueKind.Array)
                                     {
@@ -154,7 +154,7 @@ namespace MeasureApi.Services.DataFetching
                                     }
                                 }
 
-                                if (items.Count == 0) items.Add(ConvertJsonElementToDictionary(root2));
+                                if (items.Count == 0) items.Add(ConvertJsonElementToDictionary(segmentRoot));
                             }
                         }
                         catch (System.Text.Json.JsonException)
