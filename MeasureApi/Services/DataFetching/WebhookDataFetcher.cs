@@ -191,8 +191,7 @@ namespace MeasureApi.Services.DataFetching
                                     // ConvertJsonElement wraps a non-object line as {"value": raw
                                     // JSON text}. A line that fails both parses is logged and
                                     // skipped, and the rest of the file still loads.
-                                    var dictFromElement = ConvertJsonElement(root);
-                                    items.Add(dictFromElement);
+                                    items.Add(ConvertJsonElement(root));
                                 }
                                 catch (Exception lineEx)
                                 {
@@ -230,14 +229,12 @@ namespace MeasureApi.Services.DataFetching
                 }
                 catch { }
 
-                var result = new DataFetchResult
+                return new DataFetchResult
                 {
                     Success = true,
                     Fields = fields,
                     Rows = rows
                 };
-
-                return result;
             }
             catch (Exception ex)
             {
