@@ -98,7 +98,7 @@ namespace MeasureApi.Services.LocalFile
                 Dictionary<string, int>? firstRowCellIndexMap = null; // O(1) lookup por coluna no loop
                 int preparedRows = 0;
                 bool headersReady = false;
-                var rawRows = new List<List<object>>(limitDataCount ?? 1024);
+                var convertedRows = new List<List<object>>(limitDataCount ?? 1024);
                 var batch = new List<object[]>(5000);
                 Func<object, object>[]? converters = null; // Pre-built delegates per column
 
@@ -256,7 +256,7 @@ namespace MeasureApi.Services.LocalFile
                             // preparedRows can come back.
                             if (batch.Count >= 30000 || (limitDataCount.HasValue && preparedRows >= limitDataCount.Value))
                             {
-                                ProcessBatch(batch, converters, rawRows);
+                                ProcessBatch(batch, converters, convertedRows);
                                 batch.Clear();
                             }
                         }
@@ -266,7 +266,7 @@ namespace MeasureApi.Services.LocalFile
                 // Processar batch restante
                 if (batch.Count > 0)
                 {
-                    ProcessBatch(batch, converters, rawRows);
+                    ProcessBatch(batch, converters, convertedRows);
                     batch.Clear();
                 }
 
@@ -280,7 +280,7 @@ namespace MeasureApi.Services.LocalFile
                 {
                     Success = true,
                     Fields = initialHeaders,
-                    Rows = rawRows
+                    Rows = convertedRows
                 };
             }
             catch (Exception ex)
