@@ -820,7 +820,7 @@ namespace MeasureApi.Services.LocalFile
             if (value is bool b) return b;
             if (value is int i32) return (double)i32;
             if (value is long i64) return (double)i64;
-            if (value is decimal den) return (double)den;
+            if (value is decimal dec) return (double)dec;
 
             string str = value as string;
             // Types that are not listed, such as float, come back as their text, not as numbers.
@@ -837,10 +837,10 @@ namespace MeasureApi.Services.LocalFile
             if (str.Length >= 6 && str.Length <= 25)
             {
                 // Only try DateTime.TryParse if it has date/time symbols
-                if ((str.Contains('/') || str.Contains('-') || str.Contains(':')) && DateTime.TryParse(str, out DateTime dtt))
-                    return dtt;
+                if ((str.Contains('/') || str.Contains('-') || str.Contains(':')) && DateTime.TryParse(str, out DateTime parsedDateTime))
+                    return parsedDateTime;
             }
-            if (bool.TryParse(str, out bool bb)) return bb;
+            if (bool.TryParse(str, out bool parsedBool)) return parsedBool;
             return str;
         }
 
@@ -970,8 +970,8 @@ namespace MeasureApi.Services.LocalFile
             // NumberStyles.Any also allows thousands separators and currency symbols in the
             // invariant culture.
             if ((char.IsDigit(firstChar) || firstChar == '-' || firstChar == '+' || firstChar == '.') &&
-                double.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double num))
-                return num;
+                double.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double number))
+                return number;
 
             // Tentar data
             if (text.Length > 5 && text.Length < 30 && DateTime.TryParse(text, out DateTime dt))
