@@ -61,7 +61,7 @@ namespace MeasureApi.Services.LocalFile
         }
 
         /// <summary>
-        /// OPTIMIZED: Uses Parallel.ForEach + minimal allocations
+        /// Uses Parallel.ForEach + minimal allocations
         /// </summary>
         public async Task<LocalFileReadResult> ReadExcelAsync(
             string filePath,
