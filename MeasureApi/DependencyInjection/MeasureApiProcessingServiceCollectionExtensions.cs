@@ -52,9 +52,7 @@ public static class MeasureApiProcessingServiceCollectionExtensions
     /// var services = new ServiceCollection();
     /// services.AddMeasureApiCloudDataProcessing();
     /// var sp = services.BuildServiceProvider();
-    /// var fetcher = sp.GetRequiredService&lt;IDataFetcherFactory&gt;().Create(ESCubeSourceType.Database);
-    /// fetcher.DatabaseSettings = profileConfig;
-    /// fetcher.Cube = cube;
+    /// var fetcher = sp.GetRequiredService&lt;IDataFetcherFactory&gt;().GetFetcher(ConnectionType.Database);
     /// </code>
     /// </summary>
     public static IServiceCollection AddMeasureApiCloudDataProcessing(this IServiceCollection services)

@@ -9,7 +9,7 @@ namespace MeasureApi.Services;
 public interface IWebLocalBlobUploadResolver
 {
     /// <summary>
-    /// Uploads a local file to their blob and returns the blob name.
+    /// Downloads the uploaded file's blob and returns the path of the local copy.
     /// </summary>
     Task<string> ResolveBlobUploadAsync(
         LocalFileConnectionSettings settings,

@@ -14,7 +14,7 @@ public interface IBiStudioWebhookStorageService
     /// <param name="blobName">Nome do blob no BiStudio</param>
     /// <param name="authToken">Token de autenticação do usuário (SuperAppToken)</param>
     /// <param name="baseUrl">URL base da API (ex: http://localhost:5203), sem barra final</param>
-    /// <returns>Caminho do arquivo temporário ou null se não encontrado</returns>
+    /// <returns>Conteúdo do arquivo ou null se não encontrado</returns>
     Task<string?> DownloadWebhookFileAsync(string token, int cubeId, string blobName, string authToken, string baseUrl);
 
     /// <summary>
@@ -24,6 +24,6 @@ public interface IBiStudioWebhookStorageService
     /// <param name="cubeId">ID do cube no BiStudio</param>
     /// <param name="authToken">Token de autenticação do usuário (SuperAppToken)</param>
     /// <param name="baseUrl">URL base da API (ex: http://localhost:5203), sem barra final</param>
-    /// <returns>Caminho do arquivo temporário ou null se não houver arquivo</returns>
+    /// <returns>Conteúdo do arquivo ou null se não houver arquivo</returns>
     Task<string?> DownloadLatestWebhookFileAsync(string token, int cubeId, string authToken, string baseUrl);
 }

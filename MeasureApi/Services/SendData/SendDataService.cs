@@ -119,8 +119,8 @@ public class SendDataService : ISendDataService
                     // the same profile object see the last assignment made here.
                     authCfg.RuntimeVariables = c.RuntimeVariables;
                     // A profile without an Id falls back to "default", so all such profiles share
-                    // one cache key per variable set. Line 144 must use the same fallback or the
-                    // token lookup misses.
+                    // one cache key per variable set. The token lookup in phase 2 must use the same
+                    // fallback or it misses.
                     var profileId = c.Profile!.Id ?? "default";
                     return (ProfileId: profileId, CacheKey: BuildPreRequestCacheKey(profileId, c.RuntimeVariables), Auth: authCfg);
                 })
